@@ -11,10 +11,10 @@ using RFID.Reader;
 namespace AsyncRFIDReader
 {
 	/// <summary>
-	/// One reader of the console. Every command method queues one job and returns at once; one
+	/// One reader of the console. Every command method queues its job and returns at once; one
 	/// worker thread runs the jobs in order and raises each reply, with the method's name as caller,
-	/// through the event the console subscribes for it. The event's handlers are taken when the
-	/// command is queued.
+	/// through the event the console subscribes for it. A get or set takes its reply event's
+	/// handlers when it is queued (the console swaps a handler around a single call).
 	/// </summary>
 	public class AsyncReader
 	{
@@ -126,20 +126,17 @@ namespace AsyncRFIDReader
 		static T Value<T>(JToken token, T fallback) => token == null || token.Type == JTokenType.Null ? fallback : token.ToObject<T>(json);
 
 		/// <summary>
-		/// Runs fetch on the worker and raises reply with its value, or on failure with the failure's
-		/// status and the fallback, which handlers may dereference.
+		/// Queues fetch; reply gets its value, or on failure the failure's status and the fallback,
+		/// which handlers may dereference.
 		/// </summary>
-		static void Deliver<T>(DeliverDataCallback<T> reply, Func<T> fetch, Func<T> fallback, string caller)
+		void Get<T>(DeliverDataCallback<T> reply, Func<T> fetch, Func<T> fallback, [CallerMemberName] string caller = null) => Enqueue(() =>
 		{
 			RFIDStatus status = RFIDStatus.OK;
 			T value;
 			try { value = fetch(); }
 			catch (Exception ex) { status = StatusOf(ex); value = fallback(); }
 			Raise(() => reply?.Invoke(status, value, caller));
-		}
-
-		void Get<T>(DeliverDataCallback<T> reply, Func<T> fetch, Func<T> fallback, [CallerMemberName] string caller = null)
-			=> Enqueue(() => Deliver(reply, fetch, fallback, caller));
+		});
 
 		void Get<T>(DeliverDataCallback<T> reply, Func<T> fetch, T fallback, [CallerMemberName] string caller = null)
 			=> Get(reply, fetch, () => fallback, caller);
@@ -168,6 +165,17 @@ namespace AsyncRFIDReader
 		void Eng(Action act, [CallerMemberName] string caller = null) => Run(Ok(act), SetEngineeringValueReply, EngineeringValueReplyException, caller);
 
 		void Access(Action act, [CallerMemberName] string caller = null) => Run(Ok(act), SetTagAccessReply, TagAccessException, caller);
+
+		/// <summary>
+		/// For the replies whose payload is the command's status.
+		/// </summary>
+		void Report(DeliverDataCallback<RFIDStatus> reply, Action act, [CallerMemberName] string caller = null) => Enqueue(() =>
+		{
+			RFIDStatus status = RFIDStatus.OK;
+			try { act(); }
+			catch (Exception ex) { status = StatusOf(ex); }
+			Raise(() => reply?.Invoke(status, status, caller));
+		});
 
 		/// <summary>
 		/// A tag command answers {status, accessError, data}; a status other than OK fails the
@@ -218,14 +226,7 @@ namespace AsyncRFIDReader
 			Raise(() => reply?.Invoke(RFIDStatus.OK, connected, nameof(CheckSensorConnection)));
 		});
 
-		public void ClearInputBuffer() => Enqueue(() =>
-		{
-			RFIDStatus status = RFIDStatus.OK;
-			DeliverDataCallback<RFIDStatus> reply = GetClearBufferReply;
-			try { reader.Execute(nameof(ClearInputBuffer)); }
-			catch (Exception ex) { status = StatusOf(ex); }
-			Raise(() => reply?.Invoke(status, status, nameof(ClearInputBuffer)));
-		});
+		public void ClearInputBuffer() => Report(GetClearBufferReply, () => reader.Execute(nameof(ClearInputBuffer)));
 		#endregion
 
 		#region identity, network and reader settings (user tabs)
@@ -295,13 +296,13 @@ namespace AsyncRFIDReader
 		public void SetGPOState(byte newGpoState) => User(() => reader.Execute(nameof(SetGPOState), newGpoState));
 		public void Get24VStatus() => Read(Get24VStatusReply, "24VStatus", new bool[2]);
 		public void Set24VConfiguration(bool[] statuses) => User(() => Put("24VStatus", statuses));
-		public void GetPOESetup() => Enqueue(() =>
+		public void GetPOESetup()
 		{
-			Deliver(GetNcSwitchStatusReply, () => Value(reader.Get("NcSwitches"), new byte[4]), () => new byte[4], nameof(GetPOESetup));
-			Deliver(GetNoSwitchStatusReply, () => Value(reader.Get("NoSwitches"), new byte[4]), () => new byte[4], nameof(GetPOESetup));
-			Deliver(GetPseSwitchStatusReply, () => Value(reader.Get("PseSwitches"), new byte[4]), () => new byte[4], nameof(GetPOESetup));
-			Deliver(GetPseIvReadingsReply, () => reader.Execute("GetPseIvReadings").ToObject<uint[]>(), () => new uint[8], nameof(GetPOESetup));
-		});
+			Read(GetNcSwitchStatusReply, "NcSwitches", new byte[4]);
+			Read(GetNoSwitchStatusReply, "NoSwitches", new byte[4]);
+			Read(GetPseSwitchStatusReply, "PseSwitches", new byte[4]);
+			Get(GetPseIvReadingsReply, () => reader.Execute("GetPseIvReadings").ToObject<uint[]>(), new uint[8]);
+		}
 		public void SetNcSwitches(byte[] newNCStates) => User(() => Put("NcSwitches", newNCStates));
 		public void SetNoSwitches(byte[] newNOStates) => User(() => Put("NoSwitches", newNOStates));
 		public void SetPseSwitches(byte[] newPSEStates) => User(() => Put("PseSwitches", newPSEStates));
@@ -543,14 +544,7 @@ namespace AsyncRFIDReader
 		public void GetDrmState() => Read(GetDrmStateReply, "DrmState", false);
 		public void SetDrmState(bool turnOn) => Eng(() => Put("DrmState", turnOn));
 		public void GetFrequencyHopTime() => Read(GetFreqHopTimeReply, "FrequencyHopTime", 0u);
-		public void SetFrequencyHopTime(uint hoppingTime) => Enqueue(() =>
-		{
-			RFIDStatus status = RFIDStatus.OK;
-			DeliverDataCallback<RFIDStatus> reply = SetFreqHopTimeReply;
-			try { reader.Execute(nameof(SetFrequencyHopTime), hoppingTime); }
-			catch (Exception ex) { status = StatusOf(ex); }
-			Raise(() => reply?.Invoke(status, status, nameof(SetFrequencyHopTime)));
-		});
+		public void SetFrequencyHopTime(uint hoppingTime) => Report(SetFreqHopTimeReply, () => reader.Execute(nameof(SetFrequencyHopTime), hoppingTime));
 		public void GetSjcSetup() => Read(GetSjcSetupReply, "SjcParameters", new SJC_Parameters());
 		public void SetSjcParameters(SJC_Parameters sjcParms) => Eng(() => Put("SjcParameters", sjcParms));
 		public void GetSelectParameters() => Read(GetSelectParametersReply, "SelectParameters", new byte[2]);

@@ -113,6 +113,7 @@ namespace ReaderSim
 			Store["ReaderConfig"] = JObject.FromObject(new { numberOfAntennas = 4, numberOfEthernetPorts = 1, numberOfGPIs = 4, numberOfGPOs = 4, hasDCInput = true });
 			Store["ReadGapTimes"] = new JArray(0, 0);
 			Store["RegionSetting"] = 0;
+			Store["FrequencyHopTime"] = 200;
 			Store["TemperatureNotificationSettings"] = JObject.FromObject(new { notificationInterval = 5, alertInterval = 60, warningThreshold = 70.0, alertThreshold = 80.0 });
 
 			if (options.TryGetValue("tags", out string file))
