@@ -580,7 +580,7 @@ namespace rfid_console
                     break;
 
                 // An update starts only from IDLE with clearedToUpdate set. Moving to
-                // OPEN_CONNECTION makes later heartbeats in the same mode leave the running update
+                // READY_TO_CONNECT makes later heartbeats in the same mode leave the running update
                 // alone.
                 case "BLU":
                     //  bldr updater waiting for BLU mode to start update
@@ -589,7 +589,7 @@ namespace rfid_console
                         blUpdater.sIPAddress = ipAddress;
                         blUpdater.macAddress = macAddress;
                         blUpdater.port = 3986;
-                        blUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.OPEN_CONNECTION;
+                        blUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.READY_TO_CONNECT;
 
                         btnBLNext.Enabled = true;
                         lblBLStatus.Text = blUpdater.StateString();
@@ -606,7 +606,7 @@ namespace rfid_console
                         appUpdater.sIPAddress = ipAddress;
                         appUpdater.macAddress = macAddress;
                         appUpdater.port = 3986;
-                        appUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.OPEN_CONNECTION;
+                        appUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.READY_TO_CONNECT;
                         
                         btnNext.Enabled = true;
                         lblStatus.Text = appUpdater.StateString();
@@ -622,35 +622,35 @@ namespace rfid_console
         {
             Invoke(new MethodInvoker(() =>
             {
-                if (updater.Type == CodeUpdater.UpdaterType.APP)
+                if (updater.Type == CodeUpdater.UpdaterType.APPLICATION)
                 {
                     lblStatus.Text = updater.StateString();
                 }
-                else if (updater.Type == CodeUpdater.UpdaterType.BL)
+                else if (updater.Type == CodeUpdater.UpdaterType.BOOTLOADER)
                 {
                     lblBLStatus.Text = updater.StateString();
                 }
-                else if (updater.Type == CodeUpdater.UpdaterType.BLDR)
+                else if (updater.Type == CodeUpdater.UpdaterType.BOOTSTRAP)
                 {
                     lblBLStatus.Text = updater.StateString();
                 }
 
                 switch (updater.state)
                 {
-                    // At CHECK_FW_VERSION each progress bar's maximum becomes the hex file line
-                    // count, so progress is counted in lines. BL and BLDR share the bootloader
+                    // At CONNECTED each progress bar's maximum becomes the hex file line
+                    // count, so progress is counted in lines. BOOTLOADER and BOOTSTRAP share the bootloader
                     // labels and bar.
-                    case AsyncRFIDReader.CodeUpdater.UpdaterStates.CHECK_FW_VERSION:
+                    case AsyncRFIDReader.CodeUpdater.UpdaterStates.CONNECTED:
                         switch (updater.Type)
                         {
-                            case CodeUpdater.UpdaterType.APP:
+                            case CodeUpdater.UpdaterType.APPLICATION:
                                 lblBLVersionNumber.Text = string.Format("V{0}.{1}", updater.BLMajorNumber, updater.BLMinorNumber);
                                 lblBLVersionNumber.ForeColor = Color.Green;
                                 progbarProgramming.Maximum = updater.hexFileLineCount;
                                 progbarProgramming.Value = 0;
                                 break;
-                            case CodeUpdater.UpdaterType.BL:
-                            case CodeUpdater.UpdaterType.BLDR:
+                            case CodeUpdater.UpdaterType.BOOTLOADER:
+                            case CodeUpdater.UpdaterType.BOOTSTRAP:
                                 lblBldrBLVersionNumber.Text = updater.BLMajorNumber.ToString() + "." + updater.BLMinorNumber.ToString();
                                 progbarBLProgramming.Maximum = updater.hexFileLineCount;
                                 progbarBLProgramming.Value = 0;
@@ -662,16 +662,16 @@ namespace rfid_console
                         tmrProgressBar.Enabled = true;
                         break;
 
-                    case AsyncRFIDReader.CodeUpdater.UpdaterStates.ERROR:
-                        if (updater.Type == CodeUpdater.UpdaterType.APP)
+                    case AsyncRFIDReader.CodeUpdater.UpdaterStates.WAIT_FOR_RESTART:
+                        if (updater.Type == CodeUpdater.UpdaterType.APPLICATION)
                         {
                             DisplayUserMessage("Updating application firmware succeeded.");
                         }
-                        else if(updater.Type == CodeUpdater.UpdaterType.BL)
+                        else if(updater.Type == CodeUpdater.UpdaterType.BOOTLOADER)
                         {
                             DisplayUserMessage("Updating bootloader firmware succeeded.");
                         }
-                        else if (updater.Type == CodeUpdater.UpdaterType.BLDR)
+                        else if (updater.Type == CodeUpdater.UpdaterType.BOOTSTRAP)
                         {
                             DisplayUserMessage("Updating bootstrap firmware succeeded.");
                         }

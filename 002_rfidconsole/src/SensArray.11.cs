@@ -775,7 +775,7 @@ namespace rfid_console
                     bool bContinuousReadActive = this.btnReadContinuous.Text.Contains("Stop");
                     bool bConcurrentReadActive = this.btnReadConcurrently.Text.Contains("Stop");
                     if (sensorInfoQueue.Count() != 0 &&
-                            this.continuousReadState == ContinuousReadState.Running)
+                            this.continuousReadState == ContinuousReadState.RUNNING)
                     {
                         // emptyingBuffer latches, so "Emptying Buffer ..." appears once per
                         // backlog and " Buffer Emptied" once when it drains. The two texts join on
@@ -817,7 +817,7 @@ namespace rfid_console
                     // non-detailed view, the summary rows are therefore rebuilt on each such tick,
                     // not only once per round.
                     if (sensorInfoQueue.Count() == 0 &&
-                                this.continuousReadState == ContinuousReadState.Running)
+                                this.continuousReadState == ContinuousReadState.RUNNING)
                     {
                         /** The signal to the notification display is that this
                          * ReadOnce() has completed.

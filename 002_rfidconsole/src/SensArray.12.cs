@@ -417,14 +417,14 @@ namespace rfid_console
             // handles bootloader first if it is being done. This code must remain
             // because setting the programming file takes place before the bootloader
             // state is entered. You can't rearrange this code again.
-            if (blUpdater.state == CodeUpdater.UpdaterStates.Programming)
+            if (blUpdater.state == CodeUpdater.UpdaterStates.ERASED)
             {
                 // ProgressBar.Value throws when set above Maximum, so the line count is capped.
-                // The bootloader is tested first, so if both updaters are Programming, only its
+                // The bootloader is tested first, so if both updaters are programming, only its
                 // bar moves.
                 progbarBLProgramming.Value = Math.Min(blUpdater.currentProgramLine, progbarBLProgramming.Maximum);
             }
-            else if (appUpdater.state == CodeUpdater.UpdaterStates.Programming)
+            else if (appUpdater.state == CodeUpdater.UpdaterStates.ERASED)
             {
                 progbarProgramming.Value = Math.Min(appUpdater.currentProgramLine, progbarProgramming.Maximum);
             }

@@ -543,7 +543,7 @@ namespace rfid_console
                             case (byte)RFIDMemoryBank.USER:
                                 {
                                     // At most eight user words are shown, however many were read.
-                                    int iWordCount = Math.Min(8, tagData.dataWordLength);
+                                    int iWordCount = Math.Min(8, (int)tagData.dataWordLength);
 
                                     for (int i = 0; i < iWordCount; i++)
                                     {

@@ -68,8 +68,8 @@ namespace rfid_console
         private string savedReadInterval = "";
         private string savedReaderDwellTime = "";
         private string savedCommInventoryTime = "";
-        public AsyncRFIDReader.CodeUpdater appUpdater = new AsyncRFIDReader.CodeUpdater(AsyncRFIDReader.CodeUpdater.UpdaterType.AppUpdater);
-        public AsyncRFIDReader.CodeUpdater blUpdater = new AsyncRFIDReader.CodeUpdater(AsyncRFIDReader.CodeUpdater.UpdaterType.BootloaderUpdater);
+        public AsyncRFIDReader.CodeUpdater appUpdater = new AsyncRFIDReader.CodeUpdater(AsyncRFIDReader.CodeUpdater.UpdaterType.APPLICATION);
+        public AsyncRFIDReader.CodeUpdater blUpdater = new AsyncRFIDReader.CodeUpdater(AsyncRFIDReader.CodeUpdater.UpdaterType.BOOTLOADER);
         private DBConnection dbConnection = new DBConnection();
         private Dictionary<string, TagObject> uniqueEPCs = new Dictionary<string, TagObject>();
         private Dictionary<string, TagObject> antUniqueEPCs = new Dictionary<string, TagObject>();

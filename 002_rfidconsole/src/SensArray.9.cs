@@ -221,7 +221,7 @@ namespace rfid_console
 
             // An update may only start from the idle state. The exception handlers put the updater
             // back into it.
-            if (blUpdater.state != AsyncRFIDReader.CodeUpdater.UpdaterStates.Not_Part_Of_Update)
+            if (blUpdater.state != AsyncRFIDReader.CodeUpdater.UpdaterStates.IDLE)
             {
                 messageResult.AppendText("Bootloader Updater in invalid state." + Environment.NewLine);
                 MessageBox.Show("Bootloader Updater in invalid state." + Environment.NewLine +
@@ -368,9 +368,9 @@ namespace rfid_console
             {
                 btnBLNext.Enabled = true;
                 Application.UseWaitCursor = false;
-                // Returning to Not_Part_Of_Update lets the state check in btnBLNext_Click pass
+                // Returning to IDLE lets the state check in btnBLNext_Click pass
                 // again on the next attempt.
-                blUpdater.state = CodeUpdater.UpdaterStates.Not_Part_Of_Update;
+                blUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblBLStatus.Text = blUpdater.StateString();
                 DisplayUserMessage("Enter Bootloader Programming Mode Problem: " + ex.Message);
             });
@@ -487,7 +487,7 @@ namespace rfid_console
                 }
             }
 
-            if (appUpdater.state != AsyncRFIDReader.CodeUpdater.UpdaterStates.Not_Part_Of_Update)
+            if (appUpdater.state != AsyncRFIDReader.CodeUpdater.UpdaterStates.IDLE)
             {
                 messageResult.AppendText("Firmware Updater in invalid state." + Environment.NewLine);
                 MessageBox.Show("Firmware Updater in invalid state." + Environment.NewLine +
@@ -681,7 +681,7 @@ namespace rfid_console
                 // True only when the selected reader currently reports OpMode "UPD".
                 bool readerShouldBeredHot = ((SensArrayProperties)lstSensors.SelectedItems[0].Tag).FindItem("OpMode") == "UPD";
                 firmwareUpdaterStateMachine = new FirmwareUpdaterStateMachine(ActiveReader, gIPAddress, jConfigInfo, readerShouldBeredHot);
-                // The handler is attached before UpdateAllFirmware starts, so the first STARTING
+                // The handler is attached before UpdateAllFirmware starts, so the first IDLE
                 // report is not missed. A new state machine is built on every click.
                 firmwareUpdaterStateMachine.OnProgressInfoSent += UpdaterProgressHandler;
                 ActiveReader.UpdateAllFirmware(firmwareUpdaterStateMachine);
@@ -695,7 +695,7 @@ namespace rfid_console
             {
                 switch (state)
                 {
-                    case FirmwareUpdaterStateMachine.UpdaterState.STARTING:
+                    case FirmwareUpdaterStateMachine.UpdaterState.IDLE:
                         // A null progressInfo marks the start of the whole update and locks the
                         // button. A string marks the start of a single step and resets the bar to
                         // 0 of 100.
@@ -714,16 +714,15 @@ namespace rfid_console
                             progbarFwAll.Value = 0;
                         }
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.SET_UPDATE_MODE:
+                    case FirmwareUpdaterStateMachine.UpdaterState.STARTING_UPLOAD:
                         string sUpdateMode = (string)progressInfo;
                         txtUpdateAllProgress.AppendText(sUpdateMode + Environment.NewLine);
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.OPEN_FILES:
-                        string sOpenFiles = (string)progressInfo;
-                        txtUpdateAllProgress.AppendText(sOpenFiles + Environment.NewLine);
-                        break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.EXECUTING_STEPS:
-                        // Under EXECUTING_STEPS, progressInfo must not be null, because GetType
+                    case FirmwareUpdaterStateMachine.UpdaterState.READY_TO_CONNECT:
+                    case FirmwareUpdaterStateMachine.UpdaterState.CONNECTED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.ERASED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.PROGRAMMED:
+                        // Under these states, progressInfo must not be null, because GetType
                         // would throw. An int is written directly to the bar, so it must stay
                         // within 0 and Maximum (100), or the ProgressBar throws
                         // ArgumentOutOfRangeException.
@@ -739,31 +738,31 @@ namespace rfid_console
                         }
                             
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_STEPS_FINISHED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.FINAL_REBOOT:
                         string updateStepsFin = (string)progressInfo;
                         txtUpdateAllProgress.AppendText(updateStepsFin + Environment.NewLine);
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_STEPS_SUCCEEDED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATER_STEP_COMPLETE:
                         // The step name is upper-cased for display: "bootloader" becomes
                         // "BOOTLOADER update step complete".
                         string updateStepsSucc = ((string)progressInfo).ToUpper();
                         txtUpdateAllProgress.AppendText(updateStepsSucc + " update step complete" + Environment.NewLine + Environment.NewLine);
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.EXIT_UPDATE_MODE:
+                    case FirmwareUpdaterStateMachine.UpdaterState.WAITING_FOR_OPMODE_SWITCH:
                         string exitUpdateMode = (string)progressInfo;
                         txtUpdateAllProgress.AppendText(exitUpdateMode + Environment.NewLine);
                         break;
-                    // Each terminal state (succeeded, failed and version failure) re-enables the
-                    // button and clears the wait cursor. Only UPDATE_FAILED also shows a message
+                    // Each terminal state (succeeded, failed and internal error) re-enables the
+                    // button and clears the wait cursor. Only UPDATE_ERROR also shows a message
                     // box.
-                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_SUCCEEDED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.ALL_STEPS_COMPLETE:
                         txtUpdateAllProgress.AppendText("Reader firmware update succeeded" + Environment.NewLine);
                         btnUpdateAll.Enabled = true;
                         Application.UseWaitCursor = false;
                         progbarFwAll.Value = 0;
                         progbarFwAll.Maximum = 100;
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_FAILED:
+                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
                         txtUpdateAllProgress.AppendText("*******************************************************" + Environment.NewLine);
                         string sError = (string)progressInfo + Environment.NewLine + "Check reader connections and power, then restart the update.";
@@ -776,7 +775,7 @@ namespace rfid_console
                         progbarFwAll.Value = 0;
                         progbarFwAll.Maximum = 100;
                         break;
-                    case FirmwareUpdaterStateMachine.UpdaterState.FAILED_VERSION:
+                    case FirmwareUpdaterStateMachine.UpdaterState.INTERNAL_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
                         txtUpdateAllProgress.AppendText("*******************************************************" + Environment.NewLine);
                         string sVersionError = (string)progressInfo;
@@ -812,9 +811,9 @@ namespace rfid_console
             {
                 btnNext.Enabled = true;
                 Application.UseWaitCursor = false;
-                // Returning to Not_Part_Of_Update lets the state check in btnNext_Click pass
+                // Returning to IDLE lets the state check in btnNext_Click pass
                 // again.
-                appUpdater.state = CodeUpdater.UpdaterStates.Not_Part_Of_Update;
+                appUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblStatus.Text = appUpdater.StateString();
                 DisplayUserMessage("Enter Application Programming Mode Problem: " + ex.Message);
             });

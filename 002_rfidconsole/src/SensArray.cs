@@ -180,16 +180,18 @@ namespace rfid_console
 
         /// <summary>
         /// The first member has the value 0. An enum field that is never assigned therefore reads
-        /// as READING_HALTED.
+        /// as IDLE.
         /// </summary>
         public enum ContinuousReadState
         {
-            READING_HALTED,   // Production mode - not reading
-            READING_ACTIVE,     // Production mode - reading is active
+            IDLE,   // Production mode - not reading
+            RUNNING,     // Production mode - reading is active
+            USER_ISSUED_STOP,
+            DWELL_TIME_STOP,
         }
 
         /// <summary>
-        /// Starts as READING_HALTED because that is the default value of the enum.
+        /// Starts as IDLE because that is the default value of the enum.
         /// </summary>
         public ContinuousReadState continuousReadState;
 
@@ -206,6 +208,8 @@ namespace rfid_console
         /// closes, until the thread itself ends.
         /// </summary>
         private Thread splashThread;
+        private object lockObject = new object();
+        private static System.Collections.Generic.Dictionary<string, TagDataCache> tagRSSIList = new System.Collections.Generic.Dictionary<string, TagDataCache>();
 
         private View currentView;
         public bool developerView;

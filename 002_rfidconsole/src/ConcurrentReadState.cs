@@ -1,0 +1,12 @@
+namespace rfid_console
+{
+    public enum ConcurrentReadState
+    {
+        Started,
+        Stopping,
+        Stopped,
+        ClearingTagQueue,
+        TagQueueCleared,
+        ReadComplete,
+    }
+}

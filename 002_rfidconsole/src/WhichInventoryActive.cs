@@ -1,0 +1,8 @@
+namespace rfid_console
+{
+    public enum WhichInventoryActive
+    {
+        SEQUENTIAL_READING,
+        CONCURRENT_READING,
+    }
+}
