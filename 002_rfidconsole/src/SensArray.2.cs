@@ -247,7 +247,7 @@ namespace rfid_console
                     const ushort dataLength = 6;
 
                     // Use commission power levels for inventory
-                    _nSavedReadPower = nudReadPower1.Value;
+                    _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
                     var thePowerSettings = new PowerSettings();
                     thePowerSettings.numberOfAntennas = 1;
                     thePowerSettings.readPower[0] = Double.Parse((string)cbxCommissioningPowerLevel.SelectedItem);
@@ -387,8 +387,8 @@ namespace rfid_console
 
             int j = 0;
             // Each of the six TID boxes gets two consecutive dash-separated groups, so the TID
-            // string needs at least 12 groups. _bIsMagnusTag stays true only when group 0 is
-            // "E282" and group 1 starts with "40".
+            // string needs at least 12 groups. _bIsMagnusTag stays true only when groups 0 and 1
+            // are "E2" "82" and group 2 is "40".
             for (int i = 0; i < 6; i++)
             {
                 ((TextBox)Controls.Find("txtTID" + (i + 1).ToString(), true)[0]).Text = sHexValues[j] + sHexValues[j + 1];
@@ -397,12 +397,12 @@ namespace rfid_console
 
                 if (i == 0)
                 {
-                    if (sHexValues[0] != "E282")
+                    if (sHexValues[0] + sHexValues[1] != "E282")
                         _bIsMagnusTag = false;
                 }
                 else if (i == 1)
                 {
-                    if (sHexValues[1].Substring(0, 2) != "40")
+                    if (sHexValues[2] != "40")
                         _bIsMagnusTag = false;
                 }
             }
@@ -410,7 +410,7 @@ namespace rfid_console
             _ucSavedAntennaId = (byte)cbxWriteStationAntenna.SelectedIndex;
             // This saved level is put back as both read and write power once DisplayTagData
             // finishes the last bank.
-            _nSavedReadPower = nudReadPower1.Value;
+            _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
             // Use commission power levels for inventory read
             var thePowerSettings = new PowerSettings();
             thePowerSettings.numberOfAntennas = 1;
@@ -727,7 +727,7 @@ namespace rfid_console
                 }
 
                 _ucSavedAntennaId = (byte)cbxWriteStationAntenna.SelectedIndex;
-                _nSavedReadPower = nudReadPower1.Value;
+                _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
                 // Use high power levels for tag update
                 var theWritePowerSettings = new PowerSettings();
                 theWritePowerSettings.numberOfAntennas = 1;
@@ -968,9 +968,11 @@ namespace rfid_console
                 for (int iCount = 0; iCount <= ((ActiveReader.modType == MODULE_TYPE.MODULE_ASTRA) ? 4 : 0); iCount++)
                     ActiveReader.ClearInventoryFilter();
 
-                // The saved read power goes back as both the read and the write level.
-                theWritePowerSettings.readPower[0] = (double)_nSavedReadPower;
-                theWritePowerSettings.writePower[0] = (double)_nSavedReadPower;
+                // Each antenna's read power, as the power boxes show it, goes back as both the read
+                // and the write level.
+                theWritePowerSettings.numberOfAntennas = 4;
+                for (int a = 0; a < 4; a++)
+                    theWritePowerSettings.readPower[a] = theWritePowerSettings.writePower[a] = (double)new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[a].Value;
                 ActiveReader.SetAntennaPowerSettings(theWritePowerSettings);
             }
             catch (Exception xcp)
