@@ -46,14 +46,18 @@ namespace rfid_console
                     string tagValue = BitConverter.ToString(writeDataBytes, 0, tagData.dataWordLength * 2);
                     lstTagInventory.Items.RemoveAt(lstTagInventory.SelectedIndex);
                     int index = lstTagInventory.Items.Add(tagValue);
-                    lstTagInventory.SelectedIndex = index;
                     // This re-keys tagTIDs from the old EPC to the new one while keeping the
-                    // stored time. The old key must exist, and the new EPC must not already be a
-                    // key, or Add throws.
+                    // TID, before the selection below looks it up. The old key must exist, and the
+                    // new EPC must not already be a key, or Add throws.
                     string updateTime = tagTIDs[updateTag];
                     tagTIDs.Remove(updateTag);
                     tagTIDs.Add(tagValue, updateTime);                   
-                
+                    // The reader is still busy with this write, so the selection handler reads
+                    // nothing; the whole chain is read again here, into emptied EPC boxes.
+                    lstTagInventory.SelectedIndex = index;
+                    for (int i = 1; i <= 16; i++)
+                        ((TextBox)Controls.Find("txtEPC" + i, true)[0]).Text = "";
+                    _uiActiveDataBank = 0;
                     ReadTargettedTagData(ActiveReader);
                 }
                 // The label is worked out even when the write failed, so failure messages name the
