@@ -1029,6 +1029,8 @@ namespace rfid_console
         {
             string[] arrData = new string[8];
             ParseData(ref arrData);
+            if (arrData[0] == null)
+                return;
 
             txtEPC1.Text = arrData[0];
             txtEPC2.Text = arrData[1];
@@ -1052,6 +1054,8 @@ namespace rfid_console
         {
             string[] arrData = new string[8];
             ParseData(ref arrData);
+            if (arrData[0] == null)
+                return;
 
             txtUM1.Text = arrData[0];
             txtUM2.Text = arrData[1];
