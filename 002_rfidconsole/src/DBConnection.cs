@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Odbc;
+using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32;
 
 namespace rfid_console
@@ -57,14 +59,9 @@ namespace rfid_console
         {
             this.dsnName = dsnName;
             dsnDbTableDictionary.Clear();
-            using (OdbcConnection schemaConnection = new OdbcConnection("DSN=" + dsnName))
+            foreach (string[] row in Catalog(null, 1, 3))     // TABLE_CAT, TABLE_NAME of each table
             {
-                schemaConnection.Open();
-                foreach (DataRow row in schemaConnection.GetSchema("Tables").Rows)
-                {
-                    if (row["TABLE_TYPE"].ToString() == "TABLE")
-                        dsnDbTableDictionary[row["TABLE_NAME"].ToString()] = row["TABLE_CAT"].ToString();
-                }
+                dsnDbTableDictionary[row[1]] = row[0];
             }
         }
 
@@ -73,14 +70,51 @@ namespace rfid_console
             this.tableName = tableName;
             dbName = dsnDbTableDictionary.ContainsKey(tableName) ? dsnDbTableDictionary[tableName] : "";
             fieldDictionary.Clear();
-            using (OdbcConnection schemaConnection = new OdbcConnection("DSN=" + dsnName))
+            foreach (string[] row in Catalog(tableName, 4, 6))    // COLUMN_NAME, TYPE_NAME of each column
             {
-                schemaConnection.Open();
-                foreach (DataRow row in schemaConnection.GetSchema("Columns", new string[] { null, null, tableName }).Rows)
-                {
-                    fieldDictionary[row["COLUMN_NAME"].ToString()] = row["TYPE_NAME"].ToString();
-                }
+                fieldDictionary[row[0]] = row[1];
             }
+        }
+
+        // OdbcConnection.GetSchema fails on Mono (its metadata resource is missing), so the tables and
+        // columns come from the ODBC catalog functions of the driver manager: SQLTables when table is
+        // null, else SQLColumns of that table; each row holds the result columns asked for.
+        private List<string[]> Catalog(string table, params ushort[] columns)
+        {
+            List<string[]> rows = new List<string[]>();
+            IntPtr env, dbc, stmt;
+            SQLAllocHandle(SQL_HANDLE_ENV, IntPtr.Zero, out env);
+            SQLSetEnvAttr(env, SQL_ATTR_ODBC_VERSION, (IntPtr)3, 0);
+            SQLAllocHandle(SQL_HANDLE_DBC, env, out dbc);
+            try
+            {
+                if (SQLConnect(dbc, dsnName, SQL_NTS, null, 0, null, 0) < 0)
+                    throw new InvalidOperationException("Cannot connect to the ODBC data source " + dsnName + ".");
+                SQLAllocHandle(SQL_HANDLE_STMT, dbc, out stmt);
+                if (table == null)
+                    SQLTables(stmt, null, 0, null, 0, null, 0, "TABLE", SQL_NTS);
+                else
+                    SQLColumns(stmt, null, 0, null, 0, table, SQL_NTS, null, 0);
+                for (short rc = SQLFetch(stmt); rc == 0 || rc == 1; rc = SQLFetch(stmt))
+                {
+                    string[] row = new string[columns.Length];
+                    for (int i = 0; i < columns.Length; i++)
+                    {
+                        StringBuilder value = new StringBuilder(256);
+                        SQLGetData(stmt, columns[i], SQL_C_CHAR, value, (IntPtr)value.Capacity, out IntPtr length);
+                        row[i] = value.ToString();
+                    }
+                    rows.Add(row);
+                }
+                SQLFreeHandle(SQL_HANDLE_STMT, stmt);
+                SQLDisconnect(dbc);
+            }
+            finally
+            {
+                SQLFreeHandle(SQL_HANDLE_DBC, dbc);
+                SQLFreeHandle(SQL_HANDLE_ENV, env);
+            }
+            return rows;
         }
 
         public void SetInsertFields(string fieldReaderNumber, string fieldAntennaNumber, string fieldEPC, string fieldTimestamp)
@@ -141,5 +175,17 @@ namespace rfid_console
         {
             return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
+
+        const short SQL_HANDLE_ENV = 1, SQL_HANDLE_DBC = 2, SQL_HANDLE_STMT = 3, SQL_NTS = -3, SQL_C_CHAR = 1;
+        const int SQL_ATTR_ODBC_VERSION = 200;
+        [DllImport("odbc32.dll")] static extern short SQLAllocHandle(short type, IntPtr input, out IntPtr output);
+        [DllImport("odbc32.dll")] static extern short SQLSetEnvAttr(IntPtr env, int attribute, IntPtr value, int length);
+        [DllImport("odbc32.dll")] static extern short SQLConnect(IntPtr dbc, string dsn, short dsnLength, string user, short userLength, string password, short passwordLength);
+        [DllImport("odbc32.dll")] static extern short SQLTables(IntPtr stmt, string catalog, short catalogLength, string schema, short schemaLength, string table, short tableLength, string types, short typesLength);
+        [DllImport("odbc32.dll")] static extern short SQLColumns(IntPtr stmt, string catalog, short catalogLength, string schema, short schemaLength, string table, short tableLength, string column, short columnLength);
+        [DllImport("odbc32.dll")] static extern short SQLFetch(IntPtr stmt);
+        [DllImport("odbc32.dll")] static extern short SQLGetData(IntPtr stmt, ushort column, short type, StringBuilder value, IntPtr size, out IntPtr length);
+        [DllImport("odbc32.dll")] static extern short SQLDisconnect(IntPtr dbc);
+        [DllImport("odbc32.dll")] static extern short SQLFreeHandle(short type, IntPtr handle);
     }
 }

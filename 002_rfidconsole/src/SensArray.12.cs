@@ -745,7 +745,7 @@ namespace rfid_console
                             "Please set up and save a new database configuration.", "Database Setting Error");
                         if (rfid_console.Properties.Settings.Default.DbWritingEnabled)
                         {
-                            radDbWritesDisabled.Checked = false;
+                            radDbWritesDisabled.Checked = true;
                             rfid_console.Properties.Settings.Default.DbWritingEnabled = false;
                             rfid_console.Properties.Settings.Default.Save();
                         }
@@ -784,7 +784,7 @@ namespace rfid_console
                             "Please set up and save a new database configuration.", "Database Setting Error");
                         if (rfid_console.Properties.Settings.Default.DbWritingEnabled)
                         {
-                            radDbWritesDisabled.Checked = false;
+                            radDbWritesDisabled.Checked = true;
                             rfid_console.Properties.Settings.Default.DbWritingEnabled = false;
                             rfid_console.Properties.Settings.Default.Save();
                         }
@@ -1028,6 +1028,9 @@ namespace rfid_console
                     cbxFieldAntennaNumber.SelectedItem.ToString() + ";" +
                     cbxFieldEPC.SelectedItem.ToString() + ";" +
                     cbxFieldTimestamp.SelectedItem.ToString();
+                // Reads write to the fields saved here, even when the connection was not tested.
+                dbConnection.SetInsertFields(cbxFieldReaderNumber.SelectedItem.ToString(), cbxFieldAntennaNumber.SelectedItem.ToString(),
+                        cbxFieldEPC.SelectedItem.ToString(), cbxFieldTimestamp.SelectedItem.ToString());
                 rfid_console.Properties.Settings.Default.Save();
                 messageResult.AppendText("Database setup saved." + Environment.NewLine);
             }

@@ -543,10 +543,12 @@ namespace rfid_console
                 (MethodInvoker)(() =>
                 {
                     // After the run, the queue receives an entry with NO_TAG_FOUND status. It is
-                    // distinct from the SUCCESS entries queued while reading.
+                    // distinct from the SUCCESS entries queued while reading. A ReadIsCanceled entry
+                    // follows it, which closes the tag log file and the database connection.
                     TagReadInfo dummyTag = new TagReadInfo();
                     dummyTag.status = RFIDStatus.NO_TAG_FOUND;
                     sensorInfoQueue.Enqueue(dummyTag);
+                    sensorInfoQueue.Enqueue(new TagReadInfo { status = RFIDStatus.ReadIsCanceled });
 
                     // A due time of Infinite disables each timer whatever period is passed.
                     readTimeTimer.Change(Timeout.Infinite, 1000);
