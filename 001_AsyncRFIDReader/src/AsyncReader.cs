@@ -611,8 +611,10 @@ namespace AsyncRFIDReader
 			Action<string> message = FirmwareUpdaterErrorReporter;
 			SetValueExceptionHandler fail = BootloaderActionException;
 			bool ok;
-			try { ok = updater.Connect() && updater.VerifyProgram(); }
+			// the update closed the image: it is read again for the CRC
+			try { ok = updater.Connect() && updater.OpenFile(updater.hexFilename) && updater.VerifyProgram(); }
 			catch (Exception ex) { Raise(() => fail?.Invoke(ex, caller)); return; }
+			finally { updater.CloseFile(); }
 			Raise(() => message?.Invoke(ok ? "Firmware verified." : "Firmware verification failed. " + updater.ErrorMessage));
 		});
 

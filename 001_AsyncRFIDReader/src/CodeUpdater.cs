@@ -376,7 +376,7 @@ namespace AsyncRFIDReader
         }
 
         /// <summary>
-        /// An existing client is reused as it is. UdpClient.Connect fixes the default remote end
+        /// An existing client is reused while the reader's address and port stay the same. UdpClient.Connect fixes the default remote end
         /// point, which lets Send be called without one. A malformed sIPAddress makes
         /// IPAddress.Parse throw, and the method returns false.
         /// </summary>
@@ -387,6 +387,8 @@ namespace AsyncRFIDReader
 
             try
             {               
+                if (BLclient != null && !ep.Equals(new IPEndPoint(IPAddress.Parse(sIPAddress), port)))
+                    Close();
                 if (BLclient == null)
                 {
                     BLclient = new UdpClient();

@@ -115,8 +115,7 @@ namespace AsyncRFIDReader
 
             InitSM();
 
-            // UPDATE_ERROR also ends the loop. Many failure paths set ALL_STEPS_COMPLETE instead,
-            // so they end the loop through the success branch below.
+            // UPDATE_ERROR also ends the loop.
             while ((CurrentUpdaterState != UpdaterState.ALL_STEPS_COMPLETE) &&
                    (CurrentUpdaterState != UpdaterState.INTERNAL_ERROR) &&
                    (CurrentUpdaterState != UpdaterState.UPDATE_ERROR))
@@ -167,14 +166,6 @@ namespace AsyncRFIDReader
                     }
 
                     break;
-                case UpdaterState.UPDATE_ERROR:
-                {
-                    // This forces ALL_STEPS_COMPLETE, so if a heartbeat lands before the Run loop
-                    // sees UPDATE_ERROR, the run finishes as completed.
-                    CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
-                }
-                    break;
-
                 case UpdaterState.FINAL_REBOOT:
                     if (sOpMode == "APP" || sOpMode == "AUT")
                     {
@@ -194,8 +185,8 @@ namespace AsyncRFIDReader
         }
 
         /// <summary>
-        /// Advances at most one transition per call. Failures here set ALL_STEPS_COMPLETE or
-        /// UPDATE_ERROR, and each one reports its own message first.
+        /// Advances at most one transition per call. Failures here set UPDATE_ERROR, and each one
+        /// reports its own message first.
         /// </summary>
         public void Next()
         {
@@ -234,7 +225,7 @@ namespace AsyncRFIDReader
                                                                 Environment.NewLine + "UDP Port 3986 is not being blocked by firewalls," +
                                                                 Environment.NewLine + "then restart the firmware update process.");
 
-                            CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                            CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                         }
                         else if (!_CodeUpdater.GetBootloaderVersion())
                         {
@@ -245,7 +236,7 @@ namespace AsyncRFIDReader
                                                                 Environment.NewLine + "properly, manually reboot (or power cycle) and retry" +
                                                                 Environment.NewLine + "the update process.");
 
-                            CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                            CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                         }
                         else 
                         {
@@ -272,7 +263,7 @@ namespace AsyncRFIDReader
                         _CodeUpdater.RestartApplication();
 
                         OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Erase command failed");
-                        CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                        CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                     }
                     break;
 

@@ -753,14 +753,15 @@ namespace rfid_console
                         txtUpdateAllProgress.AppendText(exitUpdateMode + Environment.NewLine);
                         break;
                     // Each terminal state (succeeded, failed and internal error) re-enables the
-                    // button and clears the wait cursor. Only UPDATE_ERROR also shows a message
-                    // box.
+                    // button, clears the wait cursor and hands heartbeats back to the op-mode
+                    // handling. Only UPDATE_ERROR also shows a message box.
                     case FirmwareUpdaterStateMachine.UpdaterState.ALL_STEPS_COMPLETE:
                         txtUpdateAllProgress.AppendText("Reader firmware update succeeded" + Environment.NewLine);
                         btnUpdateAll.Enabled = true;
                         Application.UseWaitCursor = false;
                         progbarFwAll.Value = 0;
                         progbarFwAll.Maximum = 100;
+                        firmwareUpdaterStateMachine = null;
                         break;
                     case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
@@ -774,6 +775,7 @@ namespace rfid_console
                         Application.UseWaitCursor = false;
                         progbarFwAll.Value = 0;
                         progbarFwAll.Maximum = 100;
+                        firmwareUpdaterStateMachine = null;
                         break;
                     case FirmwareUpdaterStateMachine.UpdaterState.INTERNAL_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
@@ -784,6 +786,7 @@ namespace rfid_console
                         Application.UseWaitCursor = false;
                         progbarFwAll.Value = 0;
                         progbarFwAll.Maximum = 100;
+                        firmwareUpdaterStateMachine = null;
                         break;
                     default:
                         break;
