@@ -59,6 +59,20 @@ namespace Tests
 			return text;
 		}
 
+		/// <summary>Waits for the next file dialog, types path as its file name and presses button.</summary>
+		public void AnswerFile(string path, string button)
+		{
+			Until(() => OnForm(() =>
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm");
+				if (dialog == null)
+					return false;
+				dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+				dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+				return true;
+			}), 10, "no file dialog");
+		}
+
 		public static void Until(Func<bool> condition, int seconds, string what) => Until(condition, seconds, () => what);
 
 		public static void Until(Func<bool> condition, int seconds, Func<string> what)

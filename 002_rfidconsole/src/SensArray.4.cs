@@ -399,8 +399,8 @@ namespace rfid_console
             };
             // Replies to this command are routed to DisplaySetRegisterResponse instead of the
             // usual register display, and the usual handler is restored afterwards. Removing
-            // before adding keeps either handler from being attached twice. The swapped handler
-            // sees only replies raised before the restore.
+            // before adding keeps either handler from being attached twice. The reply goes to the
+            // handlers attached when the command is queued, so the swapped one gets it.
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplaySetRegisterResponse;
             ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
