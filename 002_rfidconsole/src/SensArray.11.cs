@@ -233,10 +233,14 @@ namespace rfid_console
                         // read at +7, and the error notice at +8.
                         lvi.SubItems[pxpc1 + 7].Text = idate;
 
-                        // Look up latest error annotations and mark it if it has changed.
-                        GetEpicAnnotations(antUniqueEPCs[nm], out string errorNotice, out int subEpcLength, out Color textColor);
-                        lvi.ForeColor = textColor;
-                        lvi.SubItems[8 + pxpc1].Text = errorNotice;
+                        // Look up latest error annotations and mark it if it has changed. A tag
+                        // with no OK read yet has no entry, and keeps its row as it is.
+                        if (antUniqueEPCs.TryGetValue(nm, out TagObject tagObj))
+                        {
+                            GetEpicAnnotations(tagObj, out string errorNotice, out int subEpcLength, out Color textColor);
+                            lvi.ForeColor = textColor;
+                            lvi.SubItems[8 + pxpc1].Text = errorNotice;
+                        }
                     }
                     else if (antUniqueEPCs.ContainsKey(nm))
                     {
@@ -813,11 +817,11 @@ namespace rfid_console
                         }));
                         this.emptyingBuffer = false;
                     }
-                    // This fires on every tick that finds the queue empty while Running. In
-                    // non-detailed view, the summary rows are therefore rebuilt on each such tick,
-                    // not only once per round.
-                    if (sensorInfoQueue.Count() == 0 &&
-                                this.continuousReadState == ContinuousReadState.RUNNING)
+                    // This fires on every tick that finds the queue empty while reading, and once
+                    // the read has ended (IDLE). In non-detailed view, the summary rows are
+                    // therefore rebuilt on each such tick, not only once per round.
+                    if (sensorInfoQueue.Count() == 0 && (this.continuousReadState == ContinuousReadState.RUNNING ||
+                                this.continuousReadState == ContinuousReadState.IDLE))
                     {
                         /** The signal to the notification display is that this
                          * ReadOnce() has completed.
@@ -933,10 +937,9 @@ namespace rfid_console
                 case ContinuousReadReportingState.ReadComplete:
                     timing1 = DateTime.Now;
                     TimeSpan diffTime = timing1 - timing0;
-                    // Milliseconds is the 0 to 999 part of the span, not its total length. A span
-                    // of 2.05 s gives 50 and does not pass, while 0.5 s gives 500 and does. The
-                    // button is re-enabled only when the check passes.
-                    if (diffTime.Milliseconds > 100) // Seen > 400 with no miliSec
+                    // The button is re-enabled once the read has ended (IDLE), at least 100 ms
+                    // after it started.
+                    if (diffTime.TotalMilliseconds > 100 && continuousReadState == ContinuousReadState.IDLE) // Seen > 400 with no miliSec
                     {
                         btnReadContinuous.Enabled = true;
                         btnReadContinuous.Text = "Read";
@@ -977,9 +980,8 @@ namespace rfid_console
                 case ConcurrentReadState.ReadComplete:
                     timing1 = DateTime.Now;
                     TimeSpan diffTime = timing1 - timing0;
-                    // Same component rule as the continuous handler, with a lower threshold. A
-                    // span of 1.015 s gives 15 and leaves the button disabled.
-                    if (diffTime.Milliseconds > 20) // Seen > 400 with no miliSec
+                    // Same rule as the continuous handler, with a lower threshold.
+                    if (diffTime.TotalMilliseconds > 20 && continuousReadState == ContinuousReadState.IDLE) // Seen > 400 with no miliSec
                     {
                         this.btnReadConcurrently.Enabled = true;
                         this.btnReadConcurrently.Text = "Start Concurrent Read";

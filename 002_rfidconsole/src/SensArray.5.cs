@@ -142,7 +142,8 @@ namespace rfid_console
 
             if (userCanceled) return;
 
-            if (tabctlEpicMultiSelect.TabPages.Contains(this.tbMultiSelect))
+            // The set-up runs only on a start; the read setup page is disabled while reading.
+            if (tabctlEpicMultiSelect.Enabled)
             {
                 clearMessages = true;
                 SetupInventoryControlParameters();
@@ -240,7 +241,7 @@ namespace rfid_console
 
         private void HandleSelectBeforeReadControl()
         {
-            if (tabctlEpicMultiSelect.TabPages.Contains(this.tbMultiSelect))
+            if (tabctlEpicMultiSelect.Enabled)
             {
                 readTime = 0;
                 this.txtTagReadTime.Text = "0";
@@ -443,7 +444,7 @@ namespace rfid_console
                     tagReadLogFile.AutoFlush = true;
                     // Start time in DateTime ticks, which are 100 ns units.
                     startTickCount = curTime.Ticks;
-                    tagReadLogFile.WriteLine(String.Format("{0}, Start Time Stamp:, {1}.{2:###}", dataFilename, 
+                    tagReadLogFile.WriteLine(String.Format("{0}, Start Time Stamp:, {1}.{2:000}", dataFilename, 
                                                                                 curTime.ToString("s"), 
                                                                                 curTime.Millisecond));
                     tagReadLogFile.WriteLine("Elapsed Time (sec), Reader #, Antenna #, EPC, RSSI (dBm)");
@@ -975,8 +976,9 @@ namespace rfid_console
                 if (!readClocksStarted)
                 {
                     // This replaces the one-shot startup timer held in readerDwellTimer. The first
-                    // dwell period starts only once reading has actually begun.
-                    readerDwellTimer = new Timer(ReaderDwellTimer_Tick, null, readerDwellTime, Timeout.Infinite);
+                    // dwell period starts only once reading has actually begun; a dwell time of 0
+                    // never rotates.
+                    readerDwellTimer = new Timer(ReaderDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, Timeout.Infinite);
                     readTimeTimer.Change(1000, 1000);
                     readClocksStarted = true;
                 }

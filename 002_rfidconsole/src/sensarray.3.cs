@@ -796,7 +796,7 @@ namespace rfid_console
                 // from the button press.
                 if (!readClocksStarted)
                 {
-                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime, System.Threading.Timeout.Infinite);
+                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime == 0 ? System.Threading.Timeout.Infinite : readerDwellTime, System.Threading.Timeout.Infinite);
                     readTimeTimer.Change(1000, 1000);
                     readClocksStarted = true;
                 }

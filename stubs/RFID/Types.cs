@@ -46,7 +46,7 @@ namespace RFID.Reader
 	public class TagReadInfo : SensorInfo
 	{
 		public ushort PC;
-		public string EPC;
+		public string EPC = "";
 		public double RSSI;
 		public ushort XPC1;
 		public string[] EPIC;

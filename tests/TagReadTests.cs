@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using rfid_console;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Reading tags from the Read Tags page of the shared console form, against ReaderSims on
+	/// 127.0.0.60 and 127.0.0.61 with a tag file of three tags.
+	/// </summary>
+	[Collection("Console form")]
+	public class TagReadTests
+	{
+		const string IpA = "127.0.0.60", IpB = "127.0.0.61";
+		static readonly string[] Epcs = { "30-00-60-60-00-00-00-00-00-00-00-01", "30-00-60-60-00-00-00-00-00-00-00-02", "30-00-60-60-00-00-00-00-00-00-00-03" };
+		private readonly ConsoleFormFixture console;
+
+		public TagReadTests(ConsoleFormFixture console)
+		{
+			this.console = console;
+		}
+
+		T C<T>(string name) => (T)typeof(SensArray).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(console.Form);
+
+		void On(Action work) => console.OnForm<object>(() => { work(); return null; });
+
+		string Text(string name) => console.OnForm(() => C<Control>(name).Text);
+
+		void WaitFor(string what, Func<bool> done, int ms = 8000)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!console.OnForm(done))
+			{
+				Assert.True(clock.ElapsedMilliseconds < ms, what + "; notifications: " + Text("txtNotifications"));
+				Thread.Sleep(100);
+			}
+		}
+
+		/// <summary>Rows of the tag list as cell texts.</summary>
+		List<string[]> Rows() => console.OnForm(() => C<ListView>("lstTagDisplay").Items.Cast<ListViewItem>()
+			.Select(item => item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text).ToArray()).ToList());
+
+		/// <summary>Starts a sim with three tags (EPC last byte tagBase+1..3), checks its row in the reader list, runs test, then unchecks it and stops the sim.</summary>
+		void WithReaders(Action<List<ReaderSim.Sim>> test, params string[] ips)
+		{
+			List<ReaderSim.Sim> sims = new List<ReaderSim.Sim>();
+			string tags = Path.GetTempFileName();
+			File.WriteAllLines(tags, Epcs.Select(epc => epc.Replace("-", "") + " E28011052000AABBCCDD0001").ToArray());
+			try
+			{
+				foreach (string ip in ips)
+				{
+					ReaderSim.Sim sim = new ReaderSim.Sim(new Dictionary<string, string> { { "ip", ip }, { "tags", tags } });
+					sim.Start();
+					sims.Add(sim);
+				}
+				On(() => C<ListView>("lstSensors").Items.Cast<ListViewItem>().ToList().ForEach(item => item.Checked = item.Selected = false));
+				foreach (string ip in ips)
+				{
+					WaitFor("reader " + ip + " listed", () => ReaderRow(ip) != null);
+					On(() => ReaderRow(ip).Checked = true);
+					WaitFor("settings of " + ip + " read", () => !Reader(ip).IsBusy());
+				}
+				On(() => C<TabControl>("tabctlTopLevel").SelectedTab = C<TabPage>("tpgReadTags"));
+				test(sims);
+			}
+			finally
+			{
+				On(() =>
+				{
+					C<TabControl>("tabctlTopLevel").SelectedIndex = 0;
+					foreach (string ip in ips)
+					{
+						if (ReaderRow(ip) != null)
+							ReaderRow(ip).Checked = false;
+					}
+				});
+				sims.ForEach(sim => sim.Stop());
+				File.Delete(tags);
+			}
+		}
+
+		AsyncRFIDReader.AsyncReader Reader(string ip) => C<AsyncRFIDReader.AsyncReader[]>("readerCollection").Skip(1).First(r => r.ipAddress == ip);
+
+		ListViewItem ReaderRow(string ip) => C<ListView>("lstSensors").Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == ip);
+
+		/// <summary>Clicks without waiting, so that a message box the click opens cannot hold the test; a box still open after the wait is closed.</summary>
+		void Click(string button)
+		{
+			IAsyncResult click = console.Form.BeginInvoke((MethodInvoker)(() => C<Button>(button).PerformClick()));
+			if (!click.AsyncWaitHandle.WaitOne(5000))
+			{
+				string boxes = console.OnForm(() => string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f != console.Form).Select(f => f.Text + ": " + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)))));
+				On(() => Application.OpenForms.Cast<Form>().Where(f => f != console.Form).ToList().ForEach(f => f.Close()));
+				Assert.True(false, button + " opened: " + boxes);
+			}
+		}
+
+		void WaitIdle()
+		{
+			WaitFor("the Read button back", () => C<Button>("btnReadContinuous").Text == "Read" && C<Button>("btnReadContinuous").Enabled
+				&& console.Form.continuousReadState == SensArray.ContinuousReadState.IDLE);
+		}
+
+		/// <summary>Tag rows (not totals) of reader slot rdr.</summary>
+		List<string[]> TagRows(string rdr) => Rows().Where(r => r[0] == rdr && r[2].StartsWith("30-00-60")).ToList();
+
+		string Slot(string ip) => console.OnForm(() => Array.IndexOf(C<AsyncRFIDReader.AsyncReader[]>("readerCollection"), Reader(ip)).ToString());
+
+		void SetUp(string stopAfter, string dwell)
+		{
+			On(() =>
+			{
+				C<RadioButton>("radStdMode").Checked = true;
+				C<CheckBox>("chkDetailedView").Checked = true;
+				C<TextBox>("txtStopAfter").Text = stopAfter;
+				C<TextBox>("txtReaderDwellTime").Text = dwell;
+				C<Button>("btnClearTagList").PerformClick();
+			});
+		}
+
+		[Fact]
+		public void ContinuousReadListsTagsAndStops()
+		{
+			WithReaders(sims =>
+			{
+				string rdr = Slot(IpA);
+				sims[0].Store["AntennaReadSequence"] = new Newtonsoft.Json.Linq.JArray(1, 2);   // the reader's sequence, changed after the console read it
+				SetUp("", "");
+				Click("btnReadContinuous");
+				WaitFor("three tags on two antennas", () => TagRows(rdr).Count == 6 && TagRows(rdr).All(r => int.Parse(r[4]) > 2));
+				Assert.Equal("Stop", Text("btnReadContinuous"));
+				Assert.Equal(IpA, Text("lblContReadIP"));
+				Click("btnReadContinuous");
+				WaitIdle();
+
+				List<string[]> rows = Rows();
+				string[] row = TagRows(rdr).First(r => r[1] == "Ant 2" && r[2] == Epcs[1]);
+				Assert.InRange(double.Parse(row[3]), -70, -40);
+				Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3}$", row[6]);
+				Assert.True(string.CompareOrdinal(row[7], row[6]) > 0, "last read after first read");
+				string[] total = rows[0], ant1 = rows.First(r => r[0] == rdr && r[1] == "Ant 1" && r[2] == "Antenna Total"), ant2 = rows.First(r => r[0] == rdr && r[1] == "Ant 2" && r[2] == "Antenna Total");
+				Assert.Equal("Total Read", total[2]);
+				Assert.Equal(TagRows(rdr).Sum(r => int.Parse(r[4])), int.Parse(total[4]));
+				Assert.Equal(int.Parse(total[4]), int.Parse(ant1[4]) + int.Parse(ant2[4]));
+				Assert.Equal(new[] { "3", "3", "0" }, new[] { total[5], ant1[5], ant2[5] });   // a tag counts as unique on the first antenna that reads it
+				Assert.Contains("Tag Read Started", Text("txtNotifications"));
+				Assert.Contains("Tag Read Stopped.", Text("txtNotifications"));
+
+				// a stop-after time ends the read by itself
+				SetUp("2", "");
+				Stopwatch clock = Stopwatch.StartNew();
+				Click("btnReadContinuous");
+				WaitFor("the read stopped after 2 s", () => C<Button>("btnReadContinuous").Text == "Read" && C<Button>("btnReadContinuous").Enabled);
+				Assert.InRange(clock.ElapsedMilliseconds, 2000, 5000);
+				Assert.Equal("2", Text("txtTagReadTime"));
+				Assert.Equal(6, TagRows(rdr).Count);
+			}, IpA);
+		}
+	}
+}
