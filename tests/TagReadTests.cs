@@ -50,6 +50,12 @@ namespace Tests
 		/// <summary>Starts a sim with three tags (EPC last byte tagBase+1..3), checks its row in the reader list, runs test, then unchecks it and stops the sim.</summary>
 		void WithReaders(Action<List<ReaderSim.Sim>> test, params string[] ips)
 		{
+			Type settingsType = typeof(SensArray).Assembly.GetType("rfid_console.Properties.Settings");
+			object settings = settingsType.GetProperty("Default").GetValue(null);
+			PropertyInfo[] kept = settingsType.GetProperties().Where(p => p.DeclaringType == settingsType && p.CanWrite).ToArray();
+			object[] savedSettings = kept.Select(p => p.GetValue(settings)).ToArray();
+			string[] names = { "txtStopAfter", "txtReaderDwellTime", "txtTagSaveFolder", "txtTagDataFilename", "chkDetailedView", "chkDispPC", "chkDispXpc1", "chkAutoClearTagList", "chkOnlyWriteToFile", "radRecordAll", "radFirstReads", "radRecordingOff", "radReadB4Select", "radSelectB4Read", "radStdMode" };
+			object[] savedControls = console.OnForm(() => names.Select(n => C<Control>(n) is CheckBox box ? box.Checked : C<Control>(n) is RadioButton radio ? (object)radio.Checked : C<Control>(n).Text).ToArray());
 			List<ReaderSim.Sim> sims = new List<ReaderSim.Sim>();
 			string tags = Path.GetTempFileName();
 			File.WriteAllLines(tags, Epcs.Select(epc => epc.Replace("-", "") + " E28011052000AABBCCDD0001").ToArray());
@@ -84,6 +90,18 @@ namespace Tests
 				});
 				sims.ForEach(sim => sim.Stop());
 				File.Delete(tags);
+				On(() =>
+				{
+					for (int i = 0; i < names.Length; i++)
+					{
+						if (C<Control>(names[i]) is CheckBox box) box.Checked = (bool)savedControls[i];
+						else if (C<Control>(names[i]) is RadioButton radio) { if ((bool)savedControls[i]) radio.Checked = true; }
+						else C<Control>(names[i]).Text = (string)savedControls[i];
+					}
+				});
+				for (int i = 0; i < kept.Length; i++)
+					kept[i].SetValue(settings, savedSettings[i]);
+				settingsType.GetMethod("Save").Invoke(settings, null);
 			}
 		}
 
@@ -99,7 +117,7 @@ namespace Tests
 			{
 				string boxes = console.OnForm(() => string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f != console.Form).Select(f => f.Text + ": " + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)))));
 				On(() => Application.OpenForms.Cast<Form>().Where(f => f != console.Form).ToList().ForEach(f => f.Close()));
-				Assert.True(false, button + " opened: " + boxes);
+				Assert.Fail(button + " opened: " + boxes);
 			}
 		}
 
@@ -163,6 +181,37 @@ namespace Tests
 				Assert.Equal("2", Text("txtTagReadTime"));
 				Assert.Equal(6, TagRows(rdr).Count);
 			}, IpA);
+		}
+
+		[Fact]
+		public void DwellRotatesAndConcurrentReadListsBothReaders()
+		{
+			WithReaders(sims =>
+			{
+				string rdrA = Slot(IpA), rdrB = Slot(IpB);
+				SetUp("", "300");
+				Click("btnReadContinuous");
+				HashSet<string> shown = new HashSet<string>();
+				WaitFor("both readers read in turn", () => shown.Add(C<Label>("lblContReadIP").Text) | true && shown.Contains(IpA) && shown.Contains(IpB)
+					&& TagRows(rdrA).Count == 3 && TagRows(rdrB).Count == 3);
+				Click("btnReadContinuous");
+				WaitIdle();
+
+				SetUp("", "");
+				Click("btnReadConcurrently");
+				WaitFor("both readers' tags listed", () => TagRows(rdrA).Count == 3 && TagRows(rdrB).Count == 3);
+				Assert.Equal("Stop Concurrent Read", Text("btnReadConcurrently"));
+				Assert.Equal("Multi-Reader", Text("lblContReadIP"));
+				Assert.False(console.OnForm(() => C<Button>("btnReadContinuous").Enabled));
+				Click("btnReadConcurrently");
+				WaitFor("the concurrent read stopped", () => C<Button>("btnReadConcurrently").Text == "Start Concurrent Read" && C<Button>("btnReadConcurrently").Enabled
+					&& C<Button>("btnReadContinuous").Enabled && console.Form.continuousReadState == SensArray.ContinuousReadState.IDLE);
+				Assert.Contains("Concurrent Read Started", Text("txtNotifications"));
+				Assert.Contains("Concurrent Read Stopped.", Text("txtNotifications"));
+				int total = int.Parse(Rows()[0][4]);
+				Thread.Sleep(500);
+				Assert.Equal(total, int.Parse(Rows()[0][4]));   // no reader still streams
+			}, IpA, IpB);
 		}
 	}
 }
