@@ -54,8 +54,9 @@ namespace Tests
 			object settings = settingsType.GetProperty("Default").GetValue(null);
 			PropertyInfo[] kept = settingsType.GetProperties().Where(p => p.DeclaringType == settingsType && p.CanWrite).ToArray();
 			object[] savedSettings = kept.Select(p => p.GetValue(settings)).ToArray();
-			string[] names = { "txtStopAfter", "txtReaderDwellTime", "txtTagSaveFolder", "txtTagDataFilename", "chkDetailedView", "chkDispPC", "chkDispXpc1", "chkAutoClearTagList", "chkOnlyWriteToFile", "radRecordAll", "radFirstReads", "radRecordingOff", "radReadB4Select", "radSelectB4Read", "radStdMode" };
-			object[] savedControls = console.OnForm(() => names.Select(n => C<Control>(n) is CheckBox box ? box.Checked : C<Control>(n) is RadioButton radio ? (object)radio.Checked : C<Control>(n).Text).ToArray());
+			string[] names = { "txtStopAfter", "txtReaderDwellTime", "txtTagSaveFolder", "txtTagDataFilename", "chkDetailedView", "chkDispPC", "chkDispXpc1", "chkAutoClearTagList", "chkOnlyWriteToFile", "radRecordAll", "radFirstReads", "radRecordingOff", "radReadB4Select", "radSelectB4Read", "radStdMode", "cbxInventoryMode", "cbxNumberOfPreselects", "nudPostSelectInterval", "nudPostSelectCycleCount", "nudPostSelectsPerCycle" };
+			object[] savedControls = console.OnForm(() => names.Select(n => C<Control>(n) is CheckBox box ? box.Checked : C<Control>(n) is RadioButton radio ? radio.Checked
+				: C<Control>(n) is ComboBox combo ? combo.SelectedIndex : C<Control>(n) is NumericUpDown nud ? nud.Value : (object)C<Control>(n).Text).ToArray());
 			List<ReaderSim.Sim> sims = new List<ReaderSim.Sim>();
 			string tags = Path.GetTempFileName();
 			File.WriteAllLines(tags, Epcs.Select(epc => epc.Replace("-", "") + " E28011052000AABBCCDD0001").ToArray());
@@ -96,6 +97,8 @@ namespace Tests
 					{
 						if (C<Control>(names[i]) is CheckBox box) box.Checked = (bool)savedControls[i];
 						else if (C<Control>(names[i]) is RadioButton radio) { if ((bool)savedControls[i]) radio.Checked = true; }
+						else if (C<Control>(names[i]) is ComboBox combo) combo.SelectedIndex = (int)savedControls[i];
+						else if (C<Control>(names[i]) is NumericUpDown nud) nud.Value = (decimal)savedControls[i];
 						else C<Control>(names[i]).Text = (string)savedControls[i];
 					}
 				});
@@ -212,6 +215,47 @@ namespace Tests
 				Thread.Sleep(500);
 				Assert.Equal(total, int.Parse(Rows()[0][4]));   // no reader still streams
 			}, IpA, IpB);
+		}
+
+		[Fact]
+		public void SelectModesRunTheirPhases()
+		{
+			WithReaders(sims =>
+			{
+				string rdr = Slot(IpA);
+				Func<string> selects = () => { lock (sims[0]) return sims[0].Store.TryGetValue("SelectParameters", out var v) ? string.Join(",", v.ToObject<int[]>()) : ""; };
+				SetUp("", "");
+				On(() =>
+				{
+					C<RadioButton>("radSelectB4Read").Checked = true;
+					C<NumericUpDown>("nudPostSelectInterval").Value = 300;
+					C<NumericUpDown>("nudPostSelectCycleCount").Value = 2;
+					C<NumericUpDown>("nudPostSelectsPerCycle").Value = 3;
+					C<ComboBox>("cbxInventoryMode").SelectedIndex = 1;
+					C<ComboBox>("cbxNumberOfPreselects").SelectedIndex = 2;
+				});
+				Click("btnReadContinuous");
+				WaitFor("the pre-selects set", () => selects() != "");
+				Assert.Equal("4,3", selects());
+				WaitFor("the read after the pre-selects", () => TagRows(rdr).Count == 3);
+				Assert.Equal("1,2", selects());
+				Assert.Equal("Stop", Text("btnReadContinuous"));
+				Assert.Matches("Pre-Selects Starting(.|\n)*Pre-Select 1 Started(.|\n)*Pre-Select 2 Started(.|\n)*Pre-Selects Finished.(.|\n)*Tag Read Started", Text("txtNotifications"));
+				Click("btnReadContinuous");
+				WaitIdle();
+				Assert.Contains("Tag Read Stopped.", Text("txtNotifications"));
+				Assert.DoesNotContain("Pre-Selects Starting", Text("txtNotifications").Substring(Text("txtNotifications").IndexOf("Tag Read Started")));
+
+				lock (sims[0]) sims[0].Store.Remove("SelectParameters");
+				On(() => C<RadioButton>("radReadB4Select").Checked = true);
+				Click("btnReadContinuous");
+				WaitFor("the read before the post-selects", () => TagRows(rdr).Count == 3);
+				Assert.Equal("", selects());
+				Click("btnReadContinuous");
+				WaitIdle();
+				Assert.Equal("1,2", selects());
+				Assert.Matches("Tag Read Stopped.(.|\n)*Post-Selects Starting(.|\n)*Post-Select 1 Started(.|\n)*Post-Select 2 Started(.|\n)*Post-Selects Finished.", Text("txtNotifications"));
+			}, IpA);
 		}
 	}
 }
