@@ -257,5 +257,86 @@ namespace Tests
 				Assert.Matches("Tag Read Stopped.(.|\n)*Post-Selects Starting(.|\n)*Post-Select 1 Started(.|\n)*Post-Select 2 Started(.|\n)*Post-Selects Finished.", Text("txtNotifications"));
 			}, IpA);
 		}
+
+		object Setting(string name)
+		{
+			Type settingsType = typeof(SensArray).Assembly.GetType("rfid_console.Properties.Settings");
+			return settingsType.GetProperty(name).GetValue(settingsType.GetProperty("Default").GetValue(null));
+		}
+
+		static int N(string count) => int.TryParse(count, out int n) ? n : 0;
+
+		void Key(Keys keys) => On(() => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(C<ListView>("lstTagDisplay"), new object[] { new KeyEventArgs(keys) }));
+
+		[Fact]
+		public void TagListOptionsShowPersistAndCopy()
+		{
+			WithReaders(sims =>
+			{
+				string rdr = Slot(IpA);
+				string[] pcEpcs = Epcs.Select(epc => "30-00-" + epc).ToArray();
+				SetUp("", "");
+				On(() =>
+				{
+					C<CheckBox>("chkDetailedView").Checked = false;
+					C<CheckBox>("chkDispPC").Checked = true;
+					C<CheckBox>("chkDispXpc1").Checked = true;
+					C<CheckBox>("chkAutoClearTagList").Checked = false;
+				});
+				Assert.Equal(new object[] { false, true, true, false }, new[] { "DetailedViewActive", "DisplayPcWord", "DisplayXPC", "AutoClearTagList" }.Select(Setting));
+				Assert.Equal("XPC1", console.OnForm(() => C<ListView>("lstTagDisplay").Columns[3].Text));
+
+				// summary view: rows built from the counts, the EPC led by the PC, the XPC1 column filled
+				Click("btnReadContinuous");
+				WaitFor("summary rows", () => Rows().Count(r => r[0] == rdr && pcEpcs.Contains(r[2]) && N(r[5]) > 1) == 3);
+				Click("btnReadContinuous");
+				WaitIdle();
+				string[] row = Rows().First(r => r[2] == pcEpcs[0]);
+				Assert.Equal("00-00", row[3]);
+				Assert.Equal(N(Rows()[0][5]), Rows().Where(r => r[0] == rdr && pcEpcs.Contains(r[2])).Sum(r => N(r[5])));
+
+				// a second read on the same list still counts (the end-of-read row shown with its PC does not freeze it), detailed view
+				On(() => C<CheckBox>("chkDetailedView").Checked = true);
+				int before = N(Rows()[0][5]);
+				TextWriter console0 = Console.Out;
+				StringWriter output = new StringWriter();
+				Console.SetOut(TextWriter.Synchronized(output));
+				Click("btnReadContinuous");
+				WaitFor("counts go on", () => N(Rows()[0][5]) > before + 6);
+				Click("btnReadContinuous");
+				WaitIdle();
+				Click("btnReadContinuous");
+				WaitFor("counts go on after a second stop", () => N(Rows()[0][5]) > before + 12);
+				Click("btnReadContinuous");
+				WaitIdle();
+				Thread.Sleep(200);
+				Console.SetOut(console0);
+				Assert.DoesNotContain("TagListUpdateTimer_Tick", output.ToString());   // the list update threw and left the list in BeginUpdate
+
+				// copy: header then every row, tab separated
+				Key(Keys.Control | Keys.A);
+				Assert.Equal(Rows().Count, console.OnForm(() => C<ListView>("lstTagDisplay").SelectedItems.Count));
+				Key(Keys.Control | Keys.C);
+				string[] copied = console.OnForm(() => Clipboard.GetText()).Split('\n');
+				Assert.Equal("Rdr #\tAnt. #\tEPC\tRSSI\tCount\tUnique", copied[0]);
+				Assert.Equal(Rows().Select(r => string.Join("\t", r)), copied.Skip(1));
+
+				// XPC1 column removed with its cells; auto-clear starts a fresh list
+				On(() => C<CheckBox>("chkDispXpc1").Checked = false);
+				Assert.False((bool)Setting("DisplayXPC"));
+				Assert.Equal("RSSI", console.OnForm(() => C<ListView>("lstTagDisplay").Columns[3].Text));
+				Assert.Equal(pcEpcs[0], Rows().First(r => r[2] == pcEpcs[0])[2]);
+				Assert.Matches(@"^-\d+\.\d$", Rows().First(r => r[2] == pcEpcs[0])[3]);
+				On(() => C<CheckBox>("chkAutoClearTagList").Checked = true);
+				Assert.True((bool)Setting("AutoClearTagList"));
+				Click("btnReadContinuous");
+				WaitFor("a fresh list", () => N(Rows()[0][4]) > 0);
+				Assert.True(N(Rows()[0][4]) < before);
+				Click("btnReadContinuous");
+				WaitIdle();
+				Click("btnClearTagList");
+				Assert.Equal(new[] { new[] { "", "", "Total Read", "", "", "0", "0" } }, Rows());
+			}, IpA);
+		}
 	}
 }
