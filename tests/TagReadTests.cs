@@ -338,5 +338,81 @@ namespace Tests
 				Assert.Equal(new[] { new[] { "", "", "Total Read", "", "", "0", "0" } }, Rows());
 			}, IpA);
 		}
+
+		[Fact]
+		public void ReadsRecordToCsv()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "tagread60-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				WithReaders(sims =>
+				{
+					string rdr = Slot(IpA);
+					Func<string, string, string[]> read = (mode, name) =>
+					{
+						On(() =>
+						{
+							C<RadioButton>(mode).Checked = true;
+							C<TextBox>("txtTagSaveFolder").Text = folder;
+							C<TextBox>("txtTagDataFilename").Text = name;
+						});
+						Click("btnReadContinuous");
+						WaitFor("reads", () => N(Rows()[0][4]) > 9 || C<CheckBox>("chkOnlyWriteToFile").Checked);
+						Thread.Sleep(600);
+						Click("btnReadContinuous");
+						WaitIdle();
+						string[] files = Directory.GetFiles(folder, name + "_*");
+						return files.Length == 0 ? null : File.ReadAllLines(Assert.Single(files));
+					};
+					SetUp("", "");
+					On(() => C<CheckBox>("chkAutoClearTagList").Checked = true);
+
+					Assert.Null(read("radRecordingOff", "Off"));
+					Assert.Empty(Directory.GetFiles(folder));
+
+					string[] lines = read("radRecordAll", "All");
+					Assert.Matches(@"^All_\d{6}_\d{6}\.csv, Start Time Stamp:, \d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}$", lines[0]);
+					Assert.Equal("Elapsed Time (sec), Reader #, Antenna #, EPC, RSSI (dBm)", lines[1]);
+					Assert.Equal(N(Rows()[0][4]), lines.Length - 2);
+					Assert.All(lines.Skip(2), line => Assert.Matches(@"^00:00:0\d\.\d{3}, " + rdr + @", 1, 30-00-60-60-00-00-00-00-00-00-00-0[123], -\d\d\.\d$", line));
+					Assert.Equal(2, Setting("TagRecordSetting"));
+
+					lines = read("radFirstReads", "First");
+					Assert.Equal(Epcs.Select(epc => ", " + rdr + ", 1, " + epc), lines.Skip(2).Select(line => line.Substring(12, line.LastIndexOf(',') - 12)).OrderBy(x => x));
+					Assert.Equal(1, Setting("TagRecordSetting"));
+
+					// file only: every read to the file, none to the list
+					On(() => C<CheckBox>("chkOnlyWriteToFile").Checked = true);
+					lines = read("radRecordAll", "FileOnly");
+					Assert.Equal(0, N(Rows()[0][4]));
+					Assert.True(lines.Length > 5, "file-only lines: " + lines.Length);
+					Assert.Equal(3, Directory.GetFiles(folder).Length);
+
+					// console settings: save, then defaults
+					On(() =>
+					{
+						C<CheckBox>("chkOnlyWriteToFile").Checked = false;
+						C<RadioButton>("radFirstReads").Checked = true;
+						C<TextBox>("txtTagDataFilename").Text = "Dock60";
+					});
+					On(() =>
+					{
+						for (Control c = C<Control>("btnSaveConsoleSettings"); c != null; c = c.Parent)
+							if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
+					});
+					Click("btnSaveConsoleSettings");
+					Assert.Equal(new object[] { 1, folder, "Dock60" }, new[] { "TagRecordSetting", "TagRecordingFolder", "TagRecordingBaseFilename" }.Select(Setting));
+					Assert.Contains("Console settings saved.", Text("messageResult"));
+					Click("btnDefaultConsoleSettings");
+					Assert.Equal(new object[] { 0, "", "TagData" }, new[] { "TagRecordSetting", "TagRecordingFolder", "TagRecordingBaseFilename" }.Select(Setting));
+					Assert.Equal(new object[] { true, "", "TagData" }, console.OnForm(() => new object[] { C<RadioButton>("radRecordingOff").Checked, C<TextBox>("txtTagSaveFolder").Text, C<TextBox>("txtTagDataFilename").Text }));
+				}, IpA);
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }

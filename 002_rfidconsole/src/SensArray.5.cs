@@ -438,7 +438,7 @@ namespace rfid_console
                     // A time stamp is appended so that each run writes a new CSV file instead of
                     // overwriting the last one.
                     String dataFilename = txtTagDataFilename.Text + curTime.ToString("_yyMMdd_HHmmss") + ".csv";
-                    tagReadLogFile = new StreamWriter(txtTagSaveFolder.Text + "\\" + dataFilename);
+                    tagReadLogFile = new StreamWriter(Path.Combine(txtTagSaveFolder.Text, dataFilename));
                     // AutoFlush pushes each row to disk as it is written, so a run that ends
                     // abruptly keeps the rows logged so far.
                     tagReadLogFile.AutoFlush = true;
