@@ -54,7 +54,7 @@ namespace Tests
 			object settings = settingsType.GetProperty("Default").GetValue(null);
 			PropertyInfo[] kept = settingsType.GetProperties().Where(p => p.DeclaringType == settingsType && p.CanWrite).ToArray();
 			object[] savedSettings = kept.Select(p => p.GetValue(settings)).ToArray();
-			string[] names = { "txtStopAfter", "txtReaderDwellTime", "txtTagSaveFolder", "txtTagDataFilename", "chkDetailedView", "chkDispPC", "chkDispXpc1", "chkAutoClearTagList", "chkOnlyWriteToFile", "radRecordAll", "radFirstReads", "radRecordingOff", "radReadB4Select", "radSelectB4Read", "radStdMode", "cbxInventoryMode", "cbxNumberOfPreselects", "nudPostSelectInterval", "nudPostSelectCycleCount", "nudPostSelectsPerCycle" };
+			string[] names = { "txtStopAfter", "txtReaderDwellTime", "txtTagSaveFolder", "txtTagDataFilename", "chkDetailedView", "chkDispPC", "chkDispXpc1", "chkAutoClearTagList", "chkOnlyWriteToFile", "radRecordAll", "radFirstReads", "radRecordingOff", "radReadB4Select", "radSelectB4Read", "radStdMode", "cbxInventoryMode", "cbxNumberOfPreselects", "nudPostSelectInterval", "nudPostSelectCycleCount", "nudPostSelectsPerCycle", "nudKeepaliveInterval" };
 			object[] savedControls = console.OnForm(() => names.Select(n => C<Control>(n) is CheckBox box ? box.Checked : C<Control>(n) is RadioButton radio ? radio.Checked
 				: C<Control>(n) is ComboBox combo ? combo.SelectedIndex : C<Control>(n) is NumericUpDown nud ? nud.Value : (object)C<Control>(n).Text).ToArray());
 			List<ReaderSim.Sim> sims = new List<ReaderSim.Sim>();
@@ -413,6 +413,38 @@ namespace Tests
 			{
 				Directory.Delete(folder, true);
 			}
+		}
+
+		[Fact]
+		public void KeepaliveAndTimeoutNotices()
+		{
+			WithReaders(sims =>
+			{
+				string rdr = Slot(IpA);
+				SetUp("", "");
+				On(() => C<NumericUpDown>("nudKeepaliveInterval").Value = 500);
+				Assert.Equal(500, Setting("InventoryKeepaliveInterval"));
+				lock (sims[0]) sims[0].Tags.ForEach(tag => tag.Killed = true);
+				Click("btnReadContinuous");
+				WaitFor("keepalive notices", () => Text("txtNotifications").Split('\n').Count(line => line.EndsWith(" No Tags Read\r") || line.EndsWith(" No Tags Read")) >= 2);
+				Click("btnReadContinuous");
+				WaitIdle();
+				Assert.Empty(TagRows(rdr));
+
+				lock (sims[0]) sims[0].Tags.ForEach(tag => tag.Killed = false);
+				Click("btnReadContinuous");
+				WaitFor("tags listed", () => TagRows(rdr).Count == 3);
+				lock (sims[0])   // the reader stops answering: its stream sends nothing more
+				{
+					WaitFor("the time-out notice", () => Text("txtNotifications").Contains(" Tag read timed out"));
+				}
+				WaitIdle();
+				Assert.Contains("Reader either disconnected or rebooted.", Text("txtNotifications"));
+				Assert.Contains("Tag Read Stopped.", Text("txtNotifications"));
+				int total = N(Rows()[0][4]);
+				Thread.Sleep(500);
+				Assert.Equal(total, N(Rows()[0][4]));
+			}, IpA);
 		}
 	}
 }
