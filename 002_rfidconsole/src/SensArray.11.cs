@@ -778,8 +778,9 @@ namespace rfid_console
                     // "Start Concurrent Read" do not. Changing a caption changes this logic.
                     bool bContinuousReadActive = this.btnReadContinuous.Text.Contains("Stop");
                     bool bConcurrentReadActive = this.btnReadConcurrently.Text.Contains("Stop");
+                    // A backlog is reported once the read has ended (IDLE), not on every tick of a read.
                     if (sensorInfoQueue.Count() != 0 &&
-                            this.continuousReadState == ContinuousReadState.RUNNING)
+                            this.continuousReadState == ContinuousReadState.IDLE)
                     {
                         // emptyingBuffer latches, so "Emptying Buffer ..." appears once per
                         // backlog and " Buffer Emptied" once when it drains. The two texts join on
