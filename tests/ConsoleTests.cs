@@ -20,6 +20,12 @@ namespace Tests
 
 		public ConsoleFormFixture()
 		{
+			// Start from the default settings, whatever an earlier run saved.
+			var settings = (System.Configuration.ApplicationSettingsBase)typeof(SensArray).Assembly.GetType("rfid_console.Properties.Settings")
+				.GetProperty("Default").GetValue(null);
+			foreach (System.Configuration.SettingsProperty property in settings.Properties)
+				settings[property.Name] = property.PropertyType == typeof(string) ? property.DefaultValue : Convert.ChangeType(property.DefaultValue, property.PropertyType);
+			settings.Save();
 			ManualResetEvent shown = new ManualResetEvent(false);
 			thread = new Thread(() =>
 			{
