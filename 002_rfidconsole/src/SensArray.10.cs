@@ -276,8 +276,8 @@ namespace rfid_console
                 {
                     //  if not found, add an item to the list
                     string currentName = properties.FindItem("ReaderName");
-                    //  if Manual posted, prefix device with *name* to signify it being manual
-                    if (properties.FindItem("Manual") == "Yes")
+                    //  if Manual posted, prefix device with *name* to signify it being manual (an added entry's "** ip **" name already has it)
+                    if (properties.FindItem("Manual") == "Yes" && !currentName.StartsWith("** "))
                         itemToModify = lstSensors.Items.Add("** " + properties.FindItem("ReaderName") + " **");
                     else
                         itemToModify = lstSensors.Items.Add(currentName);

@@ -1189,13 +1189,17 @@ namespace rfid_console
                     ActiveReader.ChangeReadTagsKeepaliveCallback(DisplayTagReadNotificationMessages);
                     ActiveReader.ChangeReadTagsTimeoutCallback(DisplayTagReadNotificationMessages);
 
-                    // modify what we need to
-                    if (sensorProperties.FindItem("ReaderName") == "** " + sensorProperties.FindItem("IPAddress") + " **")
-                    {   // only change the reader name if it's "fake"
-                        sensorProperties["ReaderName"] = String.Format("** {0} **", ipaddress);
-                        lvi.Text = sensorProperties["ReaderName"];
+                    // modify what we need to: manual entries only, and the reader name only while it's "fake"
+                    if (sensorProperties.FindItem("Manual") == "Yes")
+                    {
+                        if (sensorProperties.FindItem("ReaderName") == "** " + sensorProperties.FindItem("IPAddress") + " **")
+                        {
+                            sensorProperties["ReaderName"] = String.Format("** {0} **", ipaddress);
+                            lvi.Text = sensorProperties["ReaderName"];
+                        }
                         sensorProperties["IPAddress"] = strIpAddress;
                         lvi.SubItems[1].Text = strIpAddress;
+                        SaveReaderListManualEntries();
                     }
                 }
             }

@@ -251,6 +251,11 @@ namespace ReaderSim
 			{
 				case "Set":
 					Store[(string)args[0]] = args[1];
+					if ((string)args[0] == "AntennaReadSequence")
+					{
+						// the ports of the sequence are the connected ones (see GetAntennaConnections)
+						Notify(0x11, Enumerable.Range(0, 6).Select(i => (byte)(AntennaSequence().Contains((byte)i) ? 1 : 0)).ToArray());
+					}
 					return null;
 				case "Get":
 					return Store.TryGetValue((string)args[0], out JToken value) ? value : null;
@@ -375,6 +380,16 @@ namespace ReaderSim
 		private uint Uptime()
 		{
 			return (uint)(DateTime.Now - Started).TotalSeconds;
+		}
+
+		/// <summary>The reader's inputs change (GPI1-4 in bits 0-3): kept as the high half of the GPIOs and notified.</summary>
+		public void SetInputs(byte levels)
+		{
+			lock (this)
+			{
+				Store["GPIOs"] = (byte)Setting("GPIOs", 0) & 0x0F | (levels & 0x0F) << 4;
+			}
+			Notify(0x10, (byte)(levels & 0x0F));
 		}
 
 		/// <summary>Notification datagram: reader IPv4 in bytes 4-7, uptime (9-12) and counter (14-17) big-endian, type in 18, payload from 19.</summary>
