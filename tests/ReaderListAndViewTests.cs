@@ -66,6 +66,12 @@ namespace Tests
 			return (T)typeof(SensArray).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(form);
 		}
 
+		/// <summary>Whether the control itself is set visible (Visible also says false while its page is not shown).</summary>
+		internal static bool Shown(Control control)
+		{
+			return (bool)typeof(Control).GetField("is_visible", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(control);
+		}
+
 		private void Do(Action work) => console.OnForm<object>(() => { work(); return null; });
 
 		private bool Idle() => console.OnForm(() => !Form.readerCollection.Any(r => r != null && r.IsBusy()));
@@ -142,7 +148,7 @@ namespace Tests
 				WaitFor(() => console.OnForm(() => Form.txtHBPortNumber.Text != "" && Form.lblModuleTemp.Text != "") && Idle(), "the setup read");
 				Do(() =>
 				{
-					Assert.True(Form.tabctlConfigurationPages.Visible);
+					Assert.True(Shown(Form.tabctlConfigurationPages) && !Shown(Ctl<Label>(Form, "lblInitialMessage")));
 					Assert.Equal("Gate51", Form.txtReaderName.Text);
 					Assert.Equal("SO21330", Form.lblModel.Text);
 					Assert.Equal("B.23.01.11.51", Ctl<Label>(Form, "lblFirmwareVersion").Text);
@@ -287,6 +293,104 @@ namespace Tests
 				sim.Stop();
 				Do(() => Row(Form, "127.0.0.53").Checked = false);
 				Forget("127.0.0.53");
+			}
+		}
+
+		[Fact]
+		public void ClearNonCommunicatingReadersDropsSilentReaderOnly()
+		{
+			ReaderSim.Sim live = StartSim("127.0.0.54", "Live54"), silent = StartSim("127.0.0.55", "Silent55");
+			CheckBox option = Ctl<CheckBox>(Form, "chkClearNonCommunicatingReaders");
+			try
+			{
+				WaitFor(() => console.OnForm(() => Row(Form, "127.0.0.54") != null && Row(Form, "127.0.0.55") != null), "two rows");
+				silent.Stop();
+				Do(() => option.Checked = true);
+				Assert.Equal(true, Setting("ClearNonCommReaders"));
+				// the timer the option armed (first tick after 30 s, then every 120 s), made to tick every 1.5 s
+				Ctl<System.Threading.Timer>(Form, "checkTimedOutReadersTimer").Change(0, 1500);
+				WaitFor(() => console.OnForm(() => Row(Form, "127.0.0.55") == null), "the silent reader dropped");
+				Thread.Sleep(3500);
+				Assert.NotNull(console.OnForm(() => Row(Form, "127.0.0.54")));
+			}
+			finally
+			{
+				Do(() => option.Checked = false);
+				live.Stop();
+				silent.Stop();
+				Forget("127.0.0.54", "127.0.0.55");
+			}
+		}
+
+		[Fact]
+		public void ForcedAddressTalksToReaderWithoutHeartbeat()
+		{
+			ReaderSim.Sim sim = StartQuietSim("127.0.0.56", "Forced56");
+			try
+			{
+				Do(() =>
+				{
+					Ctl<TextBox>(Form, "txtForcedIPAddress").Text = "127.0.0.56";
+					Ctl<TextBox>(Form, "txtForcedPortNumber").Text = "5000";
+					Call(Form, "btnSetDateTime_Click", null, EventArgs.Empty);
+				});
+				WaitFor(() => console.OnForm(() => Ctl<Label>(Form, "lblCurrentDateTime").Text.StartsWith("Current Setting: " + DateTime.Now.ToString("yyyy-MM-dd"))) && Idle(), "the reader's clock");
+				Assert.True(sim.Store.ContainsKey("ClockOffset"));
+				Assert.Equal("127.0.0.56", console.OnForm(() => Form.tsIPValue.Text));
+				Assert.Equal("127.0.0.56", Form.readerCollection[0].ipAddress);
+			}
+			finally
+			{
+				Do(() =>
+				{
+					Ctl<TextBox>(Form, "txtForcedIPAddress").Text = "";
+					Ctl<TextBox>(Form, "txtForcedPortNumber").Text = "";
+				});
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void NotificationsShowBootInputsAntennasAndTemperature()
+		{
+			ReaderSim.Sim sim = StartSim("127.0.0.57", "Notify57");
+			TextBox notices = Ctl<TextBox>(Form, "txtNotifications");
+			try
+			{
+				WaitFor(() => console.OnForm(() => notices.Text.Contains("IP Address: 127.0.0.57")), "the first notice");
+				Console.WriteLine("NOTICES[" + console.OnForm(() => notices.Text) + "]");
+				WaitFor(() => console.OnForm(() => Row(Form, "127.0.0.57") != null), "the row");
+				Do(() => ClickRow(Form, "127.0.0.57"));
+				WaitFor(() => console.OnForm(() => Form.txtHBPortNumber.Text == "3988") && Idle(), "the setup read");
+
+				sim.SetInputs(0x05);
+				WaitFor(() => console.OnForm(() => notices.Text.Contains("GPI Changed: 5")), "the GPI notice");
+				Assert.Equal(new[] { true, false, true, false }, console.OnForm(() => new[] { Form.chkGPI1.Checked, Form.chkGPI2.Checked, Form.chkGPI3.Checked, Form.chkGPI4.Checked }));
+
+				Do(() =>
+				{
+					Form.txtAntennaDwellTime.Text = "100";
+					Form.numOfAntInSeq.SelectedIndex = 1;
+					Form.cbxSeq1.SelectedIndex = 0;
+					Ctl<ComboBox>(Form, "cbxSeq2").SelectedIndex = 2;
+					Call(Form, "btnUpdateAntennaSequence_Click", null, EventArgs.Empty);
+				});
+				WaitFor(() => console.OnForm(() => notices.Text.Contains("Antenna Connection Changed:")), "the antenna notice");
+				Console.WriteLine(string.Join(",", sim.AntennaSequence()) + " " + console.OnForm(() => notices.Text));
+				Assert.Equal(new[] { Color.Green, Color.Red, Color.Green }, console.OnForm(() => new[] { Form.lblStatusAnt1.BackColor, Form.lblStatusAnt2.BackColor, Form.lblStatusAnt3.BackColor }));
+
+				// the temperature notices (every 5 s) show in the module temperature label of the reader that reads
+				Do(() => Form.btnReadContinous_Click(null, EventArgs.Empty));          // the Read button's handler
+				string shown = console.OnForm(() => Form.lblModuleTemp.Text);
+				WaitFor(() => console.OnForm(() => Form.lblModuleTemp.Text != shown), "a temperature notice", 7000);
+				Assert.Equal(sim.Temperature.ToString("0.00"), console.OnForm(() => Form.lblModuleTemp.Text));
+			}
+			finally
+			{
+				Do(() => { if (Form.btnReadContinuous.Text != "Read") Form.btnReadContinous_Click(null, EventArgs.Empty); });
+				WaitFor(Idle, "the read stopped");
+				sim.Stop();
+				Forget("127.0.0.57");
 			}
 		}
 	}
