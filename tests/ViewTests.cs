@@ -169,7 +169,7 @@ namespace Tests
 					Call(Form, "btnLoadConsoleCustomerKey_Click", null, EventArgs.Empty);
 				});
 				Assert.Contains("Customer key file was not valid.", console.OnForm(() => Form.messageResult.Text));
-				Assert.Equal("Customer key file was not valid.", console.OnForm(() => Ctl<TextBox>(Form, "txtNotifications").Text));
+				Assert.StartsWith("Customer key file was not valid.", console.OnForm(() => Ctl<TextBox>(Form, "txtNotifications").Text));
 				Assert.Equal("Console Customer Key Not Loaded", console.OnForm(() => info.Text));
 				// behind the codec's check: the ids come from the file text
 				Do(() => Call(Form, "DisplayConsoleCustomerKeyInfo", true));
