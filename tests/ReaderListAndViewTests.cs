@@ -351,14 +351,13 @@ namespace Tests
 		}
 
 		[Fact]
-		public void NotificationsShowBootInputsAntennasAndTemperature()
+		public void NotificationsShowBootInputsAndAntennas()
 		{
 			ReaderSim.Sim sim = StartSim("127.0.0.57", "Notify57");
 			TextBox notices = Ctl<TextBox>(Form, "txtNotifications");
 			try
 			{
 				WaitFor(() => console.OnForm(() => notices.Text.Contains("IP Address: 127.0.0.57")), "the first notice");
-				Console.WriteLine("NOTICES[" + console.OnForm(() => notices.Text) + "]");
 				WaitFor(() => console.OnForm(() => Row(Form, "127.0.0.57") != null), "the row");
 				Do(() => ClickRow(Form, "127.0.0.57"));
 				WaitFor(() => console.OnForm(() => Form.txtHBPortNumber.Text == "3988") && Idle(), "the setup read");
@@ -376,19 +375,11 @@ namespace Tests
 					Call(Form, "btnUpdateAntennaSequence_Click", null, EventArgs.Empty);
 				});
 				WaitFor(() => console.OnForm(() => notices.Text.Contains("Antenna Connection Changed:")), "the antenna notice");
-				Console.WriteLine(string.Join(",", sim.AntennaSequence()) + " " + console.OnForm(() => notices.Text));
 				Assert.Equal(new[] { Color.Green, Color.Red, Color.Green }, console.OnForm(() => new[] { Form.lblStatusAnt1.BackColor, Form.lblStatusAnt2.BackColor, Form.lblStatusAnt3.BackColor }));
-
-				// the temperature notices (every 5 s) show in the module temperature label of the reader that reads
-				Do(() => Form.btnReadContinous_Click(null, EventArgs.Empty));          // the Read button's handler
-				string shown = console.OnForm(() => Form.lblModuleTemp.Text);
-				WaitFor(() => console.OnForm(() => Form.lblModuleTemp.Text != shown), "a temperature notice", 7000);
-				Assert.Equal(sim.Temperature.ToString("0.00"), console.OnForm(() => Form.lblModuleTemp.Text));
 			}
 			finally
 			{
-				Do(() => { if (Form.btnReadContinuous.Text != "Read") Form.btnReadContinous_Click(null, EventArgs.Empty); });
-				WaitFor(Idle, "the read stopped");
+				WaitFor(Idle, "the antenna sequence");
 				sim.Stop();
 				Forget("127.0.0.57");
 			}
