@@ -495,10 +495,12 @@ namespace rfid_console
                 txtPSE_I1.Text = (ivValue[0] / EXPRESSO_READ_RATE).ToString("F3");
                 txtPSE_I2.Text = (ivValue[1] / EXPRESSO_READ_RATE).ToString("F3");
                 txtPSE_I3.Text = (ivValue[2] / EXPRESSO_READ_RATE).ToString("F3");
+                txtPSE_I4.Text = (ivValue[3] / EXPRESSO_READ_RATE).ToString("F3");
                 // Voltages arrive in millionths, so 48000000 is shown as 48.0.
                 txtPSE_V1.Text = (ivValue[4] / (double)1000000).ToString("F1");
                 txtPSE_V2.Text = (ivValue[5] / (double)1000000).ToString("F1");
                 txtPSE_V3.Text = (ivValue[6] / (double)1000000).ToString("F1");
+                txtPSE_V4.Text = (ivValue[7] / (double)1000000).ToString("F1");
             }));
 
         }
@@ -579,7 +581,7 @@ namespace rfid_console
 
             // GPIO state is read back only while neither continuous nor concurrent reading is
             // running, as shown by the buttons' idle captions.
-            if (btnReadContinuous.Text == "Read" && btnReadConcurrently.Text.StartsWith("Read"))
+            if (btnReadContinuous.Text == "Read" && btnReadConcurrently.Text.StartsWith("Start"))
             {
                 readerCollection[activeReaderIndex].GetGPIOSetup();
             }
@@ -795,12 +797,10 @@ namespace rfid_console
             {
                 btnReadConcurrently_Click(null, null);
             }
-            // Only the first entries of antennaSequenceG, up to the new length, are overwritten
-            // here. Later entries keep their previous values, whereas DisplayAntennaReadSequence
-            // first resets every slot to 0x7f.
-            for (byte ant = 0; ant < antennaSequence.Length; ++ant)
+            // Slots past the new length are reset to 0x7f, as DisplayAntennaReadSequence does.
+            for (byte ant = 0; ant < antennaSequenceG.Length; ++ant)
             {
-                antennaSequenceG[ant] = antennaSequence[ant];
+                antennaSequenceG[ant] = ant < antennaSequence.Length ? antennaSequence[ant] : (byte)0x7f;
             }
             badAntennaSelection = currentView.UpdateConnectedAntennas(connectedAntennasG, antennaSequenceG);
         }
@@ -853,7 +853,7 @@ namespace rfid_console
                 for (byte i = 0; i < antennaSequence.Length; i++)
                 {
                     sap.antennaSequence[i] = antennaSequence[i];
-                    cbxSeq[i].Text = GetAntennaStringFromNumber(sap.GetModuleType(), antennaSequence[i]);
+                    cbxSeq[i].SelectedIndex = antennaSequence[i];
                     cbxSeq[i].Visible = true;
                 }
 

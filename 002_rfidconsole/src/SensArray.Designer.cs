@@ -1412,6 +1412,8 @@ namespace rfid_console
             nudKeepaliveInterval.ValueChanged += nudKeepaliveInterval_ValueChanged;
             chkKeepIPV4Setup.CheckedChanged += chkKeepIPV4Setup_CheckedChanged;
             btnSetDateTime.Click += btnSetDateTime_Click;
+            btnShowNotifications.Click += btnShowErrors_Click;
+            btnClearNotificationList.Click += btnClearErrorList_Click;
             btnSetConnectionInfo.Click += btnSetConnectionInfo_Click;
             btnSetAutoSensProgram.Click += btnSetAutoSensProgram_Click;
             btnStartAutoSens.Click += btnStartAutoSens_Click;

@@ -73,7 +73,8 @@ namespace ReaderSim
 					SetPower((int)args[0], (double)args[1], (double)args[2]);
 					return null;
 				case "GetAntennaConnections":
-					return new JArray(Enumerable.Range(0, 4).Select(i => AntennaSequence().Contains((byte)i)));
+					// the ports cabled, if told; else those of the sequence
+					return Setting("AntennaConnections", new JArray(Enumerable.Range(0, 4).Select(i => AntennaSequence().Contains((byte)i))));
 				case "GetPortReturnLoss":
 					uint antenna = (uint)args[0];
 					return AntennaSequence().Contains((byte)antenna) ? -18.0 - 0.5 * antenna : -0.8;

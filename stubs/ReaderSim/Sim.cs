@@ -347,10 +347,11 @@ namespace ReaderSim
 					JObject hb;
 					lock (this)
 					{
+						string model = ((string)Setting("ReaderType", Model)).Split(' ')[0]; // as SetReaderType left it
 						hb = new JObject
 						{
 							["ReaderName"] = Name,
-							["ReaderType"] = (Model.StartsWith("SE") ? "SensArray Enterprise" : Model.StartsWith("SO") ? "SensArray-One Pro" : "SensArray Pro") + ", Model " + Model,
+							["ReaderType"] = (model.StartsWith("SE") ? "SensArray Enterprise" : model.StartsWith("SO") ? "SensArray-One Pro" : "SensArray Pro") + ", Model " + model,
 							["IPAddress"] = Ip, ["Netmask"] = "255.0.0.0", ["CommandPort"] = port.ToString(), ["MACAddress"] = Mac,
 							["ReaderVersion"] = Version, ["BootstrapVersion"] = (string)Store["BootstrapVersion"], ["OpMode"] = OpMode,
 							["Connected"] = commandClients > 0 ? "Y" : "N", ["HBCount"] = (++HbCount).ToString(), ["Uptime"] = Uptime().ToString()

@@ -1,0 +1,449 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using rfid_console;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The reader configuration pages of the console, each driven on the selected reader (a ReaderSim
+	/// on 127.0.0.8x): the value set is sent, and reading the reader's setup again shows it.
+	/// </summary>
+	[Collection("Console form")]
+	public class ConfigurationTests
+	{
+		private readonly ConsoleFormFixture console;
+
+		public ConfigurationTests(ConsoleFormFixture console)
+		{
+			this.console = console;
+		}
+
+		private SensArray Form => console.Form;
+
+		/// <summary>Starts a reader on ip, waits for its row and selects it as a left click on the row does.</summary>
+		private ReaderSim.Sim Start(string ip, Action<ReaderSim.Sim> setup = null)
+		{
+			ReaderSim.Sim sim = new ReaderSim.Sim(new Dictionary<string, string> { { "ip", ip }, { "mac", "00:1A:2B:00:00:" + ip.Split('.')[3] } });
+			setup?.Invoke(sim);
+			sim.Start();
+			Until(() => On(() => Row(ip) != null), "the reader is listed");
+			Select(ip);
+			return sim;
+		}
+
+		private ListViewItem Row(string ip)
+		{
+			return Form.lstSensors.Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == ip);
+		}
+
+		/// <summary>Reads the reader's setup again, as a click on its row does.</summary>
+		private void Select(string ip)
+		{
+			On(() =>
+			{
+				Rectangle row = Form.lstSensors.GetItemRect(Row(ip).Index);
+				Form.lstSensors.SelectedItems.Clear();
+				Row(ip).Selected = true;
+				Handler("listSensors_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, row.X + 5, row.Y + row.Height / 2, 0));
+				return 0;
+			});
+			Idle();
+		}
+
+		private void Handler(string name, EventArgs e)
+		{
+			typeof(SensArray).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(Form, new object[] { Form.lstSensors, e });
+		}
+
+		private T On<T>(Func<T> work) => console.OnForm(work);
+
+		private void On(Action work) => console.OnForm(() => { work(); return 0; });
+
+		private static void Until(Func<bool> done, string what, int ms = 8000)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!done())
+			{
+				Assert.True(clock.ElapsedMilliseconds < ms, "timed out waiting until " + what);
+				Thread.Sleep(50);
+			}
+		}
+
+		/// <summary>Waits until the active reader has run every queued command (its replies are shown synchronously).</summary>
+		private void Idle()
+		{
+			FieldInfo index = typeof(SensArray).GetField("activeReaderIndex", BindingFlags.NonPublic | BindingFlags.Instance);
+			Until(() => On(() => !Form.readerCollection[(int)index.GetValue(Form)].IsBusy()), "the reader is idle");
+			On(() => 0);
+		}
+
+		private T Find<T>(string name) where T : Control => On(() => (T)Form.Controls.Find(name, true).Single());
+
+		/// <summary>Shows the pages that hold the button, clicks it, answers OK to any question it asks and waits for the replies.</summary>
+		private List<string> Press(string button, string answer = "OK")
+		{
+			List<string> asked = new List<string>();
+			On(() =>
+			{
+				System.Windows.Forms.Timer answering = new System.Windows.Forms.Timer { Interval = 100 };
+				answering.Tick += (s, e) =>
+				{
+					foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Modal).ToList())
+					{
+						asked.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) ?? dialog.Text);
+						dialog.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == answer)?.PerformClick();
+					}
+				};
+				answering.Start();
+				Button b = (Button)Form.Controls.Find(button, true).Single();
+				for (Control c = b; c.Parent != null; c = c.Parent)
+				{
+					if (c is TabPage page && c.Parent is TabControl tabs)
+						tabs.SelectedTab = page;
+				}
+				Assert.True(b.Visible && b.Enabled, button + " can be clicked");
+				b.PerformClick();
+				answering.Dispose();
+			});
+			Idle();
+			return asked;
+		}
+
+		private string Messages => On(() => Form.messageResult.Text);
+
+		private void Type(string box, string text) => On(() => Form.Controls.Find(box, true).Single().Text = text);
+
+		private void Choose(string combo, int index) => On(() => ((ComboBox)Form.Controls.Find(combo, true).Single()).SelectedIndex = index);
+
+		private string Text(string name) => On(() => Form.Controls.Find(name, true).Single().Text);
+
+		[Fact]
+		public void RfPowerPerAntennaAndModuleTemperature()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.80");
+			try
+			{
+				decimal[] power = { 27.5m, 20m, 12.5m, 31m };
+				On(() =>
+				{
+					for (int i = 0; i < 4; i++)
+						Find<NumericUpDown>("nudReadPower" + (i + 1)).Value = power[i];
+				});
+				Press("btnUpdatePowerSettings");
+				Assert.Contains("Set Antenna Power Settings succeeded", Messages);
+				Assert.Equal(new[] { 27.5, 20, 12.5, 31 }, sim.Store["PowerSettings"]["readPower"].ToObject<double[]>());
+				Assert.Equal(new[] { 27.5, 20, 12.5, 31 }, sim.Store["PowerSettings"]["writePower"].ToObject<double[]>());
+				On(() => Find<NumericUpDown>("nudReadPower2").Value = 5);
+				Select("127.0.0.80");
+				Assert.Equal(power, On(() => Enumerable.Range(1, 4).Select(i => Find<NumericUpDown>("nudReadPower" + i).Value).ToArray()));
+				// the module temperature read with the setup
+				Assert.InRange(double.Parse(Text("lblModTempReadPage")), 35.0, 37.0);
+				Assert.Equal(Color.Green, On(() => Find<Label>("lblModuleTemp").BackColor));
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		private Color Lamp(int port) => On(() => Find<Label>("lblStatusAnt" + port).BackColor);
+
+		[Fact]
+		public void AntennaSequenceDwellTimeAndLamps()
+		{
+			// ports 1 and 2 (Ant 1, Ant 2) are cabled
+			ReaderSim.Sim sim = Start("127.0.0.81", s => s.Store["AntennaConnections"] = new JArray(true, true, false, false));
+			try
+			{
+				Choose("numOfAntInSeq", 2);
+				Choose("cbxSeq1", 1);
+				Choose("cbxSeq2", 2);
+				Choose("cbxSeq3", 0);
+				Type("txtAntennaDwellTime", "250");
+				Press("btnUpdateAntennaSequence");
+				Assert.Equal(new[] { 1, 2, 0 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Assert.Equal(new[] { 250, 500 }, sim.Store["ReadGapTimes"].ToObject<int[]>());
+				Assert.Equal(new[] { Color.Green, Color.Green, Color.Red, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+				// the sequenced port without an antenna is reported when reading starts; No keeps it from reading
+				Assert.Contains("The current antenna sequence includes a port without an antenna connected. Do you wish to continue reading?", Press("btnReadContinuous", "No"));
+				Assert.Equal("Read", Text("btnReadContinuous"));
+
+				Select("127.0.0.81");
+				Assert.Equal(new[] { "3", "Ant 2", "Ant 3", "Ant 1", "250" }, new[] { "numOfAntInSeq", "cbxSeq1", "cbxSeq2", "cbxSeq3", "txtAntennaDwellTime" }.Select(Text));
+				Assert.Equal(new[] { Color.Green, Color.Green, Color.Red, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+
+				// a shorter sequence: the removed ports go back to white (connected) and silver
+				Choose("numOfAntInSeq", 0);
+				Type("txtAntennaDwellTime", "49");
+				Press("btnUpdateAntennaSequence");
+				Assert.Contains("The read time must be a number >= 50 ms.", Messages);
+				Assert.Equal(new[] { 1, 2, 0 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Type("txtAntennaDwellTime", "100");
+				Press("btnUpdateAntennaSequence");
+				Assert.Equal(new[] { 1 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Assert.Equal(new[] { Color.White, Color.Green, Color.Silver, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+				// nothing left to report when reading starts
+				Assert.False(On(() => (bool)typeof(SensArray).GetField("badAntennaSelection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)));
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void InventoryFilterSetShownAndCleared()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.82");
+			try
+			{
+				Choose("cbxFilterMaskBank", 1);
+				Type("txtFilterStartAddress", "32");
+				Type("txtFilterMaskLength", "20");
+				Type("txtFilterMask1", "3008");
+				Type("txtFilterMask2", "3");
+				Press("btnApplyInventoryFilter");
+				JToken filter = sim.Store["InventoryFilter"];
+				Assert.Equal(new[] { 1, 32, 20 }, new[] { "memoryBankId", "offsetFromStartOfMemoryBankInBits", "lengthOfFilterInBits" }.Select(k => (int)filter[k]));
+				Assert.Equal(new byte[] { 0x30, 0x08, 0x30 }, filter["dataBits"].ToObject<byte[]>());
+				// shown as the reader holds it
+				Assert.Equal(new[] { "EPC", "32", "20", "3008", "30" }, new[] { "cbxFilterMaskBank", "txtFilterStartAddress", "txtFilterMaskLength", "txtFilterMask1", "txtFilterMask2" }.Select(Text));
+
+				// bad hex sends nothing
+				Type("txtFilterMask1", "30G8");
+				Press("btnApplyInventoryFilter");
+				Assert.StartsWith("Set Inventory Filter exception: ", On(() => Form.txtEngineeringMessages.Text));
+				Assert.Equal(new byte[] { 0x30, 0x08, 0x30 }, sim.Store["InventoryFilter"]["dataBits"].ToObject<byte[]>());
+
+				Choose("cbxFilterMaskBank", 0);
+				Press("btnApplyInventoryFilter");
+				Assert.Equal(JTokenType.Null, sim.Store["InventoryFilter"].Type);
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void NetworkAddressHeartbeatAndLocator()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.83");
+			try
+			{
+				On(() => Find<RadioButton>("radStaticIP").Checked = true);
+				Type("txtIPv4Address", "127.0.0.83");
+				Type("txtNetmask", "255.255.0.0");
+				Type("txtGateway", "127.0.0.254");
+				Type("txtDNSServer", "127.0.0.53");
+				Type("txtSensorPort", "5000");
+				Press("btnSetIpv4Info");
+				Assert.Contains("Set I Pv4 Settings succeeded", Messages);
+				Assert.Equal("127.0.0.53", (string)sim.Store["IPv4Settings"]["ipv4DnsServer"]);
+
+				Type("txtHBIP", "127.0.0.1");
+				Type("txtHBPortNumber", "3988");
+				Type("txtHBInterval", "2");
+				Type("txtHeartbeatCount", "7");
+				Press("btnSetHeartbeatInfo");
+				Assert.Equal(new[] { 3988, 2, 7 }, new[] { "portNumber", "interval", "hbCount" }.Select(k => (int)sim.Store["HeartbeatSettings"][k]));
+
+				Assert.Equal("Turn Locator On", Text("btnToggleLocatorSignal"));
+				Press("btnToggleLocatorSignal");
+				Assert.Equal(new[] { "On", "Turn Locator Off" }, new[] { "txtLocatorSignalStatus", "btnToggleLocatorSignal" }.Select(Text));
+				Assert.True((bool)sim.Store["LocatorSignalState"]);
+
+				foreach (string box in new[] { "txtIPv4Address", "txtNetmask", "txtGateway", "txtDNSServer", "txtHBIP", "txtHBPortNumber", "txtHBInterval", "txtHeartbeatCount", "txtLocatorSignalStatus" })
+					Type(box, "");
+				Select("127.0.0.83");
+				Assert.Equal(new[] { "127.0.0.83", "255.255.0.0", "127.0.0.254", "127.0.0.53", "5000", "127.0.0.1", "3988", "2", "7", "On" },
+					new[] { "txtIPv4Address", "txtNetmask", "txtGateway", "txtDNSServer", "txtSensorPort", "txtHBIP", "txtHBPortNumber", "txtHBInterval", "txtHeartbeatCount", "txtLocatorSignalStatus" }.Select(Text));
+				Assert.True(On(() => Find<RadioButton>("radStaticIP").Checked));
+				Press("btnToggleLocatorSignal");
+				Assert.Equal("Off", Text("txtLocatorSignalStatus"));
+				Assert.False((bool)sim.Store["LocatorSignalState"]);
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void BadNetworkValuesAreRefused()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.84");
+			try
+			{
+				JToken before = sim.Store["IPv4Settings"].DeepClone();
+				foreach (var bad in new[] { ("txtIPv4Address", "127.0.0.300", "The IP Address is not valid."), ("txtNetmask", "255.255.0.256", "The Netmask is not valid."),
+					("txtGateway", "gateway", "The Gateway IP Address is not valid."), ("txtDNSServer", "", "The DNS Server IP Address is not valid."),
+					("txtSensorPort", "1023", "The communication port number must be between 1024 and 65535.") })
+				{
+					Select("127.0.0.84");
+					Type(bad.Item1, bad.Item2);
+					Press("btnSetIpv4Info");
+					Assert.Contains(bad.Item3, Messages);
+					Assert.Contains("Setting IPv4 info failed.", Messages);
+				}
+				Assert.True(JToken.DeepEquals(before, sim.Store["IPv4Settings"]));
+				Type("txtHBIP", "127.0.0.1");
+				Type("txtHBPortNumber", "80");
+				Press("btnSetHeartbeatInfo");
+				Assert.Contains("The heartbeat port number must be between 1024 and 65535.", Messages);
+				Assert.Equal(3988, (int)sim.Store["HeartbeatSettings"]["portNumber"]);
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void ReaderIdentityErrorsRebootAndClock()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.85", s => s.Store["ErrorList"] = new JArray(new JObject { ["when"] = 12, ["code"] = 0x0203, ["data1"] = 0x11, ["data2"] = 0x22 }));
+			try
+			{
+				Assert.Contains("When: 00000012, Code: 515", Messages);
+				Type("txtReaderName", "  Dock 85  ");
+				Press("btnSetReaderName");
+				Assert.Contains("Set Reader Name succeeded", Messages);
+				Assert.Equal("Dock 85", (string)sim.Store["ReaderName"]);
+				Type("txtReaderName", new string('x', 32));
+				Press("btnSetReaderName");
+				Assert.Contains("The reader name cannot be longer than 31 characters.", Messages);
+				Choose("cbxReaderType", 3);
+				Press("btnSetReaderType");
+				Assert.Equal("SO21330", (string)sim.Store["ReaderType"]);
+				Until(() => On(() => Row("127.0.0.85").Text) == "Dock 85" && On(() => ((SensArrayProperties)Row("127.0.0.85").Tag).GetModelName()) == "SO21330", "the heartbeat tells the new name and type");
+				Select("127.0.0.85");
+				Assert.Equal(new[] { "Dock 85", "SO21330" }, new[] { "txtReaderName", "lblModel" }.Select(Text));
+
+				Press("btnGetReaderConfig");
+				Assert.Equal(new[] { "4", "1", "4", "4", "Yes" }, new[] { "txtCfgNumAntennas", "txtCfgNumEthernetPorts", "txtCfgNumGPIs", "txtCfgNumGPOs", "txtHasDCInput" }.Select(Text));
+
+				Press("btnShowNotifications");
+				Assert.Equal("When: 00000012, Code: 515, Data 1: 0011, Data 2: 0022", Messages.Trim());
+				Press("btnClearNotificationList");
+				Assert.Contains("Clear Error List succeeded", Messages);
+				Press("btnShowNotifications");
+				Assert.Contains("No errors logged.", Messages);
+
+				Press("btnSetDateTime");
+				Assert.StartsWith("Current Setting: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Text("lblCurrentDateTime"));
+				Assert.InRange((double)sim.Store["ClockOffset"], -2.0, 2.0);
+
+				Until(() => sim.HbCount > 2, "a few heartbeats");
+				Assert.Contains("Are you sure you want to reboot the device?", Press("btnReboot"));
+				Assert.Contains("Rebooting 127.0.0.85", Messages);
+				Assert.Contains("Reboot succeeded", Messages);
+				Assert.True(sim.HbCount <= 1, "the reader restarted");
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void Gen2ParametersAndLinkMode()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.86");
+			try
+			{
+				string[] combos = { "cbxAlgorithm", "cbxStartQ", "cbxMinQ", "cbxMaxQ", "cbxLinkFreq", "cbxTarget", "cbxAction", "cbxTruncate", "cbxGen2Session", "cbxQTarget", "cbxSel", "cbxDR", "cbxM", "cbxTRext" };
+				int[] chosen = { 1, 3, 2, 9, 5, 4, 3, 1, 2, 1, 3, 1, 2, 1 };
+				for (int i = 0; i < combos.Length; i++)
+					Choose(combos[i], chosen[i]);
+				Press("btnSetGen2Params");
+				Assert.Equal(new byte[] { 0x8F, 0x42, 0x9D, 0xED, 0, 0, 0, 0 }, sim.Store["Gen2Parameters"].ToObject<byte[]>());
+				Assert.Equal(1, (int)sim.Store["SearchMode"]);
+				Choose("cbxLinkParameters", 1);
+				Press("btnSetLinkParameters");
+				Assert.Equal((int)RFID.Reader.SEARCH_MODE.FAST, (int)sim.Store["RFMode"]);
+
+				foreach (string combo in combos.Concat(new[] { "cbxLinkParameters" }))
+					Choose(combo, 0);
+				Select("127.0.0.86");
+				Assert.Equal(chosen, On(() => combos.Select(c => Find<ComboBox>(c).SelectedIndex).ToArray()));
+				Assert.Equal("Fast", Text("cbxLinkParameters"));
+
+				// Q target A/B is the dual search mode
+				Choose("cbxQTarget", 2);
+				Press("btnSetGen2Params");
+				Assert.Equal(0, (int)sim.Store["SearchMode"]);
+				Select("127.0.0.86");
+				Assert.Equal("A/B", Text("cbxQTarget"));
+
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void GpoOutputsReadBackWithInputs()
+		{
+			// inputs 1 and 3 are high on the reader
+			ReaderSim.Sim sim = Start("127.0.0.87", s => s.Store["GPIOs"] = 0x50);
+			try
+			{
+				string[] boxes = { "chkGPO1", "chkGPO2", "chkGPO3", "chkGPO4", "chkGPI1", "chkGPI2", "chkGPI3", "chkGPI4" };
+				Assert.Equal(new[] { false, false, false, false, true, false, true, false }, On(() => boxes.Select(b => Find<CheckBox>(b).Checked).ToArray()));
+				On(() => { Find<CheckBox>("chkGPO2").Checked = true; Find<CheckBox>("chkGPO4").Checked = true; Find<CheckBox>("chkGPI2").Checked = true; });
+				Press("btnUpdateGPOs");
+				Assert.Equal(0x5A, (int)sim.Store["GPIOs"]);
+				// read back: the outputs as set, the inputs as the reader has them
+				Assert.Equal(new[] { false, true, false, true, true, false, true, false }, On(() => boxes.Select(b => Find<CheckBox>(b).Checked).ToArray()));
+				On(() => Find<CheckBox>("chkGPO2").Checked = false);
+				Select("127.0.0.87");
+				Assert.True(On(() => Find<CheckBox>("chkGPO2").Checked));
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
+		public void ConfigurationSaveRestoreAndReset()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.88");
+			try
+			{
+				On(() => Find<CheckBox>("chkKeepIPV4Setup").Checked = false);
+				Type("txtReaderName", "Saved88");
+				Press("btnSetReaderName");
+				Assert.Contains("Are you sure you want to save the current configuration?", Press("btnSaveCurrentConfiguration"));
+				Assert.Contains("Save Current Configuration succeeded", Messages);
+				Type("txtReaderName", "Changed88");
+				Press("btnSetReaderName");
+				Assert.Contains("Are you sure you want to restore the saved configuration?", Press("btnRestoreSavedConfig"));
+				Assert.Contains("Restore Saved Configuration succeeded", Messages);
+				Until(() => On(() => Row("127.0.0.88").Text) == "Saved88", "the heartbeat tells the name");
+				Select("127.0.0.88");
+				Assert.Equal("Saved88", Text("txtReaderName"));
+
+				Assert.Contains("Are you sure you want to reset the configuration back to the default settings?", Press("btnResetToDefaultConfig"));
+				Assert.Contains("Reset To Default Configuration succeeded", Messages);
+				Until(() => On(() => Row("127.0.0.88").Text) == "SensArray-000088", "the heartbeat tells the name");
+				Select("127.0.0.88");
+				Assert.Equal("SensArray-000088", Text("txtReaderName"));
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+	}
+}
