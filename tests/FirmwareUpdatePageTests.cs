@@ -160,33 +160,7 @@ namespace Tests
 		}
 
 		/// <summary>An Intel-HEX image spanning start..end (physical addresses), as FirmwareUpdateTests builds.</summary>
-		string HexImage(string name, uint start, uint end)
-		{
-			var text = new StringBuilder();
-			foreach (uint address in new[] { start, end - 16 })
-			{
-				text.AppendLine(Record(0, 4, new[] { (byte)(address >> 24), (byte)(address >> 16) }));
-				var data = new byte[16];
-				for (int i = 0; i < 16; i++)
-					data[i] = (byte)(address + i);
-				text.AppendLine(Record((ushort)address, 0, data));
-			}
-			text.AppendLine(Record(0, 1, new byte[0]));
-			string path = Path.Combine(dir, name);
-			File.WriteAllText(path, text.ToString());
-			return path;
-		}
-
-		static string Record(ushort offset, byte type, byte[] data)
-		{
-			var bytes = new List<byte> { (byte)data.Length, (byte)(offset >> 8), (byte)offset, type };
-			bytes.AddRange(data);
-			byte sum = 0;
-			foreach (byte b in bytes)
-				sum += b;
-			bytes.Add((byte)-sum);
-			return ":" + BitConverter.ToString(bytes.ToArray()).Replace("-", "");
-		}
+		string HexImage(string name, uint start, uint end) => global::FirmwareUpdateTests.HexImage(dir, name, start, end);
 
 		[Fact]
 		public void ApplicationUpdateFromHexFileThenVerifyAndRestart()

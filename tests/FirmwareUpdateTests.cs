@@ -36,7 +36,9 @@ public class FirmwareUpdateTests : IDisposable
 	/// Writes an Intel-HEX image with one 16-byte record at start and one ending at end (physical
 	/// addresses), so the image spans exactly start..end.
 	/// </summary>
-	string HexImage(string name, uint start, uint end)
+	string HexImage(string name, uint start, uint end) => HexImage(dir, name, start, end);
+
+	internal static string HexImage(string dir, string name, uint start, uint end)
 	{
 		var text = new StringBuilder();
 		foreach (uint address in new[] { start, end - 16 })
