@@ -157,6 +157,49 @@ namespace Tests
 		private Color Lamp(int port) => On(() => Find<Label>("lblStatusAnt" + port).BackColor);
 
 		[Fact]
+		public void AntennaSequenceDwellTimeAndLamps()
+		{
+			// ports 0 and 1 (Ant 1, Ant 2) are cabled
+			ReaderSim.Sim sim = Start("127.0.0.81", s => s.Store["AntennaConnections"] = new JArray(true, true, false, false));
+			try
+			{
+				Choose("numOfAntInSeq", 2);
+				Choose("cbxSeq1", 1);
+				Choose("cbxSeq2", 2);
+				Choose("cbxSeq3", 0);
+				Type("txtAntennaDwellTime", "250");
+				Press("btnUpdateAntennaSequence");
+				Assert.Equal(new[] { 1, 2, 0 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Assert.Equal(new[] { 250, 500 }, sim.Store["ReadGapTimes"].ToObject<int[]>());
+				Assert.Equal(new[] { Color.Green, Color.Green, Color.Red, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+				// the sequenced port without an antenna is reported when reading starts; No keeps it from reading
+				Assert.Contains("The current antenna sequence includes a port without an antenna connected. Do you wish to continue reading?", Press("btnReadContinuous", "No"));
+				Assert.Equal("Read", Text("btnReadContinuous"));
+
+				Select("127.0.0.81");
+				Assert.Equal(new[] { "3", "Ant 2", "Ant 3", "Ant 1", "250" }, new[] { "numOfAntInSeq", "cbxSeq1", "cbxSeq2", "cbxSeq3", "txtAntennaDwellTime" }.Select(Text));
+				Assert.Equal(new[] { Color.Green, Color.Green, Color.Red, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+
+				// a shorter sequence: the removed ports go back to white (connected) and silver
+				Choose("numOfAntInSeq", 0);
+				Type("txtAntennaDwellTime", "49");
+				Press("btnUpdateAntennaSequence");
+				Assert.Contains("The read time must be a number >= 50 ms.", Messages);
+				Assert.Equal(new[] { 1, 2, 0 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Type("txtAntennaDwellTime", "100");
+				Press("btnUpdateAntennaSequence");
+				Assert.Equal(new[] { 1 }, sim.Store["AntennaReadSequence"].ToObject<int[]>());
+				Assert.Equal(new[] { Color.White, Color.Green, Color.Silver, Color.Silver }, Enumerable.Range(0, 4).Select(Lamp));
+				// nothing left to report when reading starts
+				Assert.False(On(() => (bool)typeof(SensArray).GetField("badAntennaSelection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)));
+			}
+			finally
+			{
+				sim.Stop();
+			}
+		}
+
+		[Fact]
 		public void InventoryFilterSetShownAndCleared()
 		{
 			ReaderSim.Sim sim = Start("127.0.0.82");

@@ -375,7 +375,7 @@ namespace Tests
 					Call(Form, "btnUpdateAntennaSequence_Click", null, EventArgs.Empty);
 				});
 				WaitFor(() => console.OnForm(() => notices.Text.Contains("Antenna Connection Changed:")), "the antenna notice");
-				Assert.Equal(new[] { Color.Green, Color.Red, Color.Green }, console.OnForm(() => new[] { Form.lblStatusAnt1.BackColor, Form.lblStatusAnt2.BackColor, Form.lblStatusAnt3.BackColor }));
+				Assert.Equal(new[] { Color.Red, Color.Green, Color.Red }, console.OnForm(() => new[] { Form.lblStatusAnt1.BackColor, Form.lblStatusAnt2.BackColor, Form.lblStatusAnt3.BackColor }));
 			}
 			finally
 			{

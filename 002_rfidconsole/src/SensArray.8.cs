@@ -853,7 +853,7 @@ namespace rfid_console
                 for (byte i = 0; i < antennaSequence.Length; i++)
                 {
                     sap.antennaSequence[i] = antennaSequence[i];
-                    cbxSeq[i].Text = GetAntennaStringFromNumber(sap.GetModuleType(), antennaSequence[i]);
+                    cbxSeq[i].SelectedIndex = antennaSequence[i];
                     cbxSeq[i].Visible = true;
                 }
 

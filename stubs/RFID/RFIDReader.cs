@@ -71,6 +71,11 @@ namespace RFID.Reader
 				JObject reply;
 				try
 				{
+					// a connection the reader closed (it restarted) is opened again
+					if (client != null && client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0)
+					{
+						DropCommandSocket();
+					}
 					if (client == null)
 					{
 						client = Open();

@@ -251,10 +251,10 @@ namespace ReaderSim
 			{
 				case "Set":
 					Store[(string)args[0]] = args[1];
-					if ((string)args[0] == "AntennaReadSequence")
+					if ((string)args[0] == "AntennaReadSequence" && !Store.ContainsKey("AntennaConnections"))
 					{
-						// the ports of the sequence are the connected ones (see GetAntennaConnections)
-						Notify(0x11, Enumerable.Range(0, 6).Select(i => (byte)(AntennaSequence().Contains((byte)i) ? 1 : 0)).ToArray());
+						// uncabled, the ports of the sequence count as the connected ones (see GetAntennaConnections): ports 1-6 are notified
+						Notify(0x11, Enumerable.Range(1, 6).Select(i => (byte)(AntennaSequence().Contains((byte)i) ? 1 : 0)).ToArray());
 					}
 					return null;
 				case "Get":
