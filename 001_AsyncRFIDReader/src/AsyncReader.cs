@@ -549,7 +549,7 @@ namespace AsyncRFIDReader
 		public void SetSjcParameters(SJC_Parameters sjcParms) => Eng(() => Put("SjcParameters", sjcParms));
 		public void GetSelectParameters() => Read(GetSelectParametersReply, "SelectParameters", new byte[2]);
 		public void SetSelectParameters(byte invMode, byte numSels) => Eng(() => Put("SelectParameters", new[] { invMode, numSels }));
-		public void SetAfecMode(byte afecMode) => Eng(() => Put("AfecMode", afecMode));
+		public void SetAfecMode(byte afecMode) => Eng(() => reader.Execute(nameof(SetAfecMode), afecMode));
 		public void GetBaudRate() => Read(GetBaudRateReply, "BaudRate", (byte)0);
 		public void SetBaudRate(byte newBaudRate) => Eng(() => Put("BaudRate", newBaudRate));
 		public void GetMemoryContents(uint startAddress, byte byteCount)

@@ -86,10 +86,12 @@ namespace ReaderSim
 					byte[] pse = Setting("PseSwitches", new JArray(0, 0, 0, 0)).ToObject<byte[]>();
 					return new JArray(Enumerable.Range(0, 4).Select(i => pse[3 - i] != 0 ? 120u + 10u * (uint)i : 0u)
 						.Concat(Enumerable.Range(0, 4).Select(i => pse[3 - i] != 0 ? 48000000u : 0u)));
+				case "SetAfecMode":
 				case "SetEpicMode":
+					// the AFEC mode is the mode the EPIC status tells
 					JObject epic = (JObject)Setting("EpicInfo", new JObject { ["customerKeyLoaded"] = false, ["customerId"] = "", ["codecId"] = "" });
 					epic["epicMode"] = args[0];
-					epic["epicEnabled"] = args[1];
+					epic["epicEnabled"] = cmd == "SetEpicMode" ? args[1] : epic["epicEnabled"] ?? false;
 					Store["EpicInfo"] = epic;
 					return null;
 				case "SetCustomerKey":
