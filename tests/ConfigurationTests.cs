@@ -384,6 +384,22 @@ namespace Tests
 				Select("127.0.0.86");
 				Assert.Equal("A/B", Text("cbxQTarget"));
 
+				// Expresso, with its parameters, on an M300 module: no heartbeat version gives one, and a version letter
+				// other than A, B or C keeps the type the reader has, so the type is set as for such a reader
+				sim.Version = "M.23.01.11.51";
+				Until(() => On(() => ((SensArrayProperties)Row("127.0.0.86").Tag).FindItem("ReaderVersion")) == sim.Version, "the new version's heartbeat");
+				AsyncRFIDReader.AsyncReader reader = On(() => Form.readerCollection[(int)typeof(SensArray).GetField("activeReaderIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)]);
+				reader.modType = RFID.Reader.MODULE_TYPE.MODULE_M300;
+				Choose("cbxLinkParameters", 2);
+				Assert.True(Find<TextBox>("txtTagPop").Enabled);
+				Type("txtTagPop", "0");
+				Assert.Contains("Invalid value for the estimated tag population." + Environment.NewLine + "Value must be positive number", Press("btnSetLinkParameters"));
+				Type("txtTagPop", "1000");
+				Type("txtAntennaDwellTime", "250");
+				Press("btnSetLinkParameters");
+				Assert.Equal(4, (int)sim.Store["RFMode"]);
+				JObject expresso = (JObject)sim.Store["ExpressoModeParameters"];
+				Assert.Equal(new[] { 1000.0, 250, 3, 1 }, new[] { "phase1Time", "antennaDwellTime", "ant", "aop" }.Select(key => (double)expresso[key]));
 			}
 			finally
 			{

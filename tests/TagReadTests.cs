@@ -155,10 +155,13 @@ namespace Tests
 				string rdr = Slot(IpA);
 				sims[0].Store["AntennaReadSequence"] = new Newtonsoft.Json.Linq.JArray(1, 2);   // the reader's sequence, changed after the console read it
 				SetUp("", "");
+				string setupTemperature = Text("lblModuleTemp");
 				Click("btnReadContinuous");
 				WaitFor("three tags on two antennas", () => TagRows(rdr).Count == 6 && TagRows(rdr).All(r => int.Parse(r[4]) > 2));
 				Assert.Equal("Stop", Text("btnReadContinuous"));
 				Assert.Equal(IpA, Text("lblContReadIP"));
+				// the reader's temperature notices (every 5 s) show on the module temperature label of the reader being read
+				WaitFor("a temperature notice shown", () => Text("lblModuleTemp") != setupTemperature && Text("lblModuleTemp") == sims[0].Temperature.ToString("0.00"));
 				Click("btnReadContinuous");
 				WaitIdle();
 

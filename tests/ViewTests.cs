@@ -251,7 +251,8 @@ namespace Tests
 		[Fact]
 		public void ConsoleSettingsAreSaved()
 		{
-			object keepalive = Setting("InventoryKeepaliveInterval"), keepIPv4 = Setting("KeepIPv4Setup"), decode = Setting("DecodeOnConsole");
+			object keepalive = Setting("InventoryKeepaliveInterval"), keepIPv4 = Setting("KeepIPv4Setup"), decode = Setting("DecodeOnConsole"), epic = Setting("EPICPowered");
+			CheckBox epicEnabled = console.OnForm(() => Ctl<CheckBox>(Form, "cbEPICEnabled"));
 			try
 			{
 				Do(() =>
@@ -259,10 +260,17 @@ namespace Tests
 					Form.nudKeepaliveInterval.Value = 2500;
 					Form.chkKeepIPV4Setup.Checked = !(bool)keepIPv4;
 					Form.chkDecodeOnConsole.Checked = !(bool)decode;
+					epicEnabled.Checked = true;
 				});
 				Assert.Equal(2500, Setting("InventoryKeepaliveInterval"));
 				Assert.Equal(!(bool)keepIPv4, Setting("KeepIPv4Setup"));
 				Assert.Equal(!(bool)decode, Setting("DecodeOnConsole"));
+				// EPIC enabled shows the EPIC decode page once, first; disabled hides it
+				Assert.Equal(new object[] { true, Form.tbEPIC }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages[0] }));
+				Do(() => epicEnabled.Checked = false);
+				Assert.Equal(new object[] { false, false }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages.Contains(Form.tbEPIC) }));
+				Do(() => epicEnabled.Checked = true);
+				Assert.Equal(new object[] { true, 1 }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages.Cast<TabPage>().Count(page => page == Form.tbEPIC) }));
 			}
 			finally
 			{
@@ -271,8 +279,23 @@ namespace Tests
 					Form.nudKeepaliveInterval.Value = (int)keepalive;
 					Form.chkKeepIPV4Setup.Checked = (bool)keepIPv4;
 					Form.chkDecodeOnConsole.Checked = (bool)decode;
+					epicEnabled.Checked = (bool)epic;
+					if (!Form.tabctlEpicMultiSelect.TabPages.Contains(Form.tbEPIC))
+						Form.tabctlEpicMultiSelect.TabPages.Insert(0, Form.tbEPIC);   // the page as the form starts
 				});
 			}
+		}
+
+		[Fact]
+		public void AboutLicenceLinkIsOpened()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "about-link"), opened = Path.Combine(dir, "opened"), link = Path.Combine(dir, "link.sh");
+			Directory.CreateDirectory(dir);
+			File.Delete(opened);
+			File.WriteAllText(link, "#!/bin/sh\ntouch '" + opened + "'\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + link).WaitForExit();
+			Do(() => Call(Form, "rtbLicenseAgreementText_LinkClicked", Form, new LinkClickedEventArgs(link)));
+			WaitFor(() => File.Exists(opened), "the link opened by the shell");
 		}
 	}
 }

@@ -803,10 +803,13 @@ namespace rfid_console
         /// </summary>
         private void cbEPICEnabled_CheckedChanged(object sender, EventArgs e)
         {
-            Properties.Settings.Default.EPICPowered = true;
+            Properties.Settings.Default.EPICPowered = cbEPICEnabled.Checked;
             Properties.Settings.Default.Save();
 
-            tabctlEpicMultiSelect.TabPages.Insert(0, tbEPIC);
+            if (!cbEPICEnabled.Checked)
+                tabctlEpicMultiSelect.TabPages.Remove(tbEPIC);
+            else if (!tabctlEpicMultiSelect.TabPages.Contains(tbEPIC))
+                tabctlEpicMultiSelect.TabPages.Insert(0, tbEPIC);
         }
 
         /// <summary>

@@ -317,6 +317,7 @@ namespace rfid_console
             // current state.
             chkDispXpc1_CheckedChanged(null, null);
             chkDecodeOnConsole.Checked = Properties.Settings.Default.DecodeOnConsole;
+            cbEPICEnabled.Checked = Properties.Settings.Default.EPICPowered;
 
             String companyString = Properties.Settings.Default.CompanyOfRelease;
 

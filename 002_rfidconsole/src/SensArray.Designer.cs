@@ -6,6 +6,8 @@ namespace rfid_console
 {
     partial class SensArray
     {
+        private CheckBox cbEPICEnabled;
+
         private void InitializeComponent()
         {
             components = new Container();
@@ -574,6 +576,7 @@ namespace rfid_console
             label164 = C<Label>("label164", "Autoconnect IP Address", 6, 63, 144, 15);
             btnChangeAutoconnAddress = C<Button>("btnChangeAutoconnAddress", "Change Autoconn Address", 262, 60, 173, 23);
             txtAutoconnectIPAddress = C<TextBox>("txtAutoconnectIPAddress", "", 156, 60, 100, 20);
+            cbEPICEnabled = C<CheckBox>("cbEPICEnabled", "EPIC Enabled", 6, 92, 90, 17);
             label162 = C<Label>("label162", "Base File Name", 8, 98, 94, 15);
             tpgSaveToFile = C<TabPage>("tpgSaveToFile", "Save To File", 0, 0, 852, 686);
             groupBox32 = C<GroupBox>("groupBox32", "Save Tag Reads To File", 6, 6, 455, 152);
@@ -1313,7 +1316,7 @@ namespace rfid_console
             groupBox21.Controls.AddRange(new Control[] { label94, cbxPortLossAntennaNumber, btnGetReturnLoss, label95, txtPortReturnLoss, btnGetProfileTime, label93, txtProfileTime });
             tpgSettings.Controls.AddRange(new Control[] { tabConsoleSetup });
             tabConsoleSetup.TabPages.AddRange(new TabPage[] { tbpGeneralSettings, tpgSaveToFile, tbpSaveToDb, tbpEPIC });
-            tbpGeneralSettings.Controls.AddRange(new Control[] { gbxInventorySetup, label164, txtAutoconnectIPAddress, btnChangeAutoconnAddress });
+            tbpGeneralSettings.Controls.AddRange(new Control[] { gbxInventorySetup, label164, txtAutoconnectIPAddress, btnChangeAutoconnAddress, cbEPICEnabled });
             gbxInventorySetup.Controls.AddRange(new Control[] { label86, txtInventoryAdminUserName });
             tpgSaveToFile.Controls.AddRange(new Control[] { groupBox32, chkClearNonCommunicatingReaders, chkShowAllAlienReaders });
             groupBox32.Controls.AddRange(new Control[] { radRecordingOff, radFirstReads, radRecordAll, chkOnlyWriteToFile, label90, txtTagSaveFolder, btnBrowseForTagSaveFolder, label162, txtTagDataFilename, btnSaveConsoleSettings, btnDefaultConsoleSettings });
@@ -1401,6 +1404,7 @@ namespace rfid_console
             btnSetCustomerKey.Click += btnUploadCustomerKeyToReader_Click;
             tabctlConfigurationPages.SelectedIndexChanged += tabctlConfigurationPages_SelectedIndexChanged;
             chkDecodeOnConsole.CheckedChanged += chkDecodeOnConsole_CheckedChanged;
+            cbEPICEnabled.CheckedChanged += cbEPICEnabled_CheckedChanged;
             btnLoadConsoleCustomerKey.Click += btnLoadConsoleCustomerKey_Click;
             btnBrowseForConsoleCustomerKey.Click += btnBrowseForConsoleCustomerKey_Click;
             btnCustomerKey.Click += btnBrowseForReaderCustomerKeyFile_Click;

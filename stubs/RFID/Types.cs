@@ -20,7 +20,7 @@ namespace RFID.Reader
 		Type_SensArraySeB31Seq, Type_SensArraySeB61Mux, Type_SensArraySeN65StateC
 	}
 
-	public enum SEARCH_MODE { FAST, SENSITIVE, EXPRESSO }
+	public enum SEARCH_MODE { FAST, SENSITIVE, EXPRESSO = 4 }   // the console takes mode 4 as Expresso
 
 	public enum RFIDMemoryBank { RESERVED, EPC, TIDTDS, USER, RSSI, SENSOR, SENSOR_CODE }
 
