@@ -408,6 +408,42 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GpsAndImuInfoAndConfiguration()
+		{
+			ReaderSim.Sim sim = Start("127.0.0.89");
+			sim.Store["GPSData"] = JObject.FromObject(new RFID.Reader.GPSData { latitude = 44.97412, longitude = -93.26011, altitude = 252.5, speed = 3.25, heading = 181.04, gpsTime = new DateTime(2026, 12, 14, 15, 4, 5, 670) });
+			sim.Store["IMUData"] = JObject.FromObject(new RFID.Reader.IMUData { accelerometerX = 0.5m, accelerometerY = -1m, gyroscopeZ = 2.25m, temperature = 31.26m });
+			rfid_console.View view = On(() => (rfid_console.View)typeof(SensArray).GetField("currentView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form));
+			try
+			{
+				// the pages of the module type that has GPS and IMU
+				On(() => view.SetModuleDependentFieldVisibility(RFID.Reader.MODULE_TYPE.MODULE_ENGINEERING_NO_REGION, "C.21.02.01.01"));
+				Press("btnGetGPSInfo");
+				Assert.Equal(new[] { "44.97412", "-93.26011", "252.5", "3.3", "181.0", "12/14/2026 3:04:05.67 PM", "44.97412" },
+					new[] { "txtLatitude", "txtLongitude", "txtAltitude", "txtSpeed", "txtHeading", "txtGPSTime", "lblGPSLatitude" }.Select(Text));
+				On(() => { Find<CheckBox>("chkLocation").Checked = true; Find<CheckBox>("chkSpeed").Checked = true; Find<NumericUpDown>("nudGPSRefreshRate").Value = 30; });
+				Press("btnSetGPSConfig");
+				Assert.Equal(new object[] { true, false, true, 30 }, new object[] { (bool)sim.Store["GPSConfig"]["location_enabled"], (bool)sim.Store["GPSConfig"]["heading_enabled"], (bool)sim.Store["GPSConfig"]["speed_enabled"], (int)sim.Store["GPSConfig"]["refresh_rate"] });
+				Assert.True(Find<Button>("btnSetGPSConfig").Enabled);   // back once the configuration was read again
+
+				Press("btnGetIMUInfo");
+				Assert.Equal(new[] { "0.50000", "-1.00000", "NA", "2.25000", "31.3" }, new[] { "txtAccelerometerX", "txtAccelerometerY", "txtAccelerometerZ", "txtGyroscopeZ", "txtThermometer" }.Select(Text));
+				sim.Store["IMUData"] = JObject.FromObject(new RFID.Reader.IMUData { readFailure = true });
+				Press("btnGetIMUInfo");
+				Assert.Equal(new[] { "--", "--" }, new[] { "txtAccelerometerX", "txtThermometer" }.Select(Text));
+				Assert.Contains("IMU sensor failure. Chip is probably not populated.", Messages);
+				On(() => { Find<CheckBox>("chkGyroscope").Checked = true; Find<NumericUpDown>("nudImuRefreshRate").Value = 50; });
+				Press("btnSetIMUConfig");
+				Assert.Equal(new object[] { true, false, 50 }, new object[] { (bool)sim.Store["IMUConfig"]["gyroscopeEnabled"], (bool)sim.Store["IMUConfig"]["magnetometerEnabled"], (int)sim.Store["IMUConfig"]["refreshRate"] });
+			}
+			finally
+			{
+				On(() => view.SetModuleDependentFieldVisibility(RFID.Reader.MODULE_TYPE.Type_SensArraySeB61Mux, "B.23.01.11.51"));
+				sim.Stop();
+			}
+		}
+
+		[Fact]
 		public void GpoOutputsReadBackWithInputs()
 		{
 			// inputs 1 and 3 are high on the reader
