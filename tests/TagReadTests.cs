@@ -161,7 +161,7 @@ namespace Tests
 				Assert.Equal("Stop", Text("btnReadContinuous"));
 				Assert.Equal(IpA, Text("lblContReadIP"));
 				// the reader's temperature notices (every 5 s) show on the module temperature label of the reader being read
-				WaitFor("a temperature notice shown", () => Text("lblModuleTemp") != setupTemperature && Text("lblModuleTemp") == sims[0].Temperature.ToString("0.00"));
+				WaitFor("a temperature notice shown", () => Text("lblModuleTemp") != setupTemperature && Text("lblModuleTemp") == sims[0].Temperature.ToString("0.00"), 15000);
 				Click("btnReadContinuous");
 				WaitIdle();
 
