@@ -261,9 +261,12 @@ namespace Tests
 				Assert.Equal(new[] { "On", "Turn Locator Off" }, new[] { "txtLocatorSignalStatus", "btnToggleLocatorSignal" }.Select(Text));
 				Assert.True((bool)sim.Store["LocatorSignalState"]);
 
-				foreach (string box in new[] { "txtIPv4Address", "txtNetmask", "txtGateway", "txtDNSServer", "txtHBIP", "txtHBPortNumber", "txtHBInterval", "txtHeartbeatCount", "txtLocatorSignalStatus" })
+				sim.Store["SntpSettings"] = JObject.FromObject(new { sntpEnabled = true, sntpServer = "127.0.0.123" });   // as set on the reader before
+				foreach (string box in new[] { "txtIPv4Address", "txtNetmask", "txtGateway", "txtDNSServer", "txtHBIP", "txtHBPortNumber", "txtHBInterval", "txtHeartbeatCount", "txtLocatorSignalStatus", "txtSntpServer" })
 					Type(box, "");
+				On(() => Find<RadioButton>("radAutomaticIP").Checked = true);
 				Select("127.0.0.83");
+				Assert.Equal(new object[] { true, "127.0.0.123" }, On(() => new object[] { Find<CheckBox>("chkSntpEnabled").Checked, Find<TextBox>("txtSntpServer").Text }));
 				Assert.Equal(new[] { "127.0.0.83", "255.255.0.0", "127.0.0.254", "127.0.0.53", "5000", "127.0.0.1", "3988", "2", "7", "On" },
 					new[] { "txtIPv4Address", "txtNetmask", "txtGateway", "txtDNSServer", "txtSensorPort", "txtHBIP", "txtHBPortNumber", "txtHBInterval", "txtHeartbeatCount", "txtLocatorSignalStatus" }.Select(Text));
 				Assert.True(On(() => Find<RadioButton>("radStaticIP").Checked));

@@ -361,6 +361,9 @@ namespace rfid_console
             // Get Heartbeat
             reader.GetHeartbeatSettings();
 
+            // Get SNTP, so the group never shows the previous reader's settings
+            reader.GetSntpSettings();
+
             // Grab the local IP address
             this.Invoke(new MethodInvoker(() =>
             {
@@ -793,9 +796,9 @@ namespace rfid_console
                     txtDNSServer.Text = string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
 
                     if (ipv4Settings.usingDHCP)
-                        radAutomaticIP.Select();
+                        radAutomaticIP.Checked = true;
                     else
-                        radStaticIP.Select();
+                        radStaticIP.Checked = true;
 
                     txtSensorPort.Text = ipv4Settings.sensorPort.ToString();
 

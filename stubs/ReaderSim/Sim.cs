@@ -111,7 +111,7 @@ namespace ReaderSim
 			Store["HeartbeatSettings"] = JObject.FromObject(new { ipAddress = hbHost, portNumber = hbPort, interval = 1, hbCount = -1 });
 			Store["SntpSettings"] = JObject.FromObject(new { sntpEnabled = false, sntpServer = "" });
 			Store["ReaderConfig"] = JObject.FromObject(new { numberOfAntennas = 4, numberOfEthernetPorts = 1, numberOfGPIs = 4, numberOfGPOs = 4, hasDCInput = true });
-			Store["ReadGapTimes"] = new JArray(0, 0);
+			Store["ReadGapTimes"] = new JArray(100, 500);
 			Store["RegionSetting"] = 0;
 			Store["FrequencyHopTime"] = 200;
 			Store["TemperatureNotificationSettings"] = JObject.FromObject(new { notificationInterval = 5, alertInterval = 60, warningThreshold = 70.0, alertThreshold = 80.0 });
