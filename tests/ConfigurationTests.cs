@@ -411,7 +411,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void GpsAndImuInfoAndConfiguration()
+		public void GpsImuAndWiFiOfTheEngineeringModule()
 		{
 			ReaderSim.Sim sim = Start("127.0.0.89");
 			sim.Store["GPSData"] = JObject.FromObject(new RFID.Reader.GPSData { latitude = 44.97412, longitude = -93.26011, altitude = 252.5, speed = 3.25, heading = 181.04, gpsTime = new DateTime(2026, 12, 14, 15, 4, 5, 670) });
@@ -438,6 +438,27 @@ namespace Tests
 				On(() => { Find<CheckBox>("chkGyroscope").Checked = true; Find<NumericUpDown>("nudImuRefreshRate").Value = 50; });
 				Press("btnSetIMUConfig");
 				Assert.Equal(new object[] { true, false, 50 }, new object[] { (bool)sim.Store["IMUConfig"]["gyroscopeEnabled"], (bool)sim.Store["IMUConfig"]["magnetometerEnabled"], (int)sim.Store["IMUConfig"]["refreshRate"] });
+
+				// Wi-Fi (this module type's network page): join, the length and pairing checks, a refused passphrase, clear
+				Type("txtSSID", "Dock-AP");
+				Type("txtPassword", "dock-pass-1");
+				Press("btnConnectWiFi");
+				Assert.Contains("Set Wi Fi Configuration succeeded", Messages);
+				Assert.Equal("Dock-AP", (string)sim.Store["WiFiNetwork"]);
+				Type("txtSSID", new string('s', 64));
+				Press("btnConnectWiFi");
+				Assert.Contains("The access point name cannot be longer than 63 characters.", Messages);
+				Type("txtSSID", "");
+				Press("btnConnectWiFi");
+				Assert.Contains("The access point cannot be empty when a password is entered.", Messages);
+				Type("txtSSID", "Dock-AP");
+				Type("txtPassword", "short");
+				Press("btnConnectWiFi");
+				Assert.Contains("Make sure your SSID and Password are correct, then retry.", Messages);
+				Type("txtSSID", "");
+				Type("txtPassword", "");
+				Press("btnConnectWiFi");
+				Assert.Equal("", (string)sim.Store["WiFiNetwork"]);
 			}
 			finally
 			{

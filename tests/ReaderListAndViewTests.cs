@@ -376,6 +376,13 @@ namespace Tests
 				});
 				WaitFor(() => console.OnForm(() => notices.Text.Contains("Antenna Connection Changed:")), "the antenna notice");
 				Assert.Equal(new[] { Color.Red, Color.Green, Color.Red }, console.OnForm(() => new[] { Form.lblStatusAnt1.BackColor, Form.lblStatusAnt2.BackColor, Form.lblStatusAnt3.BackColor }));
+
+				// the reader restarts with its notice counter from the start: its notices are still shown
+				WaitFor(Idle, "the antenna sequence");
+				sim.Stop();
+				Do(() => notices.Clear());
+				sim = StartSim("127.0.0.57", "Notify57");
+				WaitFor(() => console.OnForm(() => notices.Text.Contains("System Booted")), "the restarted reader's boot notice");
 			}
 			finally
 			{

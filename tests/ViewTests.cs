@@ -260,17 +260,15 @@ namespace Tests
 					Form.nudKeepaliveInterval.Value = 2500;
 					Form.chkKeepIPV4Setup.Checked = !(bool)keepIPv4;
 					Form.chkDecodeOnConsole.Checked = !(bool)decode;
-					epicEnabled.Checked = true;
 				});
 				Assert.Equal(2500, Setting("InventoryKeepaliveInterval"));
 				Assert.Equal(!(bool)keepIPv4, Setting("KeepIPv4Setup"));
 				Assert.Equal(!(bool)decode, Setting("DecodeOnConsole"));
-				// EPIC enabled shows the EPIC decode page once, first; disabled hides it
-				Assert.Equal(new object[] { true, Form.tbEPIC }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages[0] }));
+				// EPIC disabled hides the EPIC decode page; enabled shows it once, first
 				Do(() => epicEnabled.Checked = false);
 				Assert.Equal(new object[] { false, false }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages.Contains(Form.tbEPIC) }));
 				Do(() => epicEnabled.Checked = true);
-				Assert.Equal(new object[] { true, 1 }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages.Cast<TabPage>().Count(page => page == Form.tbEPIC) }));
+				Assert.Equal(new object[] { true, Form.tbEPIC, 1 }, console.OnForm(() => new object[] { Setting("EPICPowered"), Form.tabctlEpicMultiSelect.TabPages[0], Form.tabctlEpicMultiSelect.TabPages.Cast<TabPage>().Count(page => page == Form.tbEPIC) }));
 			}
 			finally
 			{
@@ -280,8 +278,6 @@ namespace Tests
 					Form.chkKeepIPV4Setup.Checked = (bool)keepIPv4;
 					Form.chkDecodeOnConsole.Checked = (bool)decode;
 					epicEnabled.Checked = (bool)epic;
-					if (!Form.tabctlEpicMultiSelect.TabPages.Contains(Form.tbEPIC))
-						Form.tabctlEpicMultiSelect.TabPages.Insert(0, Form.tbEPIC);   // the page as the form starts
 				});
 			}
 		}

@@ -10,6 +10,13 @@ namespace rfid_console
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // An exception that a handler leaves gets the .NET Framework's dialog (continue or quit);
+            // Mono would end the program instead.
+            Application.ThreadException += (sender, e) =>
+            {
+                if (new ThreadExceptionDialog(e.Exception).ShowDialog() == DialogResult.Abort)
+                    Application.Exit();
+            };
             Application.Run(new SensArray());
         }
     }

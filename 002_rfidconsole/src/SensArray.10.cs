@@ -763,8 +763,9 @@ namespace rfid_console
                             // reader is shown, so repeated or older notices are dropped. An
                             // unknown reader starts from -1, so any counter from 0 to int.MaxValue
                             // passes. A counter of 0x80000000 or above turns negative under the
-                            // cast and never passes.
-                            if ((int)counter > lastReceivedSequenceNumber)
+                            // cast and never passes. System Booted always passes: a rebooted reader
+                            // counts from the start again.
+                            if ((int)counter > lastReceivedSequenceNumber || message[18] == 0x01)
                             {
                                 lastReceivedSequenceNumber = (int)counter;
                                 if (notificationReader != null)

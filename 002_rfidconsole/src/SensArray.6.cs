@@ -318,6 +318,7 @@ namespace rfid_console
             chkDispXpc1_CheckedChanged(null, null);
             chkDecodeOnConsole.Checked = Properties.Settings.Default.DecodeOnConsole;
             cbEPICEnabled.Checked = Properties.Settings.Default.EPICPowered;
+            cbEPICEnabled_CheckedChanged(null, null);
 
             String companyString = Properties.Settings.Default.CompanyOfRelease;
 

@@ -576,7 +576,6 @@ namespace rfid_console
             label164 = C<Label>("label164", "Autoconnect IP Address", 6, 63, 144, 15);
             btnChangeAutoconnAddress = C<Button>("btnChangeAutoconnAddress", "Change Autoconn Address", 262, 60, 173, 23);
             txtAutoconnectIPAddress = C<TextBox>("txtAutoconnectIPAddress", "", 156, 60, 100, 20);
-            cbEPICEnabled = C<CheckBox>("cbEPICEnabled", "EPIC Enabled", 6, 92, 90, 17);
             label162 = C<Label>("label162", "Base File Name", 8, 98, 94, 15);
             tpgSaveToFile = C<TabPage>("tpgSaveToFile", "Save To File", 0, 0, 852, 686);
             groupBox32 = C<GroupBox>("groupBox32", "Save Tag Reads To File", 6, 6, 455, 152);
@@ -594,6 +593,7 @@ namespace rfid_console
             chkOnlyWriteToFile = C<CheckBox>("chkOnlyWriteToFile", "Only Write To File", 8, 43, 145, 17);
             chkShowAllAlienReaders = C<CheckBox>("chkShowAllAlienReaders", "Show All Alien Readers", 6, 187, 171, 17);
             chkClearNonCommunicatingReaders = C<CheckBox>("chkClearNonCommunicatingReaders", "Clear Non Communicating Readers", 6, 164, 229, 17);
+            cbEPICEnabled = C<CheckBox>("cbEPICEnabled", "EPIC Enabled", 6, 210, 90, 17);
             tbpSaveToDb = C<TabPage>("tbpSaveToDb", "Save To Database", 0, 0, 852, 686);
             groupBox12 = C<GroupBox>("groupBox12", "Database Writes", 372, 212, 161, 68);
             radDbWritesDisabled = C<RadioButton>("radDbWritesDisabled", "Db Writes Disabled", 8, 43, 145, 17);
@@ -1316,9 +1316,9 @@ namespace rfid_console
             groupBox21.Controls.AddRange(new Control[] { label94, cbxPortLossAntennaNumber, btnGetReturnLoss, label95, txtPortReturnLoss, btnGetProfileTime, label93, txtProfileTime });
             tpgSettings.Controls.AddRange(new Control[] { tabConsoleSetup });
             tabConsoleSetup.TabPages.AddRange(new TabPage[] { tbpGeneralSettings, tpgSaveToFile, tbpSaveToDb, tbpEPIC });
-            tbpGeneralSettings.Controls.AddRange(new Control[] { gbxInventorySetup, label164, txtAutoconnectIPAddress, btnChangeAutoconnAddress, cbEPICEnabled });
+            tbpGeneralSettings.Controls.AddRange(new Control[] { gbxInventorySetup, label164, txtAutoconnectIPAddress, btnChangeAutoconnAddress });
             gbxInventorySetup.Controls.AddRange(new Control[] { label86, txtInventoryAdminUserName });
-            tpgSaveToFile.Controls.AddRange(new Control[] { groupBox32, chkClearNonCommunicatingReaders, chkShowAllAlienReaders });
+            tpgSaveToFile.Controls.AddRange(new Control[] { groupBox32, chkClearNonCommunicatingReaders, chkShowAllAlienReaders, cbEPICEnabled });
             groupBox32.Controls.AddRange(new Control[] { radRecordingOff, radFirstReads, radRecordAll, chkOnlyWriteToFile, label90, txtTagSaveFolder, btnBrowseForTagSaveFolder, label162, txtTagDataFilename, btnSaveConsoleSettings, btnDefaultConsoleSettings });
             tbpSaveToDb.Controls.AddRange(new Control[] { tabDsnSelection, label125, lstTables, tableLayoutPanel1, groupBox12, btnTestDbConnection, btnSaveDbSetup });
             tabDsnSelection.TabPages.AddRange(new TabPage[] { tpgUserDSNs, tpgSystemDSNs });

@@ -40,7 +40,7 @@ namespace rfid_console.Properties
         public int EPICFormat { get { return (int)this["EPICFormat"]; } set { this["EPICFormat"] = value; } }
         [UserScopedSetting, DefaultSettingValue("")]
         public string EPICPassword { get { return (string)this["EPICPassword"]; } set { this["EPICPassword"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
+        [UserScopedSetting, DefaultSettingValue("True")]
         public bool EPICPowered { get { return (bool)this["EPICPowered"]; } set { this["EPICPowered"] = value; } }
         [UserScopedSetting, DefaultSettingValue("")]
         public string EngPassword { get { return (string)this["EngPassword"]; } set { this["EngPassword"] = value; } }
