@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using AsyncRFIDReader;
 using Newtonsoft.Json.Linq;
@@ -292,7 +290,7 @@ namespace Tests
 				((JObject)sim.Store["PowerSettings"])["writePower"][1] = 20.0;
 				sim.Start();
 				ListViewItem row = null;
-				Until(() => (row = console.OnForm(() => form.lstSensors.Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == "127.0.0." + x))) != null, "the reader to be listed");
+				FormDriver.Until(() => (row = console.OnForm(() => form.lstSensors.Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == "127.0.0." + x))) != null, 10, "the reader to be listed");
 				Set(() =>
 				{
 					foreach (ListViewItem item in form.lstSensors.Items)
@@ -301,7 +299,7 @@ namespace Tests
 			}
 
 			/// <summary>A control by its field name (pages that the view removed are not under the form).</summary>
-			public T Get<T>(string name) where T : Component => (T)typeof(SensArray).GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console.Form);
+			public T Get<T>(string name) where T : Component => ReaderListAndViewTests.Ctl<T>(console.Form, name);
 
 			public void Set(Action work) => console.OnForm<object>(() => { work(); return null; });
 
@@ -328,7 +326,7 @@ namespace Tests
 			public void Inventory()
 			{
 				Set(() => Get<Button>("btnInventoryTags").PerformClick());
-				Until(() => console.OnForm(() => Get<Button>("btnInventoryTags").Enabled), "the inventory to end");
+				FormDriver.Until(() => console.OnForm(() => Get<Button>("btnInventoryTags").Enabled), 10, "the inventory to end");
 				Settle();
 			}
 
@@ -342,7 +340,7 @@ namespace Tests
 			/// <summary>Waits until the reader has no command queued or running.</summary>
 			public void Settle()
 			{
-				Until(() => !console.Form.readerCollection.First(r => r.MACAddress == mac).IsBusy(), "the reader's commands to end");
+				FormDriver.Until(() => !console.Form.readerCollection.First(r => r.MACAddress == mac).IsBusy(), 10, "the reader's commands to end");
 			}
 
 			/// <summary>Kills the shown tag, typing the password into the console's prompt.</summary>
@@ -374,9 +372,9 @@ namespace Tests
 					Set(before);
 				console.Form.BeginInvoke(work);
 				T dialog = null;
-				Until(() => (dialog = console.OnForm(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f != console.Form && f.Visible))) != null, "the dialog to open");
+				FormDriver.Until(() => (dialog = console.OnForm(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f != console.Form && f.Visible))) != null, 10, "the dialog to open");
 				Set(() => answer(dialog));
-				Until(() => console.OnForm(() => !dialog.Visible), "the dialog to close");
+				FormDriver.Until(() => console.OnForm(() => !dialog.Visible), 10, "the dialog to close");
 			}
 
 			/// <summary>The Production view, opened as its menu handler does once the password is accepted.</summary>
@@ -385,7 +383,6 @@ namespace Tests
 			private class ViewSwitch : IDisposable
 			{
 				private readonly Station station;
-				private static readonly FieldInfo currentView = typeof(SensArray).GetField("currentView", BindingFlags.NonPublic | BindingFlags.Instance);
 
 				public ViewSwitch(Station station)
 				{
@@ -393,27 +390,9 @@ namespace Tests
 					Open(new ProductionView(station.console.Form));
 				}
 
-				private void Open(rfid_console.View view)
-				{
-					station.Set(() =>
-					{
-						((rfid_console.View)currentView.GetValue(station.console.Form)).Close();
-						currentView.SetValue(station.console.Form, view);
-						view.Open(true);
-					});
-				}
+				private void Open(rfid_console.View view) => new FormDriver(station.console).OpenView(form => view);
 
 				public void Dispose() => Open(new StandardView(station.console.Form));
-			}
-
-			private static void Until(Func<bool> done, string what)
-			{
-				Stopwatch clock = Stopwatch.StartNew();
-				while (!done())
-				{
-					Assert.True(clock.ElapsedMilliseconds < 10000, "timed out waiting for " + what);
-					Thread.Sleep(50);
-				}
 			}
 
 			public void Dispose()

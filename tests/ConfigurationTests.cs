@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using rfid_console;
@@ -13,82 +11,45 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The reader configuration pages of the console, each driven on the selected reader (a ReaderSim
-	/// on 127.0.0.8x): the value set is sent, and reading the reader's setup again shows it.
+	/// Drives the configuration pages of the shared console form on the selected reader: selects it as a
+	/// click on its row does, presses buttons as a user would and answers their message boxes.
 	/// </summary>
-	[Collection("Console form")]
-	public class ConfigurationTests
+	public abstract class ConsolePageTests
 	{
-		private readonly ConsoleFormFixture console;
+		protected readonly ConsoleFormFixture console;
 
-		public ConfigurationTests(ConsoleFormFixture console)
+		protected ConsolePageTests(ConsoleFormFixture console)
 		{
 			this.console = console;
 		}
 
-		private SensArray Form => console.Form;
+		protected SensArray Form => console.Form;
 
-		/// <summary>Starts a reader on ip, waits for its row and selects it as a left click on the row does.</summary>
-		private ReaderSim.Sim Start(string ip, Action<ReaderSim.Sim> setup = null)
-		{
-			ReaderSim.Sim sim = new ReaderSim.Sim(new Dictionary<string, string> { { "ip", ip }, { "mac", "00:1A:2B:00:00:" + ip.Split('.')[3] } });
-			setup?.Invoke(sim);
-			sim.Start();
-			Until(() => On(() => Row(ip) != null), "the reader is listed");
-			Select(ip);
-			return sim;
-		}
-
-		private ListViewItem Row(string ip)
-		{
-			return Form.lstSensors.Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == ip);
-		}
+		protected ListViewItem Row(string ip) => ReaderListAndViewTests.Row(Form, ip);
 
 		/// <summary>Reads the reader's setup again, as a click on its row does.</summary>
-		private void Select(string ip)
+		protected void Select(string ip)
 		{
-			On(() =>
-			{
-				Rectangle row = Form.lstSensors.GetItemRect(Row(ip).Index);
-				Form.lstSensors.SelectedItems.Clear();
-				Row(ip).Selected = true;
-				Handler("listSensors_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, row.X + 5, row.Y + row.Height / 2, 0));
-				return 0;
-			});
+			On(() => ReaderListAndViewTests.ClickRow(Form, ip));
 			Idle();
 		}
 
-		private void Handler(string name, EventArgs e)
-		{
-			typeof(SensArray).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(Form, new object[] { Form.lstSensors, e });
-		}
+		protected T On<T>(Func<T> work) => console.OnForm(work);
 
-		private T On<T>(Func<T> work) => console.OnForm(work);
-
-		private void On(Action work) => console.OnForm(() => { work(); return 0; });
-
-		private static void Until(Func<bool> done, string what, int ms = 8000)
-		{
-			Stopwatch clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				Assert.True(clock.ElapsedMilliseconds < ms, "timed out waiting until " + what);
-				Thread.Sleep(50);
-			}
-		}
+		protected void On(Action work) => console.OnForm(() => { work(); return 0; });
 
 		/// <summary>Waits until the active reader has run every queued command (its replies are shown synchronously).</summary>
-		private void Idle()
+		protected void Idle()
 		{
 			FieldInfo index = typeof(SensArray).GetField("activeReaderIndex", BindingFlags.NonPublic | BindingFlags.Instance);
-			Until(() => On(() => !Form.readerCollection[(int)index.GetValue(Form)].IsBusy()), "the reader is idle");
+			FormDriver.Until(() => On(() => !Form.readerCollection[(int)index.GetValue(Form)].IsBusy()), 8, "the reader is idle");
 			On(() => 0);
 		}
 
-		private T Find<T>(string name) where T : Control => On(() => (T)Form.Controls.Find(name, true).Single());
+		protected T Find<T>(string name) where T : Control => On(() => (T)Form.Controls.Find(name, true).Single());
 
 		/// <summary>Shows the pages that hold the button, clicks it, answers OK to any question it asks and waits for the replies.</summary>
-		private List<string> Press(string button, string answer = "OK")
+		protected List<string> Press(string button, string answer = "OK")
 		{
 			List<string> asked = new List<string>();
 			On(() =>
@@ -117,13 +78,36 @@ namespace Tests
 			return asked;
 		}
 
-		private string Messages => On(() => Form.messageResult.Text);
+		protected string Messages => On(() => Form.messageResult.Text);
 
-		private void Type(string box, string text) => On(() => Form.Controls.Find(box, true).Single().Text = text);
+		protected void Type(string box, string text) => On(() => Form.Controls.Find(box, true).Single().Text = text);
 
-		private void Choose(string combo, int index) => On(() => ((ComboBox)Form.Controls.Find(combo, true).Single()).SelectedIndex = index);
+		protected void Choose(string combo, int index) => On(() => ((ComboBox)Form.Controls.Find(combo, true).Single()).SelectedIndex = index);
 
-		private string Text(string name) => On(() => Form.Controls.Find(name, true).Single().Text);
+		protected string Text(string name) => On(() => Form.Controls.Find(name, true).Single().Text);
+	}
+
+	/// <summary>
+	/// The reader configuration pages of the console, each driven on the selected reader (a ReaderSim
+	/// on 127.0.0.8x): the value set is sent, and reading the reader's setup again shows it.
+	/// </summary>
+	[Collection("Console form")]
+	public class ConfigurationTests : ConsolePageTests
+	{
+		public ConfigurationTests(ConsoleFormFixture console) : base(console)
+		{
+		}
+
+		/// <summary>Starts a reader on ip, waits for its row and selects it as a left click on the row does.</summary>
+		private ReaderSim.Sim Start(string ip, Action<ReaderSim.Sim> setup = null)
+		{
+			ReaderSim.Sim sim = new ReaderSim.Sim(new Dictionary<string, string> { { "ip", ip }, { "mac", "00:1A:2B:00:00:" + ip.Split('.')[3] } });
+			setup?.Invoke(sim);
+			sim.Start();
+			FormDriver.Until(() => On(() => Row(ip) != null), 8, "the reader is listed");
+			Select(ip);
+			return sim;
+		}
 
 		[Fact]
 		public void RfPowerPerAntennaAndModuleTemperature()
@@ -327,7 +311,7 @@ namespace Tests
 				Choose("cbxReaderType", 3);
 				Press("btnSetReaderType");
 				Assert.Equal("SO21330", (string)sim.Store["ReaderType"]);
-				Until(() => On(() => Row("127.0.0.85").Text) == "Dock 85" && On(() => ((SensArrayProperties)Row("127.0.0.85").Tag).GetModelName()) == "SO21330", "the heartbeat tells the new name and type");
+				FormDriver.Until(() => On(() => Row("127.0.0.85").Text) == "Dock 85" && On(() => ((SensArrayProperties)Row("127.0.0.85").Tag).GetModelName()) == "SO21330", 8, "the heartbeat tells the new name and type");
 				Select("127.0.0.85");
 				Assert.Equal(new[] { "Dock 85", "SO21330" }, new[] { "txtReaderName", "lblModel" }.Select(Text));
 
@@ -345,7 +329,7 @@ namespace Tests
 				Assert.StartsWith("Current Setting: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Text("lblCurrentDateTime"));
 				Assert.InRange((double)sim.Store["ClockOffset"], -2.0, 2.0);
 
-				Until(() => sim.HbCount > 2, "a few heartbeats");
+				FormDriver.Until(() => sim.HbCount > 2, 8, "a few heartbeats");
 				Assert.Contains("Are you sure you want to reboot the device?", Press("btnReboot"));
 				Assert.Contains("Rebooting 127.0.0.85", Messages);
 				Assert.Contains("Reboot succeeded", Messages);
@@ -390,7 +374,7 @@ namespace Tests
 				// Expresso, with its parameters, on an M300 module: no heartbeat version gives one, and a version letter
 				// other than A, B or C keeps the type the reader has, so the type is set as for such a reader
 				sim.Version = "M.23.01.11.51";
-				Until(() => On(() => ((SensArrayProperties)Row("127.0.0.86").Tag).FindItem("ReaderVersion")) == sim.Version, "the new version's heartbeat");
+				FormDriver.Until(() => On(() => ((SensArrayProperties)Row("127.0.0.86").Tag).FindItem("ReaderVersion")) == sim.Version, 8, "the new version's heartbeat");
 				AsyncRFIDReader.AsyncReader reader = On(() => Form.readerCollection[(int)typeof(SensArray).GetField("activeReaderIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)]);
 				reader.modType = RFID.Reader.MODULE_TYPE.MODULE_M300;
 				Choose("cbxLinkParameters", 2);
@@ -506,13 +490,13 @@ namespace Tests
 				Press("btnSetReaderName");
 				Assert.Contains("Are you sure you want to restore the saved configuration?", Press("btnRestoreSavedConfig"));
 				Assert.Contains("Restore Saved Configuration succeeded", Messages);
-				Until(() => On(() => Row("127.0.0.88").Text) == "Saved88", "the heartbeat tells the name");
+				FormDriver.Until(() => On(() => Row("127.0.0.88").Text) == "Saved88", 8, "the heartbeat tells the name");
 				Select("127.0.0.88");
 				Assert.Equal("Saved88", Text("txtReaderName"));
 
 				Assert.Contains("Are you sure you want to reset the configuration back to the default settings?", Press("btnResetToDefaultConfig"));
 				Assert.Contains("Reset To Default Configuration succeeded", Messages);
-				Until(() => On(() => Row("127.0.0.88").Text) == "SensArray-000088", "the heartbeat tells the name");
+				FormDriver.Until(() => On(() => Row("127.0.0.88").Text) == "SensArray-000088", 8, "the heartbeat tells the name");
 				Select("127.0.0.88");
 				Assert.Equal("SensArray-000088", Text("txtReaderName"));
 			}

@@ -30,15 +30,13 @@ namespace Tests
 
 		public void OnForm(Action work) => console.OnForm<object>(() => { work(); return null; });
 
-		static MethodInfo Handler(string name) => typeof(SensArray).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-
 		/// <summary>Runs a wired handler (a click) on the form's thread and waits for it.</summary>
-		public void Call(string handler) => OnForm(() => { Handler(handler).Invoke(Form, new object[] { Form, EventArgs.Empty }); });
+		public void Call(string handler) => OnForm(() => { ReaderListAndViewTests.Call(Form, handler, Form, EventArgs.Empty); });
 
 		/// <summary>Starts a handler that will show a modal box; answer it with Answer.</summary>
-		public void Start(string handler) => Form.BeginInvoke((MethodInvoker)(() => Handler(handler).Invoke(Form, new object[] { Form, EventArgs.Empty })));
+		public void Start(string handler) => Form.BeginInvoke((MethodInvoker)(() => ReaderListAndViewTests.Call(Form, handler, Form, EventArgs.Empty)));
 
-		public T Field<T>(string name) => (T)typeof(SensArray).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);
+		public T Field<T>(string name) => ReaderListAndViewTests.Ctl<T>(Form, name);
 
 		/// <summary>Waits for the next message box, presses button on it and gives its text.</summary>
 		public string Answer(string button, int seconds = 10)
@@ -95,13 +93,7 @@ namespace Tests
 		public void SelectReader(string ip)
 		{
 			Until(() => OnForm(() => Form.lstSensors.Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == ip)), 10, "reader " + ip + " listed");
-			OnForm(() =>
-			{
-				ListViewItem item = Form.lstSensors.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == ip);
-				item.Selected = true;                               // the click selects the row before MouseClick
-				System.Drawing.Rectangle rect = Form.lstSensors.GetItemRect(item.Index);
-				Handler("listSensors_MouseClick").Invoke(Form, new object[] { Form.lstSensors, new MouseEventArgs(MouseButtons.Left, 1, rect.X + 2, rect.Y + 2, 0) });
-			});
+			OnForm(() => ReaderListAndViewTests.ClickRow(Form, ip));
 			Thread.Sleep(300);
 			Until(() => !Busy(), 10, "setup reads");
 		}

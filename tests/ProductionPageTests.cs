@@ -17,16 +17,14 @@ namespace Tests
 	/// passed, the value set is sent, and reading the reader's setup again shows it.
 	/// </summary>
 	[Collection("Console form")]
-	public class ProductionPageTests
+	public class ProductionPageTests : ConsolePageTests
 	{
 		private readonly FormDriver ui;
 
-		public ProductionPageTests(ConsoleFormFixture console)
+		public ProductionPageTests(ConsoleFormFixture console) : base(console)
 		{
 			ui = new FormDriver(console);
 		}
-
-		private SensArray Form => ui.Form;
 
 		/// <summary>Starts a reader on ip, opens the Production view and selects the reader.</summary>
 		private ReaderSim.Sim Start(string ip, Action<ReaderSim.Sim> setup = null, string version = "B.23.01.11.51")
@@ -45,48 +43,9 @@ namespace Tests
 			sim.Stop();
 		}
 
-		private T Find<T>(string name) where T : Control => ui.OnForm(() => (T)Form.Controls.Find(name, true).Single());
-
-		private string Text(string name) => Find<Control>(name).Text;
-
-		private void Type(string box, string text) => ui.OnForm(() => { Find<Control>(box).Text = text; });
-
 		private void Check(string box, bool on) => ui.OnForm(() => { Find<CheckBox>(box).Checked = on; });
 
 		private bool[] Checked(params string[] boxes) => ui.OnForm(() => boxes.Select(b => Find<CheckBox>(b).Checked).ToArray());
-
-		private string Messages => ui.OnForm(() => Form.messageResult.Text);
-
-		/// <summary>Shows the pages that hold the button, clicks it, answers OK to any message box and waits for the replies; gives the boxes' texts.</summary>
-		private List<string> Press(string button)
-		{
-			List<string> asked = new List<string>();
-			ui.OnForm(() =>
-			{
-				Timer answering = new Timer { Interval = 100 };
-				answering.Tick += (s, e) =>
-				{
-					foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-					{
-						asked.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-						box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
-					}
-				};
-				answering.Start();
-				Button pressed = Find<Button>(button);
-				for (Control c = pressed; c.Parent != null; c = c.Parent)
-				{
-					if (c is TabPage page && c.Parent is TabControl tabs)
-						tabs.SelectedTab = page;
-				}
-				Assert.True(pressed.Visible && pressed.Enabled, button + " can be clicked");
-				pressed.PerformClick();
-				answering.Dispose();
-			});
-			FormDriver.Until(() => !ui.Busy(), 10, "the replies");
-			ui.OnForm(() => 0);
-			return asked;
-		}
 
 		[Fact]
 		public void ModuleTemperatureReturnLossAndProfileTime()

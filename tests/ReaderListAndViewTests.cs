@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -30,15 +29,7 @@ namespace Tests
 			return sim;
 		}
 
-		internal static void WaitFor(Func<bool> done, string what, int ms = 8000)
-		{
-			Stopwatch clock = Stopwatch.StartNew();
-			while (!done())
-			{
-				Assert.True(clock.ElapsedMilliseconds < ms, "timed out waiting for " + what);
-				Thread.Sleep(100);
-			}
-		}
+		internal static void WaitFor(Func<bool> done, string what) => FormDriver.Until(done, 8, what);
 
 		internal static ListViewItem Row(SensArray form, string ip)
 		{

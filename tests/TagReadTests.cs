@@ -27,21 +27,13 @@ namespace Tests
 			this.console = console;
 		}
 
-		T C<T>(string name) => (T)typeof(SensArray).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(console.Form);
+		T C<T>(string name) => ReaderListAndViewTests.Ctl<T>(console.Form, name);
 
 		void On(Action work) => console.OnForm<object>(() => { work(); return null; });
 
 		string Text(string name) => console.OnForm(() => C<Control>(name).Text);
 
-		void WaitFor(string what, Func<bool> done, int ms = 8000)
-		{
-			Stopwatch clock = Stopwatch.StartNew();
-			while (!console.OnForm(done))
-			{
-				Assert.True(clock.ElapsedMilliseconds < ms, what + "; notifications: " + Text("txtNotifications"));
-				Thread.Sleep(100);
-			}
-		}
+		void WaitFor(string what, Func<bool> done, int seconds = 8) => FormDriver.Until(() => console.OnForm(done), seconds, () => what + "; notifications: " + Text("txtNotifications"));
 
 		/// <summary>Rows of the tag list as cell texts.</summary>
 		List<string[]> Rows() => console.OnForm(() => C<ListView>("lstTagDisplay").Items.Cast<ListViewItem>()
@@ -161,7 +153,7 @@ namespace Tests
 				Assert.Equal("Stop", Text("btnReadContinuous"));
 				Assert.Equal(IpA, Text("lblContReadIP"));
 				// the reader's temperature notices (every 5 s) show on the module temperature label of the reader being read
-				WaitFor("a temperature notice shown", () => Text("lblModuleTemp") != setupTemperature && Text("lblModuleTemp") == sims[0].Temperature.ToString("0.00"), 15000);
+				WaitFor("a temperature notice shown", () => Text("lblModuleTemp") != setupTemperature && Text("lblModuleTemp") == sims[0].Temperature.ToString("0.00"), 15);
 				Click("btnReadContinuous");
 				WaitIdle();
 

@@ -28,16 +28,7 @@ namespace Tests
 		private View CurrentView => console.OnForm(() => Ctl<View>(Form, "currentView"));
 
 		/// <summary>Opens a view as the menu handlers do once the check has passed.</summary>
-		private void Switch(View view)
-		{
-			Do(() =>
-			{
-				FieldInfo field = typeof(SensArray).GetField("currentView", BindingFlags.Instance | BindingFlags.NonPublic);
-				((View)field.GetValue(Form)).Close();
-				field.SetValue(Form, view);
-				view.Open(true);
-			});
-		}
+		private void Switch(View view) => new FormDriver(console).OpenView(form => view);
 
 		/// <summary>Starts work that shows a modal dialog of type T, answers it, and waits for the work to end.</summary>
 		private void Answer<T>(Action start, Action<T> answer) where T : Form
