@@ -247,7 +247,7 @@ namespace rfid_console
                     const ushort dataLength = 6;
 
                     // Use commission power levels for inventory
-                    _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
+                    _nSavedReadPower = ReadPowerBoxes[_ucSavedAntennaId].Value;
                     var thePowerSettings = new PowerSettings();
                     thePowerSettings.numberOfAntennas = 1;
                     thePowerSettings.readPower[0] = Double.Parse((string)cbxCommissioningPowerLevel.SelectedItem);
@@ -410,7 +410,7 @@ namespace rfid_console
             _ucSavedAntennaId = (byte)cbxWriteStationAntenna.SelectedIndex;
             // This saved level is put back as both read and write power once DisplayTagData
             // finishes the last bank.
-            _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
+            _nSavedReadPower = ReadPowerBoxes[_ucSavedAntennaId].Value;
             // Use commission power levels for inventory read
             var thePowerSettings = new PowerSettings();
             thePowerSettings.numberOfAntennas = 1;
@@ -727,7 +727,7 @@ namespace rfid_console
                 }
 
                 _ucSavedAntennaId = (byte)cbxWriteStationAntenna.SelectedIndex;
-                _nSavedReadPower = new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[_ucSavedAntennaId].Value;
+                _nSavedReadPower = ReadPowerBoxes[_ucSavedAntennaId].Value;
                 // Use high power levels for tag update
                 var theWritePowerSettings = new PowerSettings();
                 theWritePowerSettings.numberOfAntennas = 1;
@@ -972,7 +972,7 @@ namespace rfid_console
                 // and the write level.
                 theWritePowerSettings.numberOfAntennas = 4;
                 for (int a = 0; a < 4; a++)
-                    theWritePowerSettings.readPower[a] = theWritePowerSettings.writePower[a] = (double)new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 }[a].Value;
+                    theWritePowerSettings.readPower[a] = theWritePowerSettings.writePower[a] = (double)ReadPowerBoxes[a].Value;
                 ActiveReader.SetAntennaPowerSettings(theWritePowerSettings);
             }
             catch (Exception xcp)

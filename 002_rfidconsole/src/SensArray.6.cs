@@ -35,6 +35,8 @@ namespace rfid_console
         private uint _uiActiveDataBank = 1;
         private string _sTagTID = "";
         private decimal _nSavedReadPower = 30;
+        // The antennas' read power boxes, by port.
+        private NumericUpDown[] ReadPowerBoxes => new[] { nudReadPower1, nudReadPower2, nudReadPower3, nudReadPower4 };
         private Dictionary<string, string> tagTIDs = new Dictionary<string, string>();
         private Dictionary<string, ushort> tagPCs = new Dictionary<string, ushort>();
         private readonly object contStopLock = new object();
