@@ -57,7 +57,7 @@ namespace Tests
 				station.Inventory();
 				station.Select(1);
 				Assert.Equal(new[] { "12345678", "87654321", "3800" }, console.OnForm(() => new[] { "txtAccessPassword", "txtKillPassword", "txtEpcPC" }.Select(n => station.Get<TextBox>(n).Text).ToArray()));
-				Assert.Equal(ReaderSim.SimTag.Crc16(new ushort[] { 0x3800, 0x3000, 0x1111, 0x2222, 0x3333, 0x4444, 0x5555, 0xAAAA }).ToString("X4"), station.Text("txtEpcCRC"));
+				Assert.Equal("E437", station.Text("txtEpcCRC"));   // CRC-16 over PC and EPC
 				Assert.Equal(new[] { "3000", "1111", "2222", "3333", "4444", "5555", "AAAA", "" }, station.Texts("txtEPC", 8));
 				Assert.Equal(new[] { "1111", "2222", "3333", "4444", "5555", "6666", "7777", "8888" }, station.Texts("txtUM", 8));
 				Assert.DoesNotContain("Temperature Bytes", station.Text("txtWriteTagsMessages"));
@@ -68,8 +68,32 @@ namespace Tests
 				Assert.Equal(new[] { "E282", "4010", "0000", "AABB", "CCDD", "0003" }, station.Texts("txtTID", 6));
 				string messages = station.Text("txtWriteTagsMessages");
 				Assert.Contains("On-Chip RSSI Bytes: 16", messages);
-				Assert.Contains("Temperature Bytes: 1700", messages);
+				Assert.Contains("Temperature Bytes: 1702", messages);
 				Assert.Contains("Sensor Code Bytes: 14", messages);
+			}
+		}
+
+		[Fact]
+		public void ReadAccessDataShowsTheBankAndLeavesTheAntennaPower()
+		{
+			using (Station station = new Station(console, 76, Secured))
+			{
+				station.Set(() => station.Get<ComboBox>("cbxWriteStationAntenna").SelectedIndex = 0);
+				station.Inventory();                            // saves and puts back Ant 1's level, 30
+				station.Set(() =>
+				{
+					station.Get<ComboBox>("cbxWriteStationAntenna").SelectedIndex = 1;
+					station.Get<ComboBox>("cbxAccessDataBank").SelectedIndex = 2;
+					station.Get<TextBox>("txtAccessDataStart").Text = "0";
+					station.Get<TextBox>("txtDataLength").Text = "6";
+					console.Form.tabctlTopLevel.SelectedIndex = 0;
+					ReaderListAndViewTests.Call(console.Form, "btnReadAccessData_Click", null, EventArgs.Empty);
+				});
+				station.Settle();
+				Assert.Contains("EPC: 30-00-11-11-22-22-33-33-44-44-55-55-AA-AA", station.Text("txtAccessDataStream"));
+				Assert.Contains("Data: E2-80-68-94-00-00-50-11-AA-BB-00-02", station.Text("txtAccessDataStream"));
+				// Ant 2 keeps the 20 dBm that its power box shows
+				Assert.Equal(new[] { 30.0, 20, 30, 30, 30, 20, 30, 30 }, station.Power());
 			}
 		}
 
@@ -78,6 +102,7 @@ namespace Tests
 		{
 			using (Station station = new Station(console, 72, Plain, Secured))
 			{
+				station.ReaderPower(2, 30, 29);
 				station.Set(() =>
 				{
 					station.Get<ComboBox>("cbxWriteStationAntenna").SelectedIndex = 1;
@@ -102,10 +127,11 @@ namespace Tests
 					Assert.Contains("Write " + field + " succeeded.", messages);
 				Assert.Equal("30-00-11-11-22-22-33-33-44-44-BE-EF", console.OnForm(() => station.Get<ListBox>("lstTagInventory").SelectedItem));
 				Assert.Equal(new[] { "0BADCAFE", "3000" }, console.OnForm(() => new[] { "txtKillPassword", "txtEpcPC" }.Select(n => station.Get<TextBox>(n).Text).ToArray()));
-				Assert.Equal(ReaderSim.SimTag.Crc16(new ushort[] { 0x3000, 0x3000, 0x1111, 0x2222, 0x3333, 0x4444, 0xBEEF }).ToString("X4"), station.Text("txtEpcCRC"));
+				Assert.Equal("BA1B", station.Text("txtEpcCRC"));
 				Assert.Equal(new[] { "3000", "1111", "2222", "3333", "4444", "BEEF", "" }, station.Texts("txtEPC", 7));
 				Assert.Equal("ABCD", station.Text("txtUM2"));
-				Assert.Equal(new[] { 30.0, 20, 30, 30, 30, 20, 30, 30 }, station.Power());
+				// only the write station antenna (Ant 2) gets its level back; Ant 3 keeps its own write level
+				Assert.Equal(new[] { 30.0, 20, 30, 30, 30, 20, 29, 30 }, station.Power());
 
 				station.Inventory();
 				Assert.Contains("30-00-11-11-22-22-33-33-44-44-BE-EF", console.OnForm(() => station.Get<ListBox>("lstTagInventory").Items.Cast<string>().ToArray()));
@@ -217,6 +243,15 @@ namespace Tests
 				string[] before = station.Texts("txtEPC", 8), user = station.Texts("txtUM", 8);
 				try
 				{
+					// a right click (WM_CONTEXTMENU) opens the console's menu, not Mono's own text box menu
+					foreach (string box in new[] { "txtEPC1", "txtUM1" })
+					{
+						TextBox text = station.Get<TextBox>(box);
+						console.Form.BeginInvoke((MethodInvoker)(() => typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+							.Invoke(text, new object[] { Message.Create(text.Handle, 0x7B, text.Handle, new IntPtr(-1)) })));
+						FormDriver.Until(() => console.OnForm(() => text.ContextMenuStrip.Visible), 5, "the menu of " + box);
+						station.Set(() => text.ContextMenuStrip.Close());
+					}
 					station.Set(() => Clipboard.SetText("3000-1111-2222-3333-4444-5555-6666-7777-8888"));
 					station.Set(() => station.Get<TextBox>("txtEPC1").ContextMenuStrip.Items["pasteToolStripMenuItem"].PerformClick());
 					Assert.Equal(new[] { "1111", "2222", "3333", "4444", "5555", "6666", "7777", "8888" }, station.Texts("txtEPC", 8));
@@ -286,8 +321,7 @@ namespace Tests
 				File.WriteAllLines(tagFile, tags);
 				mac = "00:1A:2B:00:00:" + x;
 				sim = new ReaderSim.Sim(new Dictionary<string, string> { { "ip", "127.0.0." + x }, { "mac", mac }, { "tags", tagFile } });
-				((JObject)sim.Store["PowerSettings"])["readPower"][1] = 20.0;
-				((JObject)sim.Store["PowerSettings"])["writePower"][1] = 20.0;
+				ReaderPower(1, 20, 20);
 				sim.Start();
 				ListViewItem row = null;
 				FormDriver.Until(() => (row = console.OnForm(() => form.lstSensors.Items.Cast<ListViewItem>().FirstOrDefault(item => item.SubItems.Count > 1 && item.SubItems[1].Text == "127.0.0." + x))) != null, 10, "the reader to be listed");
@@ -306,6 +340,13 @@ namespace Tests
 			public string Text(string name) => console.OnForm(() => Get<TextBox>(name).Text);
 
 			public string[] Texts(string prefix, int count) => console.OnForm(() => Enumerable.Range(1, count).Select(i => Get<TextBox>(prefix + i).Text).ToArray());
+
+			/// <summary>Sets the power that the reader holds on one antenna.</summary>
+			public void ReaderPower(int antenna, double read, double write)
+			{
+				((JObject)sim.Store["PowerSettings"])["readPower"][antenna] = read;
+				((JObject)sim.Store["PowerSettings"])["writePower"][antenna] = write;
+			}
 
 			/// <summary>Read then write power of the reader's four antennas.</summary>
 			public double[] Power()

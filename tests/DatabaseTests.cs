@@ -227,6 +227,16 @@ namespace Tests
 				Assert.Equal(Epcs.Length, Convert.ToInt32(Sql("SELECT COUNT(DISTINCT epc) FROM tagreads WHERE epc LIKE '30-00-10-%' AND reader IS NOT NULL AND antenna IS NOT NULL AND readtime > localtimestamp - interval '1 minute'")));
 			});
 			Sql("DELETE FROM tagreads WHERE epc LIKE '30-00-10-%'");
+
+			// a concurrent read writes its reads as well
+			WithReader(sim =>
+			{
+				Assert.Null(Run(() => C<Button>("btnReadConcurrently").PerformClick()));
+				WaitFor("rows written", () => Convert.ToInt64(Sql("SELECT COUNT(*) FROM tagreads WHERE epc LIKE '30-00-10-%'")) >= 6);
+				Run(() => C<Button>("btnReadConcurrently").PerformClick());
+				WaitFor("the connection to close", () => Connections() == 0);
+			});
+			Sql("DELETE FROM tagreads WHERE epc LIKE '30-00-10-%'");
 		}
 
 		[Fact]

@@ -181,8 +181,12 @@ namespace Tests
 			sim.OpMode = "UPD";
 			ui.Call("mniVerifyFirmware_Click");
 			ui.WaitText(form.messageResult, "Firmware verified.");
+			ui.OnForm(() => form.messageResult.Clear());
 			ui.Call("mniRestartApplication_Click");
-			FormDriver.Until(() => sim.OpMode == "APP", 10, "restart");
+			ui.WaitText(form.messageResult, "Click on reader to reconnect", 10);
+			Assert.Equal("APP", sim.OpMode);
+			Assert.DoesNotContain("succeeded", ui.OnForm(() => form.messageResult.Text));   // nothing was updated
+			Assert.False(ui.OnForm(() => Application.UseWaitCursor));
 		}
 
 		[Fact]

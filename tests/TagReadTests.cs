@@ -223,12 +223,27 @@ namespace Tests
 				On(() =>
 				{
 					C<RadioButton>("radSelectB4Read").Checked = true;
-					C<NumericUpDown>("nudPostSelectInterval").Value = 300;
+					C<NumericUpDown>("nudPostSelectInterval").Value = 3000;
 					C<NumericUpDown>("nudPostSelectCycleCount").Value = 2;
 					C<NumericUpDown>("nudPostSelectsPerCycle").Value = 3;
 					C<ComboBox>("cbxInventoryMode").SelectedIndex = 1;
 					C<ComboBox>("cbxNumberOfPreselects").SelectedIndex = 2;
 				});
+				// a stop during the pre-selects ends the run with the standard selects back
+				Click("btnReadContinuous");
+				WaitFor("the first pre-select", () => C<TextBox>("txtNotifications").Text.Contains("Pre-Select 1 Started"));
+				Click("btnReadContinuous");
+				WaitIdle();
+				Assert.Equal("1,2", selects());
+				string stopped = Text("txtNotifications").Substring(Text("txtNotifications").IndexOf("Tag Read Stopping"));
+				Assert.Contains("Tag Read Stopped.", stopped);
+				Assert.DoesNotContain("Tag Read Started", stopped);
+				string readTime = Text("txtTagReadTime");
+				Thread.Sleep(1500);
+				Assert.Equal(readTime, Text("txtTagReadTime"));     // no read goes on
+
+				lock (sims[0]) sims[0].Store.Remove("SelectParameters");
+				On(() => C<NumericUpDown>("nudPostSelectInterval").Value = 300);
 				Click("btnReadContinuous");
 				WaitFor("the pre-selects set", () => selects() != "");
 				Assert.Equal("4,3", selects());

@@ -623,17 +623,14 @@ namespace AsyncRFIDReader
 		/// </summary>
 		public void RestartApplication(CodeUpdater updater) => Enqueue(() =>
 		{
-			Action<CodeUpdater> progress = FirmwareUpdateProgressReporter;
 			Action<string> error = FirmwareUpdaterErrorReporter;
 			SetValueExceptionHandler fail = BootloaderActionException;
 			bool ok;
 			try { ok = updater.Connect() && updater.RestartApplication(); }
 			catch (Exception ex) { Raise(() => fail?.Invoke(ex, nameof(RestartApplication))); return; }
+			// No progress is reported: nothing was updated.
 			if (ok)
-			{
 				updater.state = CodeUpdater.UpdaterStates.WAIT_FOR_RESTART;
-				Raise(() => progress?.Invoke(updater));
-			}
 			else
 				Raise(() => error?.Invoke("Restart Application failed. " + updater.ErrorMessage));
 		});

@@ -281,6 +281,7 @@ namespace rfid_console
             try
             {
                 _ucSavedAntennaId = (byte)cbxWriteStationAntenna.SelectedIndex;
+                _nSavedReadPower = ReadPowerBoxes[_ucSavedAntennaId].Value;
                 const uint accessPassword = 0;
                 byte dataBank = (byte)cbxAccessDataBank.SelectedIndex;
                 ushort dataStart = ushort.Parse(txtAccessDataStart.Text);
@@ -968,12 +969,8 @@ namespace rfid_console
                 for (int iCount = 0; iCount <= ((ActiveReader.modType == MODULE_TYPE.MODULE_ASTRA) ? 4 : 0); iCount++)
                     ActiveReader.ClearInventoryFilter();
 
-                // Each antenna's read power, as the power boxes show it, goes back as both the read
-                // and the write level.
-                theWritePowerSettings.numberOfAntennas = 4;
-                for (int a = 0; a < 4; a++)
-                    theWritePowerSettings.readPower[a] = theWritePowerSettings.writePower[a] = (double)ReadPowerBoxes[a].Value;
-                ActiveReader.SetAntennaPowerSettings(theWritePowerSettings);
+                // The saved read power goes back as both the read and the write level.
+                ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
             }
             catch (Exception xcp)
             {

@@ -365,23 +365,8 @@ namespace rfid_console
             // Commissioning inventories open neither the log file nor the database.
             if (!performingCommissioningInventory)
             {
-                if (!VerifyAndOpenTagInfoSaveFile())
+                if (!VerifyAndOpenTagInfoSaveFile() || !OpenDbConnectionForRead())
                 {
-                    return false;
-                }
-
-                try
-                {
-                    if (dbConnection.dbWritesEnabled)
-                    {
-                        dbConnection.OpenConnection();
-                    }
-                }
-                catch (Exception ex)
-                {
-                    System.Windows.Forms.MessageBox.Show(this,
-                        "Cannot start read due to database connection error:" + Environment.NewLine + ex.Message,
-                        "Database Error");
                     return false;
                 }
             }
@@ -536,6 +521,29 @@ namespace rfid_console
                 // USER_ISSUED_STOP rather than RUNNING.
                 continuousReadState = ContinuousReadState.USER_ISSUED_STOP;
             }
+        }
+
+        /// <summary>
+        /// Opens the database connection of a read when database writes are enabled.
+        /// </summary>
+        [Helper]
+        private bool OpenDbConnectionForRead()
+        {
+            try
+            {
+                if (dbConnection.dbWritesEnabled)
+                {
+                    dbConnection.OpenConnection();
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(this,
+                    "Cannot start read due to database connection error:" + Environment.NewLine + ex.Message,
+                    "Database Error");
+                return false;
+            }
+            return true;
         }
 
         private void ContinuousReadStopped(bool AutoSensMode = false)
@@ -789,6 +797,11 @@ namespace rfid_console
                     //Term Reader Start
                     txtNotifications.AppendText("Pre-Selects Finished." + Environment.NewLine);
                     txtNotifications.AppendText(Environment.NewLine);
+                    if (continuousReadState == ContinuousReadState.USER_ISSUED_STOP)
+                    {
+                        ContinuousReadStopped();
+                        return;
+                    }
                     readTime = 0;
                     this.txtTagReadTime.Text = "0";
                     continuousReadState = ContinuousReadState.RUNNING;
@@ -948,8 +961,9 @@ namespace rfid_console
 
                     } else
                     {
+                        // A user stop ends the run once the standard selects are back.
                         Console.WriteLine(@"Reader completed timed inventory.");
-                        ExtraSelectsFinished();
+                        SendInventorySelectOption(STANDARD_INVENTORY_SELECTS_PHASE);
                     }
                 }
             }

@@ -1197,6 +1197,9 @@ namespace rfid_console
             txtUM3.ContextMenuStrip = mnuPasteUserData;
             txtUM2.ContextMenuStrip = mnuPasteUserData;
             groupBox28.ContextMenuStrip = mnuPasteEPC;
+            // Mono gives every TextBox a built-in ContextMenu, which it opens instead of the ContextMenuStrip; .NET has none.
+            foreach (TextBox box in new[] { txtEPC1, txtEPC2, txtEPC3, txtEPC4, txtEPC5, txtEPC6, txtEPC7, txtEPC8, txtUM1, txtUM2, txtUM3, txtUM4, txtUM5, txtUM6, txtUM7, txtUM8 })
+                box.ContextMenu = null;
             btnNext.ContextMenuStrip = mnuFirmwarePopup;
             btnBLNext.ContextMenuStrip = mnuBootloaderPopup;
             lstHoppingFrequencies.ContextMenuStrip = mnuHoppingFrequencies;

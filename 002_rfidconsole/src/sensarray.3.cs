@@ -874,9 +874,9 @@ namespace rfid_console
             // read, so that many reader callbacks can run at once.
             System.Threading.ThreadPool.SetMinThreads(32, 8);
             
-            // The save file is opened only after every other check has passed, so a validation
-            // failure leaves no file open.
-            if (!VerifyAndOpenTagInfoSaveFile()) return false;
+            // The save file and the database connection are opened only after every other check
+            // has passed, so a validation failure leaves neither open.
+            if (!VerifyAndOpenTagInfoSaveFile() || !OpenDbConnectionForRead()) return false;
 
             return true;
         }
@@ -952,6 +952,8 @@ namespace rfid_console
         void ConcurrentReadStopped(SensorInfo sensorInfo)
         {
             sensorInfoQueue.Enqueue(sensorInfo);
+            // As after a sequential read, ReadIsCanceled closes the tag log file and the database connection.
+            sensorInfoQueue.Enqueue(new TagReadInfo { status = RFIDStatus.ReadIsCanceled });
             this.Invoke(new MethodInvoker(() =>
             {
                 // Changing a timer's due time to Timeout.Infinite disables it, so neither the read

@@ -203,7 +203,7 @@ namespace ReaderSim
 						case 1:
 							return TagReply("OK", 0, new[] { (ushort)(18 - index % 8) });
 						case 2:
-							return TagReply("OK", 0, new[] { (ushort)Math.Round(1000 + 20 * Temperature) });
+							return TagReply("OK", 0, new[] { (ushort)(1700 + index % 8) });
 						case 3:
 							return TagReply("OK", 0, new[] { (ushort)(12 + index % 8) });
 					}
@@ -227,7 +227,7 @@ namespace ReaderSim
 					data.CopyTo(memory, at);
 					if (bank == 1 && at > 0)
 					{
-						memory[0] = SimTag.Crc16(memory.Skip(1));
+						memory[0] = SimTag.Crc16(memory.Skip(1).Take(1 + (memory[1] >> 11))); // PC and the EPC words that it counts
 					}
 					return TagReply("OK", 0);
 				case "LockTag":

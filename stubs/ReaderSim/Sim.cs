@@ -58,7 +58,7 @@ namespace ReaderSim
 			{
 				for (int bit = 15; bit >= 0; bit--)
 				{
-					crc = ((crc >> 15) ^ (w >> bit) & 1) != 0 ? (crc << 1) ^ 0x1021 : crc << 1;
+					crc = (((crc >> 15) ^ (w >> bit)) & 1) != 0 ? ((crc << 1) ^ 0x1021) & 0xFFFF : (crc << 1) & 0xFFFF;
 				}
 			}
 			return (ushort)~crc;
