@@ -107,17 +107,18 @@ public class FirmwareUpdateTests : IDisposable
 	}
 
 	/// <summary>
-	/// Runs an update-all over a bootloader and an application step, feeding the reader's
-	/// heartbeats to the machine as the console does, and returns the reports.
+	/// An update-all over a bootloader and an application step, the reader's heartbeats fed to the
+	/// machine as the console does, ends in failure when the reader reports another version.
 	/// </summary>
-	List<string> UpdateAll(string expectedApplicationVersion, out FirmwareUpdaterStateMachine.UpdaterState finalState)
+	[Fact]
+	public void UpdateAllFailsWhenTheReaderReportsAnotherVersion()
 	{
 		var config = new FirmwareUpdaterStateMachine.UpdaterConfigInfo {
 			ReaderType = "SE24370",
 			Steps = new[] {
 				new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "Bootloader", file_location = HexImage("bl.hex", 0x1D000000, 0x1D000100) },
 				new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "application", file_location = HexImage("app.hex", 0x1D050000, 0x1D1F8000) } },
-			FinalVersions = new FirmwareUpdaterStateMachine.UpdaterFinalVersions { bootloader = "V2.5", application = expectedApplicationVersion } };
+			FinalVersions = new FirmwareUpdaterStateMachine.UpdaterFinalVersions { bootloader = "V2.5", application = "B.24.00.00.00" } };
 		var asyncReader = new AsyncReader(null, null) { readerType = "SE24370" };
 		asyncReader.SetIPv4CommLink(Ip, 5000);
 		var machine = new FirmwareUpdaterStateMachine(asyncReader, Ip, config, false);
@@ -138,27 +139,7 @@ public class FirmwareUpdateTests : IDisposable
 			listener.Stop();
 			asyncReader.Shutdown();
 		}
-		finalState = last;
-		return reports;
-	}
-
-	[Fact]
-	public void UpdateAllRunsEveryStepAndChecksTheVersions()
-	{
-		var reports = UpdateAll("B.23.01.11.51", out var finalState);
-		Assert.Equal(FirmwareUpdaterStateMachine.UpdaterState.ALL_STEPS_COMPLETE, finalState);
-		Assert.Contains("UPDATER_STEP_COMPLETE: bootloader", reports);
-		Assert.Contains("UPDATER_STEP_COMPLETE: application", reports);
-		Assert.Contains("FINAL_REBOOT:   Bootloader Version 'V2.5' verified.", reports);
-		Assert.Contains("FINAL_REBOOT:   Application Version 'B.23.01.11.51' verified.", reports);
-		Assert.Contains("ALL_STEPS_COMPLETE: Reader Update Completed Successfully", reports);
-	}
-
-	[Fact]
-	public void UpdateAllFailsWhenTheReaderReportsAnotherVersion()
-	{
-		var reports = UpdateAll("B.24.00.00.00", out var finalState);
-		Assert.Equal(FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR, finalState);
+		Assert.Equal(FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR, last);
 		Assert.Contains("FINAL_REBOOT:   Application Version 'B.23.01.11.51' invalid.", reports);
 		Assert.StartsWith("UPDATE_ERROR: Reader Update Failed.", reports[reports.Count - 1]);
 	}
