@@ -294,12 +294,5 @@ namespace Tests
 			Assert.Contains("Fatal Error(2). Unable to get bootloader version number.", text);
 			Assert.DoesNotContain("succeeded", text);
 		}
-
-		[Fact]
-		public void ModuleFirmwareUpdateIsNotAvailable()
-		{
-			ui.Start("btnUpdateModuleFw_Click");
-			Assert.StartsWith("Module firmware update for the MTI module needs to be coded.", ui.Answer("OK"));
-		}
 	}
 }
