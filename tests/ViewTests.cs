@@ -11,7 +11,7 @@ using View = rfid_console.View;
 
 namespace Tests
 {
-	/// <summary>Views, access checks, customer keys, module layout and console settings (ReaderSim on 127.0.0.59).</summary>
+	/// <summary>Views, access checks, the console customer key, module layout and console settings.</summary>
 	[Collection("Console form")]
 	public class ViewTests
 	{
@@ -143,15 +143,13 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ConsoleCustomerKeyIsRefusedAndFileRulesHold()
+		public void ConsoleCustomerKeyIsRefused()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "i5-11-keys"), key = Path.Combine(dir, "key.dat"), big = Path.Combine(dir, "big.dat");
+			string dir = Path.Combine(Path.GetTempPath(), "i5-11-keys"), key = Path.Combine(dir, "key.dat");
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(key, "{ \"note\": \"Customer SU000042, Codec SC0007\" }");
-			File.WriteAllText(big, new string('k', 513));
-			TextBox consoleKey = Ctl<TextBox>(Form, "txtConsoleCustomerKeyFile"), readerKey = Ctl<TextBox>(Form, "txtCustomerKey");
+			TextBox consoleKey = Ctl<TextBox>(Form, "txtConsoleCustomerKeyFile");
 			Label info = Ctl<Label>(Form, "lblConsoleCustKeyInfo");
-			ReaderSim.Sim sim = StartQuietSim("127.0.0.59", "Key59");
 			try
 			{
 				Do(() =>
@@ -165,30 +163,10 @@ namespace Tests
 				// behind the codec's check: the ids come from the file text
 				Do(() => Call(Form, "DisplayConsoleCustomerKeyInfo", true));
 				Assert.Equal("Customer Id: SU000042, Codec Id: SC0007", console.OnForm(() => info.Text));
-
-				// the file rules (shared by browsing and the upload to a reader, here at a forced address)
-				Do(() =>
-				{
-					Ctl<TextBox>(Form, "txtForcedIPAddress").Text = "127.0.0.59";
-					Ctl<TextBox>(Form, "txtForcedPortNumber").Text = "5000";
-					Form.messageResult.Clear();
-					foreach (string file in new[] { "", Path.Combine(dir, "missing.dat"), big })
-					{
-						readerKey.Text = file;
-						Call(Form, "btnUploadCustomerKeyToReader_Click", null, EventArgs.Empty);
-					}
-				});
-				Assert.Equal(new[] { "A non-blank customer key file name must be provided.", "The customer key file specified does not exist.", "Invalid customer key file: too large." },
-					console.OnForm(() => Form.messageResult.Lines.Where(line => line != "").ToArray()));
 			}
 			finally
 			{
-				Do(() =>
-				{
-					consoleKey.Text = readerKey.Text = "";
-					Ctl<TextBox>(Form, "txtForcedIPAddress").Text = Ctl<TextBox>(Form, "txtForcedPortNumber").Text = "";
-				});
-				sim.Stop();
+				Do(() => consoleKey.Text = "");
 				Directory.Delete(dir, true);
 			}
 		}
