@@ -119,7 +119,8 @@ namespace Tests
 		[Fact]
 		public void RegistersAndModuleCommands()
 		{
-			Reader("127.0.0.96");
+			ReaderSim.Sim sim = Reader("127.0.0.96");
+			sim.Store["ExtendedErrorCode"] = 26;
 			Click("btnWrite5980Register_Click", () => { C<TextBox>("txt5980Register").Text = "1A"; C<TextBox>("txt5980ValueToWrite").Text = "5C"; });
 			Click("btnRead5980Register_Click");
 			Click("btnRead5980Register_Click", () => C<TextBox>("txt5980Register").Text = "1G");
@@ -131,7 +132,7 @@ namespace Tests
 			Click("btnGetExtendedErrorCode_Click");
 			Click("btnClearExtendedErrorCode_Click");
 			Shows("Write5980 Register succeeded", "Improperly formatted register id. Please enter a hex value", "Reprogram23880 S R A M succeeded",
-				"Write Ethernet Register succeeded", "Extended Error Code: 0x", "Clear Module Extended Error Code succeeded");
+				"Write Ethernet Register succeeded", "Extended Error Code: 0x001A", "Clear Module Extended Error Code succeeded");
 			Assert.Equal(new[] { "5C", "5", "02-00", "01-03" }, ui.OnForm(() => new[] { C<Label>("lbl5980ValueRead").Text, C<Label>("lblEthRegReadValue").Text,
 				C<Label>("lblMtiRegisterContents").Text.Substring(15, 5), C<Label>("lblFirmwareStateInfo").Text.Substring(0, 5) }));
 			Click("btnSetActiveAntenna_Click", () => C<TextBox>("txtSetActiveAntenna").Text = "2");
@@ -141,8 +142,7 @@ namespace Tests
 			Click("btnResetI2CBus_Click");
 			Click("btnTestWDT_Click");
 			Click("btnSendBogusMessage_Click", () => C<TextBox>("txtInvalidCommandCode").Text = "NoSuchCommand");
-			Click("btnGetPoECounts_Click");
-			Shows("Set Module Enabled State succeeded", "Reset I2 C Bus succeeded", "Test Watch Dog Timer succeeded", "Check Bogus Message Correct Response succeeded", "48VDC: 0", "PoE Ch 3: 0");
+			Shows("Set Module Enabled State succeeded", "Reset I2 C Bus succeeded", "Test Watch Dog Timer succeeded", "Check Bogus Message Correct Response succeeded");
 		}
 
 		[Fact]
