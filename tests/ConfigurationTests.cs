@@ -325,8 +325,12 @@ namespace Tests
 				Press("btnShowNotifications");
 				Assert.Contains("No errors logged.", Messages);
 
+				// the clock read back, to the second: set at the press, so between a second before it and now
+				DateTime pressed = DateTime.Now;
 				Press("btnSetDateTime");
-				Assert.StartsWith("Current Setting: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Text("lblCurrentDateTime"));
+				string clock = Text("lblCurrentDateTime");
+				Assert.StartsWith("Current Setting: ", clock);
+				Assert.InRange(DateTime.ParseExact(clock.Substring(17), "yyyy-MM-dd HH:mm:ss", null), pressed.AddSeconds(-1), DateTime.Now);
 				Assert.InRange((double)sim.Store["ClockOffset"], -2.0, 2.0);
 
 				FormDriver.Until(() => sim.HbCount > 2, 8, "a few heartbeats");
