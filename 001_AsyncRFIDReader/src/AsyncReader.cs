@@ -464,23 +464,28 @@ namespace AsyncRFIDReader
 		public void ChangeReadTagsTimeoutCallback(TagReadTimeoutHandler handler) => timeoutCallback = handler;
 
 		/// <summary>
-		/// Streams the reads to the current sensor callback (a change takes effect at once).
-		/// Keepalives are always asked for: the SDK's receive timeout rests on them.
+		/// Streams the reads to the sensor callback set when the read is asked for, so the end of
+		/// one read never reaches the callback of the next. Keepalives are always asked for: the
+		/// SDK's receive timeout rests on them.
 		/// </summary>
-		public void StartContinuousRead(bool fastTid, bool includeReaderTimestamp, ushort keepaliveInterval, bool enableKeepalives = true) => Enqueue(() =>
+		public void StartContinuousRead(bool fastTid, bool includeReaderTimestamp, ushort keepaliveInterval, bool enableKeepalives = true)
 		{
-			try
+			SensorDataReadHandler onRead = sensorCallback;
+			Enqueue(() =>
 			{
-				reader.StartContinuousRead(fastTid, includeReaderTimestamp, keepaliveInterval,
-					(info, r, o) => Raise(() => sensorCallback?.Invoke(info, r, o)),
-					(s, r) => Raise(() => keepaliveCallback?.Invoke(s, r)),
-					(s, r) => Raise(() => timeoutCallback?.Invoke(s, r)));
-			}
-			catch (Exception ex)
-			{
-				Raise(() => sensorCallback?.Invoke(new ErrorInfo { status = StatusOf(ex), errorText = ex.Message, Tag = Tag }, reader, null));
-			}
-		});
+				try
+				{
+					reader.StartContinuousRead(fastTid, includeReaderTimestamp, keepaliveInterval,
+						(info, r, o) => Raise(() => onRead?.Invoke(info, r, o)),
+						(s, r) => Raise(() => keepaliveCallback?.Invoke(s, r)),
+						(s, r) => Raise(() => timeoutCallback?.Invoke(s, r)));
+				}
+				catch (Exception ex)
+				{
+					Raise(() => onRead?.Invoke(new ErrorInfo { status = StatusOf(ex), errorText = ex.Message, Tag = Tag }, reader, null));
+				}
+			});
+		}
 
 		public void StopContinuousRead() => Enqueue(() => Raise(reader.StopContinuousRead));
 		#endregion
