@@ -161,8 +161,16 @@ namespace Tests
 			ui.OpenView(f => new ProductionView(f));
 			ui.SelectReader("127.0.0.90");
 
+			// a restart with no update before it in this console: the reader's APP heartbeat ends the wait
+			ui.OnForm(() => { form.messageResult.Clear(); form.txtBLPortNumber.Text = "3986"; });
+			sim.OpMode = "UPD";
+			ui.Call("mniRestartApplication_Click");
+			ui.WaitText(form.messageResult, "Click on reader to reconnect", 10);
+			Assert.Equal("APP", sim.OpMode);
+			Assert.True(ui.OnForm(() => form.appUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.IDLE && !Application.UseWaitCursor));
+
 			// a file for the bootloader's range is refused before the reader is touched
-			ui.OnForm(() => { form.txtBLPortNumber.Text = "3986"; ui.Field<TextBox>("txtAppFirmwareFilename").Text = HexImage("bl.hex", 0x1D000000, 0x1D000100); });
+			ui.OnForm(() => { ui.Field<TextBox>("txtAppFirmwareFilename").Text = HexImage("bl.hex", 0x1D000000, 0x1D000100); });
 			ui.Start("btnNext_Click");
 			Assert.Contains("Address range of hex file is not valid for the Application firmware.", ui.Answer("OK"));
 			Assert.Equal("APP", sim.OpMode);

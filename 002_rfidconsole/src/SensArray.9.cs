@@ -407,6 +407,7 @@ namespace rfid_console
             try
             {
                 blUpdater.sIPAddress = gIPAddress;
+                blUpdater.macAddress = readerCollection[activeReaderIndex].MACAddress;   // its APP heartbeat ends the wait
                 // An empty port box is filled with the default and written back, so the user sees
                 // the value that was used.
                 if (txtBLPortNumber.Text == "")
@@ -851,6 +852,7 @@ namespace rfid_console
             try
             {
                 appUpdater.sIPAddress = gIPAddress;
+                appUpdater.macAddress = readerCollection[activeReaderIndex].MACAddress;   // its APP heartbeat ends the wait
                 // An empty port box is filled with the default and written back to the shared text
                 // box.
                 if (txtBLPortNumber.Text == "")
