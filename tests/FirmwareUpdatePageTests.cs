@@ -167,6 +167,7 @@ namespace Tests
 			ui.Call("mniRestartApplication_Click");
 			ui.WaitText(form.messageResult, "Click on reader to reconnect", 10);
 			Assert.Equal("APP", sim.OpMode);
+			Assert.DoesNotContain("succeeded", ui.OnForm(() => form.messageResult.Text));   // nothing was updated
 			Assert.True(ui.OnForm(() => form.appUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.IDLE && !Application.UseWaitCursor));
 
 			// a file for the bootloader's range is refused before the reader is touched
@@ -185,16 +186,10 @@ namespace Tests
 			Assert.Equal("APP", sim.OpMode);
 			Assert.True(ui.OnForm(() => form.btnNext.Enabled && !Application.UseWaitCursor));
 
-			// verify and restart from the pop-up menu, with the reader back in its loader
+			// verify from the pop-up menu, with the reader back in its loader
 			sim.OpMode = "UPD";
 			ui.Call("mniVerifyFirmware_Click");
 			ui.WaitText(form.messageResult, "Firmware verified.");
-			ui.OnForm(() => form.messageResult.Clear());
-			ui.Call("mniRestartApplication_Click");
-			ui.WaitText(form.messageResult, "Click on reader to reconnect", 10);
-			Assert.Equal("APP", sim.OpMode);
-			Assert.DoesNotContain("succeeded", ui.OnForm(() => form.messageResult.Text));   // nothing was updated
-			Assert.False(ui.OnForm(() => Application.UseWaitCursor));
 		}
 
 		[Fact]
