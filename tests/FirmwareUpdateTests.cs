@@ -104,6 +104,13 @@ public class FirmwareUpdateTests : IDisposable
 		Assert.Equal("Address range of hex file is not valid for the BOOTSTRAP firmware.", bootstrap.ErrorMessage);
 		Assert.False(bootstrap.OpenFile(Path.Combine(dir, "missing.hex")));
 		Assert.NotEqual("", bootstrap.ErrorMessage);
+		// a blank line, and a pair that is not hex
+		foreach (string text in new[] { ":020000041D05D8\n\n:00000001FF\n", ":020000041D05D8\n:00000001ZZ\n" })
+		{
+			File.WriteAllText(Path.Combine(dir, "bad.hex"), text);
+			Assert.False(app.OpenFile(Path.Combine(dir, "bad.hex")));
+			Assert.StartsWith("Hex file is not valid: ", app.ErrorMessage);
+		}
 	}
 
 	/// <summary>
@@ -113,18 +120,53 @@ public class FirmwareUpdateTests : IDisposable
 	[Fact]
 	public void UpdateAllFailsWhenTheReaderReportsAnotherVersion()
 	{
-		var config = new FirmwareUpdaterStateMachine.UpdaterConfigInfo {
-			ReaderType = "SE24370",
-			Steps = new[] {
-				new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "Bootloader", file_location = HexImage("bl.hex", 0x1D000000, 0x1D000100) },
-				new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "application", file_location = HexImage("app.hex", 0x1D050000, 0x1D1F8000) } },
-			FinalVersions = new FirmwareUpdaterStateMachine.UpdaterFinalVersions { bootloader = "V2.5", application = "B.24.00.00.00" } };
+		var reports = UpdateAll(new FirmwareUpdaterStateMachine.UpdaterFinalVersions { bootloader = "V2.5", application = "B.24.00.00.00" }, null,
+			new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "Bootloader", file_location = HexImage("bl.hex", 0x1D000000, 0x1D000100) },
+			new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "application", file_location = HexImage("app.hex", 0x1D050000, 0x1D1F8000) });
+		Assert.Contains("FINAL_REBOOT:   Application Version 'B.23.01.11.51' invalid.", reports);
+	}
+
+	/// <summary>
+	/// A bootloader action that fails on the reader's worker while the flash is being programmed
+	/// ends the run in failure once the step is over, though the versions would then match.
+	/// </summary>
+	[Fact]
+	public void UpdateAllFailsWhenABootloaderActionFailsDuringTheFlash()
+	{
+		bool failed = false;
+		var reports = UpdateAll(new FirmwareUpdaterStateMachine.UpdaterFinalVersions { bootloader = "V2.5", application = "B.23.01.11.51" },
+			(asyncReader, state, info) =>
+			{
+				if (state == FirmwareUpdaterStateMachine.UpdaterState.ERASED && info is int && !failed)
+				{
+					failed = true;
+					asyncReader.RestartApplication(null); // throws on the worker: no updater
+					Thread.Sleep(500);
+				}
+			},
+			new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "application", file_location = HexImage("app.hex", 0x1D050000, 0x1D1F8000) });
+		Assert.True(failed);
+		Assert.DoesNotContain("PROGRAMMED: Firmware verified. Restarting ...", reports);
+	}
+
+	/// <summary>
+	/// Runs an update-all, the reader's heartbeats fed to the machine as the console does, and
+	/// checks that it ends in failure; returns the reports as "STATE: info".
+	/// </summary>
+	List<string> UpdateAll(FirmwareUpdaterStateMachine.UpdaterFinalVersions versions,
+		Action<AsyncReader, FirmwareUpdaterStateMachine.UpdaterState, object> watch, params FirmwareUpdaterStateMachine.UpdaterStep[] steps)
+	{
+		var config = new FirmwareUpdaterStateMachine.UpdaterConfigInfo { ReaderType = "SE24370", Steps = steps, FinalVersions = versions };
 		var asyncReader = new AsyncReader(null, null) { readerType = "SE24370" };
 		asyncReader.SetIPv4CommLink(Ip, 5000);
 		var machine = new FirmwareUpdaterStateMachine(asyncReader, Ip, config, false);
 		var reports = new List<string>();
 		var last = FirmwareUpdaterStateMachine.UpdaterState.IDLE;
-		machine.OnProgressInfoSent += (state, info) => { lock (reports) { reports.Add(state + ": " + info); last = state; } };
+		machine.OnProgressInfoSent += (state, info) =>
+		{
+			lock (reports) { reports.Add(state + ": " + info); last = state; }
+			watch?.Invoke(asyncReader, state, info);
+		};
 		var listener = new HeartbeatListener(HeartbeatPort);
 		listener.heartbeatEvent = (sender, e) => machine.ProcessHeartbeatMessage(e.HeartbeatProperties);
 		listener.Start();
@@ -140,7 +182,7 @@ public class FirmwareUpdateTests : IDisposable
 			asyncReader.Shutdown();
 		}
 		Assert.Equal(FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR, last);
-		Assert.Contains("FINAL_REBOOT:   Application Version 'B.23.01.11.51' invalid.", reports);
 		Assert.StartsWith("UPDATE_ERROR: Reader Update Failed.", reports[reports.Count - 1]);
+		return reports;
 	}
 }

@@ -182,7 +182,7 @@ namespace AsyncRFIDReader
         /// <summary>
         /// Counts the lines for progress reporting and keeps the reader open, because ProgramFlash
         /// and VerifyProgram later rewind and reread the same stream. The file is closed whenever
-        /// the range or size check fails.
+        /// a line cannot be decoded or the range or size check fails.
         /// </summary>
         public bool OpenFile(String hexFilename)
         {
@@ -214,7 +214,19 @@ namespace AsyncRFIDReader
                 // Runs the full address, size and CRC check here so a bad file is refused before
                 // any erase; VerifyProgram recomputes the CRC. An empty file leaves the minimum
                 // address at 0xFFFFFFFF and so fails the start address check.
-                if (!CalcHexFileAddressesAndCRC(out StartAddress, out ProgLen, out CRC))
+                bool bRangeValid = false;
+                try
+                {
+                    bRangeValid = CalcHexFileAddressesAndCRC(out StartAddress, out ProgLen, out CRC);
+                }
+                catch (Exception err)
+                {
+                    // A blank line or a pair that is not hex cannot be decoded.
+                    ErrorMessage = "Hex file is not valid: " + err.Message;
+                    bSuccess = false;
+                }
+
+                if (bSuccess && !bRangeValid)
                 {
                     if (Type == UpdaterType.APPLICATION)
                     {
@@ -365,6 +377,7 @@ namespace AsyncRFIDReader
                     // is awaited.
                     CloseFile();
                     retVal = RestartApplication();
+                    Close();
                     state = UpdaterStates.WAIT_FOR_RESTART;
                     break;
 
@@ -415,7 +428,7 @@ namespace AsyncRFIDReader
 
         private void Close()
         {
-            BLclient.Close();
+            BLclient?.Close();
             BLclient = null;
             ep = null;
         }

@@ -67,6 +67,8 @@ namespace AsyncRFIDReader
         private string _sBootloaderVersion = "";
 
         private UpdaterState CurrentUpdaterState;
+        // Held by Next for a whole step and by UpdaterExceptionHandler while it marks the run failed.
+        private readonly object stateLock = new object();
         private int _iLoadStep;
         private const int _iNumberOfRetries = 5;
 
@@ -123,6 +125,8 @@ namespace AsyncRFIDReader
                 Next();
                 System.Threading.Thread.Sleep(100);
             }
+            // A step that failed left its image open.
+            _CodeUpdater.CloseFile();
 
             if (CurrentUpdaterState == UpdaterState.ALL_STEPS_COMPLETE)
             {
@@ -192,6 +196,7 @@ namespace AsyncRFIDReader
         {
             Console.WriteLine("FWUpdaterSM.Next state: " + CurrentUpdaterState);
 
+            lock (stateLock)
             switch (CurrentUpdaterState)
             {
                 case UpdaterState.IDLE:
@@ -422,6 +427,12 @@ namespace AsyncRFIDReader
 
                     ActiveReader.reader.EnterBootstrapProgrammingMode();
                 }
+                else
+                {
+                    CurrentUpdaterState = UpdaterState.INTERNAL_ERROR;
+                    OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Internal Error: Unknown code type '" + jUpdaterConfigInfo.Steps[_iLoadStep].code_type + "'");
+                    return UpdaterState.INTERNAL_ERROR;
+                }
             }
             else
             {
@@ -445,14 +456,18 @@ namespace AsyncRFIDReader
         }
 
         /// <summary>
-        /// Raised by the reader during bootloader actions. It resets CodeUpdater to IDLE and marks
-        /// the run failed, and may run on another thread than Run.
+        /// Raised by the reader during bootloader actions, on the reader's worker thread rather
+        /// than Run's. It waits for a step Next is running to end, so the step cannot overwrite the
+        /// failure, then resets CodeUpdater to IDLE and marks the run failed.
         /// </summary>
         private void UpdaterExceptionHandler(Exception ex, string caller)
         {
-            _CodeUpdater.state = CodeUpdater.UpdaterStates.IDLE;
+            lock (stateLock)
+            {
+                _CodeUpdater.state = CodeUpdater.UpdaterStates.IDLE;
 
-            CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
+                CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
+            }
 
             OnProgressInfoSent?.Invoke(CurrentUpdaterState, ex.Message);
         }
