@@ -198,6 +198,12 @@ namespace Tests
 				Assert.True(Has(Form.tabctlConfigurationPages, Form.tpgGPS) && Has(Form.tabctlConfigurationPages, Form.tpgIMU));
 				Assert.True(console.OnForm(() => Shown(Form.gbxConfigureWiFi) && !Shown(Form.gbxSntpSetup) && !Shown(Form.radSelectB4Read)));
 
+				// the engineering module has no AutoSens page; the next module brings it back
+				Do(() => CurrentView.SetModuleDependentFieldVisibility(RFID.Reader.MODULE_TYPE.MODULE_ENGINEERING, "B.23.01.11.51"));
+				Assert.False(Has(Form.tabctlTopLevel, Form.tpgAutoSens));
+				Do(() => CurrentView.SetModuleDependentFieldVisibility(RFID.Reader.MODULE_TYPE.Type_SensArraySeB61Mux, "B.23.01.11.51"));
+				Assert.True(Has(Form.tabctlTopLevel, Form.tpgAutoSens));
+
 				Dictionary<string, PictureBox> pictures = new Dictionary<string, PictureBox>
 				{
 					{ "S33111", Form.picSensArrayPlus }, { "S32000", Form.picSensArray }, { "SO21000", null }, { "SO21330", Form.picSensArrayOnePro },

@@ -727,6 +727,7 @@ namespace rfid_console
                 if (notificationListener.CancellationPending == true)
                 {
                     e.Cancel = true;
+                    s.Close();
                     break;
                 }
                 // The one 2048-byte buffer is reused for every datagram. Clearing it first stops
@@ -919,7 +920,7 @@ namespace rfid_console
                                     case 0xe3:
                                         txtNotifications.AppendText("  CRC Error");
                                         txtNotifications.AppendText(string.Format("    {0:X2} {1:X2} -- {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}",
-                                            message[19], message[20], message[21], message[22], message[23], message[24], message[21], message[26]));
+                                            message[19], message[20], message[21], message[22], message[23], message[24], message[25], message[26]));
                                         break;
                                     default:
                                         txtNotifications.AppendText("  Other Notification");

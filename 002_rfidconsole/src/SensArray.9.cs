@@ -98,10 +98,9 @@ namespace rfid_console
 
             // Indexes into the model's list: 0 is bootloader, 1 is application and 2 is bootstrap,
             // for the two models with three entries. The three models with one entry only have
-            // index 0, so 1 or 2 throws IndexOutOfRangeException. A model name missing from the
-            // table throws KeyNotFoundException. The match is a case-sensitive substring test, so
-            // "SAPro_BL" accepts "x_SAPro_BL_v2.hex".
-            if (sInputFile.Contains(inferenceTable[modelName][iType]))
+            // index 0, so no file validates for 1 or 2, nor for a model missing from the table.
+            // The match is a case-sensitive substring test, so "SAPro_BL" accepts "x_SAPro_BL_v2.hex".
+            if (inferenceTable.ContainsKey(modelName) && iType < inferenceTable[modelName].Length && sInputFile.Contains(inferenceTable[modelName][iType]))
                 return true;
             else
                 return false;
@@ -416,6 +415,8 @@ namespace rfid_console
             }
             catch (Exception ex)
             {
+                progbarBLProgramming.Enabled = true;
+                Application.UseWaitCursor = false;
                 DisplayUserMessage("Restart Application setup failed: " + ex.Message);
                 return;
             }
@@ -861,6 +862,8 @@ namespace rfid_console
             }
             catch (Exception ex)
             {
+                progbarProgramming.Enabled = true;
+                Application.UseWaitCursor = false;
                 DisplayUserMessage("Restart Application setup failed: " + ex.Message);
                 return;
             }

@@ -225,7 +225,7 @@ namespace rfid_console
                     sensArrayForm.tabUpdateOptions.TabPages.Add(sensArrayForm.tpgUpdateModFW);
                 }
 
-                if (sensArrayForm.tabctlAdvanced.TabPages.Contains(sensArrayForm.tpgAutoSens))
+                if (sensArrayForm.tabctlTopLevel.TabPages.Contains(sensArrayForm.tpgAutoSens))
                 {
                     sensArrayForm.tabctlTopLevel.TabPages.Remove(sensArrayForm.tpgAutoSens);
                 }
@@ -237,7 +237,7 @@ namespace rfid_console
                     sensArrayForm.tabUpdateOptions.TabPages.Remove(sensArrayForm.tpgUpdateModFW);
                 }
 
-                if (!sensArrayForm.tabctlAdvanced.TabPages.Contains(sensArrayForm.tpgAutoSens))
+                if (!sensArrayForm.tabctlTopLevel.TabPages.Contains(sensArrayForm.tpgAutoSens))
                 {
                     sensArrayForm.tabctlTopLevel.TabPages.Add(sensArrayForm.tpgAutoSens);
                 }
