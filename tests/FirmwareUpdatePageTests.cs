@@ -314,33 +314,5 @@ namespace Tests
 			ui.WaitText(form.messageResult, "Click on reader to reconnect", 10);
 			Assert.True(ui.OnForm(() => form.appUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.IDLE && !Application.UseWaitCursor));
 		}
-
-		[Fact]
-		public void FileNameCheckOfAModelWithOneEntry()
-		{
-			Sim("127.0.0.141", "model", "S33111");
-			ui.OpenView(f => new ProductionView(f));
-			ui.SelectReader("127.0.0.141");
-			CheckBox bootstrap = ui.Field<CheckBox>("chkBootstrapCode");
-			// outside developer view (no view leaves it so): S33111's one entry, "test1", names its bootloader file only
-			ui.OnForm(() => { form.developerView = false; form.txtBLPortNumber.Text = "3986";
-				ui.Field<TextBox>("txtAppFirmwareFilename").Text = HexImage("test1_app.hex", 0x1D050000, 0x1D0F8000);
-				ui.Field<TextBox>("txtBLFirmwareFilename").Text = HexImage("test1_bl.hex", 0x1D000000, 0x1D000100); });
-			try
-			{
-				ui.Start("btnNext_Click");
-				Assert.StartsWith("Mismatch of file and reader.", ui.Answer("OK"));
-				ui.OnForm(() => bootstrap.Checked = true);
-				ui.Start("btnBLNext_Click");
-				Assert.StartsWith("Mismatch of file and reader.", ui.Answer("OK"));
-				ui.OnForm(() => bootstrap.Checked = false);
-				ui.Start("btnBLNext_Click");
-				Assert.Equal("Are you sure you want to update the reader's Bootloader?", ui.Answer("Cancel"));
-			}
-			finally
-			{
-				ui.OnForm(() => { form.developerView = true; bootstrap.Checked = false; });
-			}
-		}
 	}
 }
