@@ -91,7 +91,7 @@ namespace Tests
 				});
 				station.Settle();
 				Assert.Contains("EPC: 30-00-11-11-22-22-33-33-44-44-55-55-AA-AA", station.Text("txtAccessDataStream"));
-				Assert.Contains("Data: E2-80-68-94-00-00-50-11-AA-BB-00-02", station.Text("txtAccessDataStream"));
+				Assert.Contains("Data: E280-6894-0000-5011-AABB-0002", station.Text("txtAccessDataStream"));
 				// Ant 2 keeps the 20 dBm that its power box shows
 				Assert.Equal(new[] { 30.0, 20, 30, 30, 30, 20, 30, 30 }, station.Power());
 			}
@@ -207,6 +207,11 @@ namespace Tests
 				});
 				encoder.Click("tpgFEC", "btnEncodeEPC");
 				codeword = encoder.Texts("txtFEC_1", 6);
+				// a blank data box is reported and leaves the codeword as it was
+				encoder.Set(() => encoder.Get<TextBox>("txtFEC_03").Text = "");
+				encoder.Click("tpgFEC", "btnEncodeEPC");
+				Assert.Contains("Invalid character(s) or blank field in EPC Data", encoder.Text("txtWriteTagsMessages"));
+				Assert.Equal(codeword, encoder.Texts("txtFEC_1", 6));
 			}
 			Assert.Equal(data.Take(4), codeword.Take(4));                    // the 68 data bits lead, the parity follows
 			Assert.NotEqual("0000", codeword[5]);

@@ -568,8 +568,14 @@ namespace rfid_console
                 // not exist.
                 TextBox tb = (TextBox)(Controls.Find("txtFEC_0" + (j + 1), true)[0]);
 
-                // convert 4 hex to ushort
-                w = ushort.Parse(tb.Text, System.Globalization.NumberStyles.HexNumber);
+                // convert 4 hex to ushort; a blank or non-hex box is reported and nothing is encoded
+                if (!ushort.TryParse(tb.Text, System.Globalization.NumberStyles.HexNumber, null, out w))
+                {
+                    DisplayTagAccessMessage("Invalid character(s) or blank field in EPC Data");
+                    DisplayTagAccessMessage("    Data can only contain [0-9A-F] with");
+                    DisplayTagAccessMessage("    no spaces or special characters.");
+                    return;
+                }
 
                 // For example "1A2B" stores 0x1A and then 0x2B.
                 data[i++] = (byte)((w >> 8) & 0xFF);    // Put hi byte into array

@@ -386,24 +386,21 @@ namespace rfid_console
             _bIsMagnusTag = true;
             string[] sHexValues = sTID.Split('-');
 
-            int j = 0;
-            // Each of the six TID boxes gets two consecutive dash-separated groups, so the TID
-            // string needs at least 12 groups. _bIsMagnusTag stays true only when groups 0 and 1
-            // are "E2" "82" and group 2 is "40".
+            // Each of the six TID boxes gets one dash-separated word group, so the TID string
+            // needs six groups. _bIsMagnusTag stays true only when group 0 is "E282" and group 1
+            // starts with "40".
             for (int i = 0; i < 6; i++)
             {
-                ((TextBox)Controls.Find("txtTID" + (i + 1).ToString(), true)[0]).Text = sHexValues[j] + sHexValues[j + 1];
-
-                j += 2;
+                ((TextBox)Controls.Find("txtTID" + (i + 1).ToString(), true)[0]).Text = sHexValues[i];
 
                 if (i == 0)
                 {
-                    if (sHexValues[0] + sHexValues[1] != "E282")
+                    if (sHexValues[0] != "E282")
                         _bIsMagnusTag = false;
                 }
                 else if (i == 1)
                 {
-                    if (sHexValues[2] != "40")
+                    if (sHexValues[1].Substring(0, 2) != "40")
                         _bIsMagnusTag = false;
                 }
             }

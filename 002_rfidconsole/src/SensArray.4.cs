@@ -150,11 +150,17 @@ namespace rfid_console
                     // more lines than the frequencies array holds, throws, and the message box
                     // below shows it.
                     StreamReader sr = new StreamReader(openFileDialog1.FileName);
-                    while ((line = sr.ReadLine()) != null)
+                    try
                     {
-                        fileParams.frequencies[fileParams.numberOfFreqs++] = Convert.ToUInt32(line);
+                        while ((line = sr.ReadLine()) != null)
+                        {
+                            fileParams.frequencies[fileParams.numberOfFreqs++] = Convert.ToUInt32(line);
+                        }
                     }
-                    sr.Close();
+                    finally
+                    {
+                        sr.Close();
+                    }
 
                     messageResult.Clear();
 
@@ -345,9 +351,9 @@ namespace rfid_console
         {
             if (!SetupCommunications(false)) { return; }
 
-            // The combo index is sent as the subsystem id, and index 0 is refused.
+            // The combo index is sent as the subsystem id, and index 0 or no selection is refused.
             byte subsysId = (byte)cbxSubsystemID.SelectedIndex;
-            if (subsysId < 1)
+            if (cbxSubsystemID.SelectedIndex < 1)
             {
                 DisplayEngineeringMessage("Please select a subsystem for your info request.");
                 return;
@@ -690,6 +696,11 @@ namespace rfid_console
             // The combo index selects the hop time. This order must match the combo items and the
             // reverse map in UpdateFreqHopTime: index 2 sends 200.
             uint[] timeToSet = { 50, 100, 200, 400 };
+            if (cbxFreqHopTime.SelectedIndex < 0)
+            {
+                DisplayEngineeringMessage("Please select a frequency hop time.");
+                return;
+            }
             uint hoppingTime = timeToSet[cbxFreqHopTime.SelectedIndex];
 
             ActiveReader.SetFrequencyHopTime(hoppingTime);

@@ -836,7 +836,7 @@ namespace rfid_console
                 return;
             }
 
-            if (!uint.TryParse(txtHBPortNumber.Text, out hbInfo.portNumber) || hbInfo.portNumber < 1024)
+            if (!uint.TryParse(txtHBPortNumber.Text, out hbInfo.portNumber) || hbInfo.portNumber < 1024 || hbInfo.portNumber > 65535)
             {
                 DisplayUserMessage("  The heartbeat port number was not a valid value.");
                 DisplayUserMessage("  The heartbeat port number must be between 1024 and 65535.");

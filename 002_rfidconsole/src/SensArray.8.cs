@@ -492,10 +492,11 @@ namespace rfid_console
             {
                 // Old values are cleared before the new readings are written.
                 ClearIVReadings();
-                txtPSE_I1.Text = (ivValue[0] / EXPRESSO_READ_RATE).ToString("F3");
-                txtPSE_I2.Text = (ivValue[1] / EXPRESSO_READ_RATE).ToString("F3");
-                txtPSE_I3.Text = (ivValue[2] / EXPRESSO_READ_RATE).ToString("F3");
-                txtPSE_I4.Text = (ivValue[3] / EXPRESSO_READ_RATE).ToString("F3");
+                // Currents arrive in thousandths, so 120 is shown as 0.120.
+                txtPSE_I1.Text = (ivValue[0] / (double)1000).ToString("F3");
+                txtPSE_I2.Text = (ivValue[1] / (double)1000).ToString("F3");
+                txtPSE_I3.Text = (ivValue[2] / (double)1000).ToString("F3");
+                txtPSE_I4.Text = (ivValue[3] / (double)1000).ToString("F3");
                 // Voltages arrive in millionths, so 48000000 is shown as 48.0.
                 txtPSE_V1.Text = (ivValue[4] / (double)1000000).ToString("F1");
                 txtPSE_V2.Text = (ivValue[5] / (double)1000000).ToString("F1");
@@ -755,7 +756,7 @@ namespace rfid_console
             messageResult.Clear();
             DisplayUserMessage(String.Format("Updating antenna sequence for {0}", gIPAddress));
             ushort readTime = 0;
-            if (!UInt16.TryParse(txtAntennaDwellTime.Text, out readTime) || readTime < MAX_NUMBER_OF_MANAGED_READERS)
+            if (!UInt16.TryParse(txtAntennaDwellTime.Text, out readTime) || readTime < 50)
             {
                 DisplayUserMessage("  The read time value is invalid.");
                 DisplayUserMessage("  The read time must be a number >= 50 ms.");

@@ -169,13 +169,13 @@ namespace ReaderSim
 					return "HTTP/1.1 200 OK\nContent-Type: text/html\nContent-Length: " + page.Length + "\n\n" + page;
 
 				case "ReadAccessDataStream":
-					// one inventory (under the inventory filter) reading bank (2) words start (3) to start + length (4) of each tag
+					// one inventory (under the inventory filter) reading bank (2) words start (3) to start + length (4) of each tag; the field read comes as dash-separated words
 					JArray records = new JArray();
 					foreach (SimTag t in Tags.Where(t => !t.Killed && Matches(t, Setting("InventoryFilter", null))))
 					{
 						if (Read(t, (int)args[2], (int)args[3], (int)args[4], (uint)args[1], out ushort[] field) == 0)
 						{
-							records.Add(new JObject { ["EPC"] = t.EpcHex, ["TagField"] = SimTag.Hex(field), ["EPCLength"] = t.Epc[1] });
+							records.Add(new JObject { ["EPC"] = t.EpcHex, ["TagField"] = string.Join("-", field.Select(w => w.ToString("X4"))), ["EPCLength"] = t.Epc[1] });
 						}
 					}
 					return records;
