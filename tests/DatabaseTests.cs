@@ -197,7 +197,7 @@ namespace Tests
 			WithGoneSource(() =>
 			{
 				Assert.Null(OpenDbPage());
-				Choose("RfidGone", null);
+				Run(() => Choose("RfidGone", null));     // its tables can't be read: a message box
 				Assert.StartsWith("The connection to your database failed:", Run(() => C<Button>("btnTestDbConnection").PerformClick()));
 			});
 			Choose(Dsn);
@@ -245,7 +245,7 @@ namespace Tests
 			WithGoneSource(() =>
 			{
 				Assert.Null(OpenDbPage());
-				On(() => C<ListBox>("lstUserDataSources").SelectedItem = "RfidGone");
+				Run(() => C<ListBox>("lstUserDataSources").SelectedItem = "RfidGone");
 				Assert.Empty(Items("lstTables"));
 				On(() => C<RadioButton>("radDbWritesEnabled").Checked = true);
 				WithReader(sim =>

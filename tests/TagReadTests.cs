@@ -181,6 +181,28 @@ namespace Tests
 			}, IpA);
 		}
 
+		/// <summary>Presses button after holding the form's thread for a second, in which a dwell stop (every 300 ms) starts the next reader and waits for the thread; the press must not hang.</summary>
+		void StopDuringRotation(string button)
+		{
+			Thread ui = null;
+			IAsyncResult stop = console.Form.BeginInvoke((MethodInvoker)(() =>
+			{
+				ui = Thread.CurrentThread;
+				Thread.Sleep(1000);
+				try { C<Button>(button).PerformClick(); } catch (ThreadInterruptedException) { }
+			}));
+			bool stopped = stop.AsyncWaitHandle.WaitOne(8000);
+			if (!stopped)
+				ui.Interrupt();     // frees the form's thread from the lock it waits for
+			Assert.True(stopped, button + " pressed while the readers rotate hangs");
+		}
+
+		void WaitConcurrentIdle()
+		{
+			WaitFor("the concurrent read stopped", () => C<Button>("btnReadConcurrently").Text == "Start Concurrent Read" && C<Button>("btnReadConcurrently").Enabled
+				&& C<Button>("btnReadContinuous").Enabled && console.Form.continuousReadState == SensArray.ContinuousReadState.IDLE);
+		}
+
 		[Fact]
 		public void DwellRotatesAndConcurrentReadListsBothReaders()
 		{
@@ -192,23 +214,41 @@ namespace Tests
 				HashSet<string> shown = new HashSet<string>();
 				WaitFor("both readers read in turn", () => shown.Add(C<Label>("lblContReadIP").Text) | true && shown.Contains(IpA) && shown.Contains(IpB)
 					&& TagRows(rdrA).Count == 3 && TagRows(rdrB).Count == 3);
-				Click("btnReadContinuous");
+				StopDuringRotation("btnReadContinuous");
 				WaitIdle();
 
-				SetUp("", "");
+				SetUp("", "300");
 				Click("btnReadConcurrently");
 				WaitFor("both readers' tags listed", () => TagRows(rdrA).Count == 3 && TagRows(rdrB).Count == 3);
 				Assert.Equal("Stop Concurrent Read", Text("btnReadConcurrently"));
 				Assert.Equal("Multi-Reader", Text("lblContReadIP"));
 				Assert.False(console.OnForm(() => C<Button>("btnReadContinuous").Enabled));
-				Click("btnReadConcurrently");
-				WaitFor("the concurrent read stopped", () => C<Button>("btnReadConcurrently").Text == "Start Concurrent Read" && C<Button>("btnReadConcurrently").Enabled
-					&& C<Button>("btnReadContinuous").Enabled && console.Form.continuousReadState == SensArray.ContinuousReadState.IDLE);
+				StopDuringRotation("btnReadConcurrently");
+				WaitConcurrentIdle();
 				Assert.Contains("Concurrent Read Started", Text("txtNotifications"));
 				Assert.Contains("Concurrent Read Stopped.", Text("txtNotifications"));
 				int total = int.Parse(Rows()[0][4]);
 				Thread.Sleep(500);
 				Assert.Equal(total, int.Parse(Rows()[0][4]));   // no reader still streams
+
+				// file only: each line names the reader that read it
+				string folder = Path.Combine(Path.GetTempPath(), "tagread61-" + Guid.NewGuid().ToString("N"));
+				Directory.CreateDirectory(folder);
+				SetUp("", "");
+				On(() =>
+				{
+					C<CheckBox>("chkOnlyWriteToFile").Checked = C<RadioButton>("radRecordAll").Checked = true;
+					C<TextBox>("txtTagSaveFolder").Text = folder;
+					C<TextBox>("txtTagDataFilename").Text = "Both";
+				});
+				Click("btnReadConcurrently");
+				Thread.Sleep(1500);
+				Click("btnReadConcurrently");
+				WaitConcurrentIdle();
+				WaitFor("the file closed", () => C<StreamWriter>("tagReadLogFile") == null);
+				string[] lines = File.ReadAllLines(Directory.GetFiles(folder).Single());
+				Directory.Delete(folder, true);
+				Assert.Equal(new[] { rdrA, rdrB }.OrderBy(rdr => rdr), lines.Skip(2).Select(line => line.Split(',')[1].Trim()).Distinct().OrderBy(rdr => rdr));
 			}, IpA, IpB);
 		}
 

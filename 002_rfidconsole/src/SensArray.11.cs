@@ -434,9 +434,7 @@ namespace rfid_console
             {
                 if (gpsInfo.Tag != null)
                 {
-                    // This sets the form-wide activeReaderNumber. WriteContTagData logs that field
-                    // as the reader column, so file-only log lines carry the reader of the latest
-                    // GPS or IMU message.
+                    // This sets the form-wide activeReaderNumber.
                     activeReaderNumber = (ushort)gpsInfo.Tag;
                 }
                 int pxpc1 = chkDispXpc1.Checked ? 1 : 0;
@@ -625,7 +623,7 @@ namespace rfid_console
                         TimeSpan elapsed = new TimeSpan(tks - this.startTickCount);
                         tagReadLogFile.WriteLine(
                             string.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
-                            elapsed, this.activeReaderNumber, readInfo.antennaNumber, readInfo.EPC, readInfo.RSSI)
+                            elapsed, readInfo.Tag, readInfo.antennaNumber, readInfo.EPC, readInfo.RSSI)
                         );
                     }
                 }

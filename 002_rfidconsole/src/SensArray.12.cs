@@ -828,6 +828,13 @@ namespace rfid_console
         /// <param name="e"></param>
         void lstUserDataSources_SelectedIndexChanged(object sender, EventArgs e)
         {
+            // SelectedItem is null when the selection is cleared, for example when
+            // lstUserDataSources.Items.Clear runs.
+            if (lstUserDataSources.SelectedItem == null)
+            {
+                return;
+            }
+
             String dsnName = lstUserDataSources.SelectedItem.ToString();
 
             try
@@ -835,7 +842,7 @@ namespace rfid_console
                 lstTables.Items.Clear();
                 ClearDbFieldComboBoxes();
                 // The names are reset only after GetSchemaTables succeeds. If it throws, the error
-                // goes only to the console and lstTables stays empty.
+                // is shown and lstTables stays empty.
                 dbConnection.GetSchemaTables(dsnName);
 
                 dbConnection.dbName = "";
@@ -850,6 +857,7 @@ namespace rfid_console
             catch (Exception E)
             {
                 Console.WriteLine(E.Message);
+                MessageBox.Show(this, "The tables of the data source could not be read:" + Environment.NewLine + E.Message, "Database Error");
             }
         }
 
@@ -945,6 +953,7 @@ namespace rfid_console
                 dbConnection.OpenConnection();
                 if (dbConnection.CountTestRecords(testReaderNum, testAntennaNum, testEpc) == 0)
                 {
+                    dbConnection.CloseConnection();
                     MessageBox.Show(this, "The connection to your database failed." + Environment.NewLine);
                     return;
                 }
@@ -957,6 +966,7 @@ namespace rfid_console
             }
             catch (Exception ex)
             {
+                dbConnection.CloseConnection();
                 // Display message
                 MessageBox.Show(this, "The connection to your database failed:" + Environment.NewLine + ex.Message);
                 Console.WriteLine(ex.ToString());

@@ -538,6 +538,12 @@ namespace rfid_console
             }
             catch (Exception ex)
             {
+                // The read does not start, so the tag log file just opened for it is closed.
+                if (tagReadLogFile != null)
+                {
+                    tagReadLogFile.Close();
+                    tagReadLogFile = null;
+                }
                 System.Windows.Forms.MessageBox.Show(this,
                     "Cannot start read due to database connection error:" + Environment.NewLine + ex.Message,
                     "Database Error");
@@ -881,7 +887,8 @@ namespace rfid_console
 
                                 currentReader = readerSequence[readerSequenceIndex];
                                 activeReaderNumber = readerCollection[currentReader].ReaderNumber;
-                                Invoke((MethodInvoker)(() =>
+                                // Posted, not waited for: a Stop on the UI thread waits for stopLock.
+                                BeginInvoke((MethodInvoker)(() =>
                                 {
                                     lblContReadIP.Text = readerCollection[currentReader].ipAddress;
                                     DoModuleTemperatureDisplay(readerCollection[currentReader].CurrentTemperature);

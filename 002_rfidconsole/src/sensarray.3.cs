@@ -387,7 +387,8 @@ namespace rfid_console
                     readInfo.EPIC[0] = result.ToString();
                     readInfo.EPIC[1] = (readInfo.PC >> 8).ToString("X2") + (readInfo.PC & 0xff).ToString("X2");
                     // Results 0, 2 and 5 take 12, 14 and 18 bytes of fecDec94, which is sized for
-                    // the largest case. Any other result leaves EPIC[2] null.
+                    // the largest case. Any other result decodes nothing, so the read's own PC and
+                    // EPC stand in for the decoded data.
                     switch (result)
                     {
                         case 0:
@@ -398,6 +399,9 @@ namespace rfid_console
                             break;
                         case 5:
                             readInfo.EPIC[2] = BitConverter.ToString(fecDec94, 0, 18).Replace("-", "");
+                            break;
+                        default:
+                            readInfo.EPIC[2] = readInfo.EPIC[1] + readInfo.EPC.Replace("-", "");
                             break;
                     }
                     readInfo.EPIC[3] = fec[0].ToString();
@@ -934,8 +938,9 @@ namespace rfid_console
                                                                                       true);
 
                 }
-                // This may run on a reader callback thread, so UI updates go through Invoke.
-                this.Invoke(new MethodInvoker(() =>
+                // This may run on a reader callback thread that holds contStopLock, so UI updates
+                // are posted, not waited for: a Stop on the UI thread waits for contStopLock.
+                this.BeginInvoke(new MethodInvoker(() =>
                 {
                     txtNotifications.AppendText("Concurrent Read Started: " + DateTime.Now.ToString() + System.Environment.NewLine);
                     lblContReadIP.Text = "Multi-Reader";
