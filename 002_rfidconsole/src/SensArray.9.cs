@@ -100,7 +100,7 @@ namespace rfid_console
             // for the two models with three entries. The three models with one entry only have
             // index 0, so no file validates for 1 or 2, nor for a model missing from the table.
             // The match is a case-sensitive substring test, so "SAPro_BL" accepts "x_SAPro_BL_v2.hex".
-            if (inferenceTable.ContainsKey(modelName) && iType < inferenceTable[modelName].Length && sInputFile.Contains(inferenceTable[modelName][iType]))
+            if (inferenceTable.TryGetValue(modelName, out string[] names) && iType < names.Length && sInputFile.Contains(names[iType]))
                 return true;
             else
                 return false;
