@@ -252,7 +252,7 @@ namespace rfid_console
                     thePowerSettings.numberOfAntennas = 1;
                     thePowerSettings.readPower[0] = Double.Parse((string)cbxCommissioningPowerLevel.SelectedItem);
                     thePowerSettings.writePower[0] = Double.Parse((string)cbxCommissioningWritePowerLevel.SelectedItem);
-                    ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, thePowerSettings.readPower[0], thePowerSettings.writePower[0]);
+                    ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, thePowerSettings.readPower[0], thePowerSettings.writePower[0]);
                     txtAccessDataStream.AppendText(
                         string.Format("Reading Access Data Stream: {0}, {1}, {2}, {3}, {4}",
                                         _ucSavedAntennaId, accessPassword, dataBank, dataStart, dataLength) + Environment.NewLine);
@@ -332,7 +332,7 @@ namespace rfid_console
                     else
                     {
                         // Restore read power level
-                        ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
+                        ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
                         // Shown as four hex digits.
                         txtAccessDataStream.AppendText(string.Format("Completed with error code {0:X4}", accessInfo.ErrorCode) + Environment.NewLine);
                         btnInventoryTags.Enabled = true;
@@ -414,7 +414,7 @@ namespace rfid_console
             thePowerSettings.numberOfAntennas = 1;
             thePowerSettings.readPower[_ucSavedAntennaId] = Double.Parse((string)cbxCommissioningPowerLevel.SelectedItem);
             thePowerSettings.writePower[_ucSavedAntennaId] = Double.Parse((string)cbxCommissioningWritePowerLevel.SelectedItem);
-            ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, thePowerSettings.readPower[_ucSavedAntennaId], thePowerSettings.writePower[_ucSavedAntennaId]);
+            ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, thePowerSettings.readPower[_ucSavedAntennaId], thePowerSettings.writePower[_ucSavedAntennaId]);
 
             ReadTargettedTagData(ActiveReader);
 
@@ -505,7 +505,7 @@ namespace rfid_console
                                     // many words as the PC length gives.
                                     for (int iWord = 2; iWord < epcLength + 2; iWord++)
                                     {
-                                        string wordString = tagData.data[(int)iWord].ToString("X4");
+                                        string wordString = tagData.data[iWord].ToString("X4");
                                         ((TextBox)Controls.Find("txtEPC" + (iWord - 1).ToString(), true)[0]).Text = wordString;
                                     }
                                 }
@@ -609,7 +609,7 @@ namespace rfid_console
                 ReadTargettedTagData(ActiveReader);
             }
             else
-                ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
+                ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
 
         }
 
@@ -731,7 +731,7 @@ namespace rfid_console
                 theWritePowerSettings.numberOfAntennas = 1;
                 theWritePowerSettings.readPower[_ucSavedAntennaId] = Double.Parse((string)cbxCommissioningPowerLevel.SelectedItem);
                 theWritePowerSettings.writePower[_ucSavedAntennaId] = Double.Parse((string)cbxCommissioningWritePowerLevel.SelectedItem);
-                ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, theWritePowerSettings.readPower[_ucSavedAntennaId], theWritePowerSettings.writePower[_ucSavedAntennaId]);
+                ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, theWritePowerSettings.readPower[_ucSavedAntennaId], theWritePowerSettings.writePower[_ucSavedAntennaId]);
 
 
                 // unique memory data banks to write. 
@@ -749,7 +749,7 @@ namespace rfid_console
                     // A field that is unchecked or fails to parse clears this flag, so only that
                     // field's write is skipped and the loop goes on with the rest.
                     bCommandValid = true; // Reset flag on every pass
-                    tagDataToWrite.bank = (byte)bankDataList[i];
+                    tagDataToWrite.bank = bankDataList[i];
                     tagDataToWrite.startWord = baOffsetList[i];
                     tagDataToWrite.dataWordLength = baLengthList[i];
                     if (i != 2 && tagDataToWrite.bank == (int)RFIDMemoryBank.EPC && txtEPC8.Visible)
@@ -876,7 +876,7 @@ namespace rfid_console
                                     // bits, the EPC word count. For example, 0x3000 becomes 6, so
                                     // txtEPC1 to txtEPC6 are written.
                                     iWordsToWrite >>= 11;
-                                    tagDataToWrite.dataWordLength = (ushort)iWordsToWrite;
+                                    tagDataToWrite.dataWordLength = iWordsToWrite;
 
                                     // Write words to output.
                                     for (int iWord = 0; iWord < tagDataToWrite.dataWordLength; iWord++)
@@ -967,7 +967,7 @@ namespace rfid_console
                     ActiveReader.ClearInventoryFilter();
 
                 // The saved read power goes back as both the read and the write level.
-                ((RFIDReader)ActiveReader.reader).SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
+                ActiveReader.reader.SetAntennaPowerSetting(_ucSavedAntennaId, (double)_nSavedReadPower, (double)_nSavedReadPower);
             }
             catch (Exception xcp)
             {
@@ -994,7 +994,7 @@ namespace rfid_console
 
             for (int i = 0; i < (tagFilter.lengthOfFilterInBits + 7) / 8; i++)
             {
-                tagFilter.dataBits[i] = byte.Parse(sTID.Replace("-", "").Substring((int)i * 2, 2), System.Globalization.NumberStyles.HexNumber);
+                tagFilter.dataBits[i] = byte.Parse(sTID.Replace("-", "").Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
             }
             return tagFilter;
         }
