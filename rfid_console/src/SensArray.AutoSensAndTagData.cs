@@ -242,7 +242,7 @@ namespace rfid_console
                     // TID bank, words 0 to 5: 6 words, which is 96 bits, the same span the TID
                     // filters use.
                     const uint accessPassword = 0;
-                    const byte dataBank = 2; // TID Memory bank.
+                    const byte dataBank = (byte)RFIDMemoryBank.TIDTDS; // TID Memory bank.
                     const ushort dataStart = 0;
                     const ushort dataLength = 6;
 

@@ -26,7 +26,7 @@ namespace rfid_console
             {
                 // Bank 1 from word 2 onward holds the EPC itself, so only those writes rename the
                 // inventory entry. Writes to the PC or other banks only report a message.
-                if (status == RFIDStatus.OPERATION_SUCCESS && tagData.bank == 1 && tagData.startWord>=2)
+                if (status == RFIDStatus.OPERATION_SUCCESS && tagData.bank == (byte)RFIDMemoryBank.EPC && tagData.startWord>=2)
                 {
 
                     byte[] writeDataBytes = new byte[tagData.dataWordLength * 2];
@@ -65,7 +65,7 @@ namespace rfid_console
                 string bank01usedInWrite = "Oops";
                 switch (tagData.bank)
                 {
-                    case 0:
+                    case (byte)RFIDMemoryBank.RESERVED:
                         if (tagData.startWord == 0)
                         {
                             bank01usedInWrite = "Kill Password";
@@ -75,7 +75,7 @@ namespace rfid_console
                             bank01usedInWrite = "Access Password";
                         }
                         break;
-                    case 1:
+                    case (byte)RFIDMemoryBank.EPC:
                         if (tagData.startWord == 1)
                         {
                             bank01usedInWrite = "PC Data";
@@ -85,7 +85,7 @@ namespace rfid_console
                             bank01usedInWrite = "EPC Data";
                         }
                         break;
-                    case 3:
+                    case (byte)RFIDMemoryBank.USER:
                         bank01usedInWrite = "User Data";
                         break;
                 }
@@ -247,7 +247,7 @@ namespace rfid_console
                 TagFilter tagFilter = new TagFilter();
                 // The filter matches 96 bits of bank 2 from bit 0, which is the six TID words in
                 // txtTID1..txtTID6, each written high byte first.
-                tagFilter.memoryBankId = 2;
+                tagFilter.memoryBankId = (byte)RFIDMemoryBank.TIDTDS;
                 tagFilter.offsetFromStartOfMemoryBankInBits = 0;
                 tagFilter.lengthOfFilterInBits = 96;
                 for (int i = 0; i < tagFilter.lengthOfFilterInBits / 16; i++)
