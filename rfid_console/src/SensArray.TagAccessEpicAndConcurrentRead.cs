@@ -42,16 +42,16 @@ namespace rfid_console
 
                     // An item must be selected in the list, because the old EPC text is the key in
                     // tagTIDs.
-                    string updateTag = lstTagInventory.SelectedItem.ToString();
-                    string tagValue = BitConverter.ToString(writeDataBytes, 0, tagData.dataWordLength * 2);
+                    string oldEpc = lstTagInventory.SelectedItem.ToString();
+                    string newEpc = BitConverter.ToString(writeDataBytes, 0, tagData.dataWordLength * 2);
                     lstTagInventory.Items.RemoveAt(lstTagInventory.SelectedIndex);
-                    int index = lstTagInventory.Items.Add(tagValue);
+                    int index = lstTagInventory.Items.Add(newEpc);
                     // This re-keys tagTIDs from the old EPC to the new one while keeping the
                     // TID, before the selection below looks it up. The old key must exist, and the
                     // new EPC must not already be a key, or Add throws.
-                    string updateTime = tagTIDs[updateTag];
-                    tagTIDs.Remove(updateTag);
-                    tagTIDs.Add(tagValue, updateTime);                   
+                    string tagTID = tagTIDs[oldEpc];
+                    tagTIDs.Remove(oldEpc);
+                    tagTIDs.Add(newEpc, tagTID);                   
                     // The reader is still busy with this write, so the selection handler reads
                     // nothing; the whole chain is read again here, into emptied EPC boxes.
                     lstTagInventory.SelectedIndex = index;
@@ -62,41 +62,41 @@ namespace rfid_console
                 }
                 // The label is worked out even when the write failed, so failure messages name the
                 // area too. Banks other than 0, 1 and 3 keep the placeholder text.
-                string bank01usedInWrite = "Oops";
+                string writtenField = "Oops";
                 switch (tagData.bank)
                 {
                     case (byte)RFIDMemoryBank.RESERVED:
                         if (tagData.startWord == 0)
                         {
-                            bank01usedInWrite = "Kill Password";
+                            writtenField = "Kill Password";
                         }
                         else
                         {
-                            bank01usedInWrite = "Access Password";
+                            writtenField = "Access Password";
                         }
                         break;
                     case (byte)RFIDMemoryBank.EPC:
                         if (tagData.startWord == 1)
                         {
-                            bank01usedInWrite = "PC Data";
+                            writtenField = "PC Data";
                         }
                         else
                         {
-                            bank01usedInWrite = "EPC Data";
+                            writtenField = "EPC Data";
                         }
                         break;
                     case (byte)RFIDMemoryBank.USER:
-                        bank01usedInWrite = "User Data";
+                        writtenField = "User Data";
                         break;
                 }
 
                 if (status == RFIDStatus.OPERATION_SUCCESS)
                 {
-                    DisplayTagAccessMessage("Write " + bank01usedInWrite + " succeeded.");
+                    DisplayTagAccessMessage("Write " + writtenField + " succeeded.");
                 }
                 else
                 {
-                    DisplayTagAccessMessage("Write " + bank01usedInWrite + " failed. Error Code: " + tagData.accessError);
+                    DisplayTagAccessMessage("Write " + writtenField + " failed. Error Code: " + tagData.accessError);
                 }
             }));
         }
@@ -252,11 +252,11 @@ namespace rfid_console
                 tagFilter.lengthOfFilterInBits = 96;
                 for (int i = 0; i < tagFilter.lengthOfFilterInBits / 16; i++)
                 {
-                    TextBox tempTextBox = (TextBox)(this.Controls.Find("txtTID" + (i + 1), true)[0]);
-                    ushort tempWordValue = 0;
+                    TextBox tidBox = (TextBox)(this.Controls.Find("txtTID" + (i + 1), true)[0]);
+                    ushort tidWord = 0;
                     try
                     {
-                        tempWordValue = System.Convert.ToUInt16(tempTextBox.Text, 16);
+                        tidWord = System.Convert.ToUInt16(tidBox.Text, 16);
                     }
                     catch (Exception ex)
                     {
@@ -264,8 +264,8 @@ namespace rfid_console
                         MessageBox.Show("TID Conversion Error: " + System.Environment.NewLine + ex.Message);
                         return;
                     }
-                    tagFilter.dataBits[i * 2 + 0] = (byte)((tempWordValue >> 8) & 0xff);
-                    tagFilter.dataBits[i * 2 + 1] = (byte)((tempWordValue >> 0) & 0xff);
+                    tagFilter.dataBits[i * 2 + 0] = (byte)((tidWord >> 8) & 0xff);
+                    tagFilter.dataBits[i * 2 + 1] = (byte)((tidWord >> 0) & 0xff);
                 }
 
                 readerCollection[activeReaderIndex].KillTag(killPassword, tagFilter);
@@ -871,9 +871,9 @@ namespace rfid_console
                 return false;
             }
 
-            int min, max;
-            System.Threading.ThreadPool.GetMinThreads(out min, out max);
-            Console.WriteLine("Minimum: # Worker Threads {0}", min);
+            int minWorkerThreads, minCompletionPortThreads;
+            System.Threading.ThreadPool.GetMinThreads(out minWorkerThreads, out minCompletionPortThreads);
+            Console.WriteLine("Minimum: # Worker Threads {0}", minWorkerThreads);
             // This raises the minimum thread-pool size for the whole process, not just for this
             // read, so that many reader callbacks can run at once.
             System.Threading.ThreadPool.SetMinThreads(32, 8);
