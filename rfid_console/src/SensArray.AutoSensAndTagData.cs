@@ -113,19 +113,19 @@ namespace rfid_console
                             // "i,l,N" item shows N as the character with that code, so "i,l,65"
                             // shows as "i, l, A;". An "r" item whose second field is a substring
                             // of "bl" and whose fourth field is not "0" shows that fourth field
-                            // the same way. A number that fails to parse leaves j at 0 and shows
+                            // the same way. A number that fails to parse leaves charCode at 0 and shows
                             // char 0.
                             if (iPart == 2 && parts[0] == "i" && parts[1] == "l")
                             {
-                                uint j;
-                                uint.TryParse(parts[2].Trim(), out j);
-                                sb.Append(((char)j).ToString());
+                                uint charCode;
+                                uint.TryParse(parts[2].Trim(), out charCode);
+                                sb.Append(((char)charCode).ToString());
                             }
                             else if (iPart == 3 && parts[0] == "r" && "bl".Contains(parts[1]) && parts[3] != "0")
                             {
-                                uint j;
-                                uint.TryParse(parts[3].Trim(), out j);
-                                sb.Append(((char)j).ToString());
+                                uint charCode;
+                                uint.TryParse(parts[3].Trim(), out charCode);
+                                sb.Append(((char)charCode).ToString());
                             }
                             else 
                             {
@@ -184,10 +184,10 @@ namespace rfid_console
                 this.Invoke((MethodInvoker)(() => DisplayEngineeringMessage("Stopping AutoSens...")));
                 if (ActiveReader.modType != MODULE_TYPE.MODULE_MAGNUSS_S3)
                 {
-                    int iIndex=cbxAutoSensPauseInterval.SelectedIndex;
+                    int pauseIntervalIndex=cbxAutoSensPauseInterval.SelectedIndex;
                     // The selected pause-interval index is sent as a byte, so the list must keep
                     // its items in the order the reader expects.
-                    ActiveReader.StopContinuousRead((byte)iIndex);
+                    ActiveReader.StopContinuousRead((byte)pauseIntervalIndex);
                 }
                 else
                 {
@@ -215,7 +215,7 @@ namespace rfid_console
         /// This closes the reader whenever a clear-buffer reply arrives. The address is read before
         /// Close so it can still be logged and recorded.
         /// </summary>
-        private void HandleClearBufferEvent(RFIDStatus status, RFIDStatus s, string caller)
+        private void HandleClearBufferEvent(RFIDStatus status, RFIDStatus clearStatus, string caller)
         {
             string sIPAddress = ActiveReader.ipAddress;
             this.Invoke((MethodInvoker)(() => DisplayEngineeringMessage("Disconnecting from " + sIPAddress + " ...")));
@@ -737,9 +737,9 @@ namespace rfid_console
                 // unique memory data banks to write. 
                 byte[] bankDataList = { (int)RFIDMemoryBank.RESERVED, (int)RFIDMemoryBank.RESERVED, (int)RFIDMemoryBank.EPC, (int)RFIDMemoryBank.EPC, (int)RFIDMemoryBank.USER };
                 // # of words in each field to write.
-                ushort[] baLengthList = { 2, 2, 1, 6, 8 };
+                ushort[] wordCountList = { 2, 2, 1, 6, 8 };
                 // Word offset in each field to write.
-                ushort[] baOffsetList = { 0, 2, 1, 2, 0 };
+                ushort[] wordOffsetList = { 0, 2, 1, 2, 0 };
 
                 for (int i = 0; i < bankDataList.Length; i++)
 
@@ -750,8 +750,8 @@ namespace rfid_console
                     // field's write is skipped and the loop goes on with the rest.
                     bCommandValid = true; // Reset flag on every pass
                     tagDataToWrite.bank = bankDataList[i];
-                    tagDataToWrite.startWord = baOffsetList[i];
-                    tagDataToWrite.dataWordLength = baLengthList[i];
+                    tagDataToWrite.startWord = wordOffsetList[i];
+                    tagDataToWrite.dataWordLength = wordCountList[i];
                     if (i != 2 && tagDataToWrite.bank == (int)RFIDMemoryBank.EPC && txtEPC8.Visible)
                         tagDataToWrite.dataWordLength += 2;
 
@@ -762,13 +762,13 @@ namespace rfid_console
                             {
                                 try
                                 {
-                                    uint accessPwd = Convert.ToUInt32(this.txtKillPassword.Text, 16);
+                                    uint killPwd = Convert.ToUInt32(this.txtKillPassword.Text, 16);
                                     for (int j = 0; j < 2; j++)
                                     {
                                         // This splits the 32-bit password high word first,
                                         // matching how DisplayTagData joins it. For example,
                                         // 0x12345678 becomes data[0]=0x1234 and data[1]=0x5678.
-                                        tagDataToWrite.data[j] = (ushort)((accessPwd >> ((1 - j) * 16)) & 0xffff);
+                                        tagDataToWrite.data[j] = (ushort)((killPwd >> ((1 - j) * 16)) & 0xffff);
                                     }
                                 }
                                 catch (FormatException)
