@@ -585,8 +585,7 @@ namespace rfid_console
                 if ((_uiBankRetryCount++) >= 4)
                 {
                     if (_uiBankRetryCount >= 4 && bReadErrorDetected)
-                        if (bReadErrorDetected)
-                            DisplayTagAccessMessage(string.Format("Unable to read tag field {0} after {1} attempts.", tagData.DataBankName, _uiBankRetryCount));
+                        DisplayTagAccessMessage(string.Format("Unable to read tag field {0} after {1} attempts.", tagData.DataBankName, _uiBankRetryCount));
 
                     
                     _uiActiveDataBank++;
