@@ -259,14 +259,14 @@ namespace rfid_console
             if (!SetupCommunications(false)) { return; }
 
             messageResult.Clear();
-            uint registerValue;
-            if (!UInt32.TryParse(txtEthChipRegister.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out registerValue))
+            uint registerId;
+            if (!UInt32.TryParse(txtEthChipRegister.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out registerId))
             {
                 DisplayEngineeringMessage("Improperly formatted register id. Please enter a hex value");
                 return;
             }
 
-            readerCollection[activeReaderIndex].ReadEthernetChipRegister((byte)registerValue);
+            readerCollection[activeReaderIndex].ReadEthernetChipRegister((byte)registerId);
         }
 
         [Helper]
@@ -397,7 +397,7 @@ namespace rfid_console
 
             // The two 16-bit times are packed low byte first. An on time of 1000 (0x03E8) becomes
             // E8 03.
-            byte[] itemIndexarray = new byte[] {
+            byte[] commandParameters = new byte[] {
                 (byte)(onTime & 0xff),
                 (byte)((onTime & 0xff00) >> 8),
                 (byte)(offTime & 0xff),
@@ -409,7 +409,7 @@ namespace rfid_console
             // handlers attached when the command is queued, so the swapped one gets it.
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplaySetRegisterResponse;
-            ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
+            ActiveReader.GetMtiRegisterContents(commandId, commandParameters);
             ActiveReader.GetMtiRegisterContentsReply -= DisplaySetRegisterResponse;
             ActiveReader.GetMtiRegisterContentsReply += DisplayMtiRegisterContents;
         }
@@ -443,10 +443,10 @@ namespace rfid_console
 
             byte commandId = 0x85;
             // The query takes no parameter bytes.
-            byte[] itemIndexarray = new byte[0];
+            byte[] commandParameters = new byte[0];
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplaySetRegisterResponse;
-            ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
+            ActiveReader.GetMtiRegisterContents(commandId, commandParameters);
             ActiveReader.GetMtiRegisterContentsReply -= DisplaySetRegisterResponse;
             ActiveReader.GetMtiRegisterContentsReply += DisplayMtiRegisterContents;
         }
@@ -456,10 +456,10 @@ namespace rfid_console
             if (!SetupCommunications(false)) { return; }
 
             byte commandId = 0x50;
-            byte[] itemIndexarray = new byte[0];
+            byte[] commandParameters = new byte[0];
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplayStopModulationResponse;
-            ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
+            ActiveReader.GetMtiRegisterContents(commandId, commandParameters);
             ActiveReader.GetMtiRegisterContentsReply -= DisplayStopModulationResponse;
             ActiveReader.GetMtiRegisterContentsReply += DisplayMtiRegisterContents;
         }
@@ -571,11 +571,11 @@ namespace rfid_console
             if (!SetupCommunications(false)) { return; }
 
             byte commandId = 0x88;
-            byte[] itemIndexarray = new byte[0];
+            byte[] commandParameters = new byte[0];
             DisplayEngineeringMessage("Turning CW On ...");
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplayContWaveSetting;
-            ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
+            ActiveReader.GetMtiRegisterContents(commandId, commandParameters);
             ActiveReader.GetMtiRegisterContentsReply -= DisplayContWaveSetting;
             ActiveReader.GetMtiRegisterContentsReply += DisplayMtiRegisterContents;
         }
@@ -585,11 +585,11 @@ namespace rfid_console
             if (!SetupCommunications(false)) { return; }
 
             byte commandId = 0x89;
-            byte[] itemIndexarray = new byte[0];
+            byte[] commandParameters = new byte[0];
             DisplayEngineeringMessage("Turning CW Off ...");
             ActiveReader.GetMtiRegisterContentsReply -= DisplayMtiRegisterContents;
             ActiveReader.GetMtiRegisterContentsReply += DisplayContWaveSetting;
-            ActiveReader.GetMtiRegisterContents(commandId, itemIndexarray);
+            ActiveReader.GetMtiRegisterContents(commandId, commandParameters);
             ActiveReader.GetMtiRegisterContentsReply -= DisplayContWaveSetting;
             ActiveReader.GetMtiRegisterContentsReply += DisplayMtiRegisterContents;
         }
@@ -729,11 +729,11 @@ namespace rfid_console
         }
 
         [Helper]
-        private void DisplayFreqHopTimeSettingStatus(RFIDStatus status, RFIDStatus status2, string caller)
+        private void DisplayFreqHopTimeSettingStatus(RFIDStatus status, RFIDStatus setStatus, string caller)
         {
             // Only the second status decides the message here.
             DisplayEngineeringMessage("Setting Frequency Hop Time "
-                + (status2 == RFIDStatus.Success ? "succeeded" : "failed"));
+                + (setStatus == RFIDStatus.Success ? "succeeded" : "failed"));
         }
 
         private void btnSetSjcParameters_Click(object sender, EventArgs e)
@@ -779,10 +779,10 @@ namespace rfid_console
         }
 
         [Helper]
-        private void DisplaySetSjcParametersStatus(RFIDStatus status, RFIDStatus status2, string caller)
+        private void DisplaySetSjcParametersStatus(RFIDStatus status, RFIDStatus setStatus, string caller)
         {
             DisplayEngineeringMessage("Setting SJC Parameters "
-                + (status2 == RFIDStatus.Success ? "succeeded" : "failed"));
+                + (setStatus == RFIDStatus.Success ? "succeeded" : "failed"));
         }
 
         private void btnProgramCustomRegion_Click(object sender, EventArgs e)
