@@ -738,7 +738,7 @@ namespace rfid_console
         {
             // TryEnter skips a tick while the previous one still holds the lock, so slow ticks are
             // dropped rather than stacked. Invoke blocks this thread until the UI work finishes.
-            if (Monitor.TryEnter(lockObject))
+            if (Monitor.TryEnter(tagListUpdateLock))
             {
                 try
                 {
@@ -851,7 +851,7 @@ namespace rfid_console
                 }
                 finally
                 {
-                    Monitor.Exit(lockObject);
+                    Monitor.Exit(tagListUpdateLock);
                 }
             }
         }
@@ -914,13 +914,13 @@ namespace rfid_console
                     btnReadContinuous.Text = "Stopping ...";
                     txtNotifications.AppendText("  Tag Read Stopping ..." + Environment.NewLine);
                     break;
-                // timing0 marks the start against which ReadComplete measures.
+                // readStartTime marks the start against which ReadComplete measures.
                 case ContinuousReadReportingState.Started:
                     btnReadContinuous.Text = "Stop";
                     showHideControlsRunContinuous();
                     readTime = 0;
                     txtTagReadTime.Text = "0";
-                    timing0 = DateTime.Now;
+                    readStartTime = DateTime.Now;
                     break;
                 case ContinuousReadReportingState.Stopped:
                     txtNotifications.AppendText("Tag Read Stopped." +
@@ -934,8 +934,8 @@ namespace rfid_console
                         Environment.NewLine);
                     break;
                 case ContinuousReadReportingState.ReadComplete:
-                    timing1 = DateTime.Now;
-                    TimeSpan diffTime = timing1 - timing0;
+                    readEndTime = DateTime.Now;
+                    TimeSpan diffTime = readEndTime - readStartTime;
                     // The button is re-enabled once the read has ended (IDLE), at least 100 ms
                     // after it started.
                     if (diffTime.TotalMilliseconds > 100 && continuousReadState == ContinuousReadState.IDLE) // Seen > 400 with no miliSec
@@ -963,7 +963,7 @@ namespace rfid_console
                     showHideControlsRunContinuous();
                     readTime = 0;
                     txtTagReadTime.Text = "0";
-                    timing0 = DateTime.Now;
+                    readStartTime = DateTime.Now;
                     break;
                 case ConcurrentReadState.Stopped:
                     this.txtNotifications.AppendText("Concurrent Read Stopped." +
@@ -977,8 +977,8 @@ namespace rfid_console
                         Environment.NewLine);
                     break;
                 case ConcurrentReadState.ReadComplete:
-                    timing1 = DateTime.Now;
-                    TimeSpan diffTime = timing1 - timing0;
+                    readEndTime = DateTime.Now;
+                    TimeSpan diffTime = readEndTime - readStartTime;
                     // Same rule as the continuous handler, with a lower threshold.
                     if (diffTime.TotalMilliseconds > 20 && continuousReadState == ContinuousReadState.IDLE) // Seen > 400 with no miliSec
                     {

@@ -131,8 +131,8 @@ namespace rfid_console
         private System.Threading.Timer tagListUpdateTimer;
         System.Threading.Timer autoconnectTimer;
 
-        DateTime timing0; 
-        DateTime timing1;
+        DateTime readStartTime; 
+        DateTime readEndTime;
 
         public int readTime;
 		
@@ -208,7 +208,7 @@ namespace rfid_console
         /// closes, until the thread itself ends.
         /// </summary>
         private Thread splashThread;
-        private object lockObject = new object();
+        private object tagListUpdateLock = new object();
         private static System.Collections.Generic.Dictionary<string, TagDataCache> tagRSSIList = new System.Collections.Generic.Dictionary<string, TagDataCache>();
 
         private View currentView;
