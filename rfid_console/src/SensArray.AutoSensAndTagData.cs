@@ -991,9 +991,9 @@ namespace rfid_console
 
             string sTID = tagTIDs[lstTagInventory.SelectedItem.ToString()].Replace("-", "");
 
-            for (int i = 0; i < (tagFilter.lengthOfFilterInBits + 7) / 8; i++)
+            for (int i = 0; i < filterLengthInBytes; i++)
             {
-                tagFilter.dataBits[i] = byte.Parse(sTID.Replace("-", "").Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
+                tagFilter.dataBits[i] = byte.Parse(sTID.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
             }
             return tagFilter;
         }

@@ -32,8 +32,7 @@ namespace rfid_console
                     byte[] writeDataBytes = new byte[tagData.dataWordLength * 2];
                     for (int i = 0; i < tagData.dataWordLength; i++)
                     {
-                        ushort wordData;
-                        wordData = tagData.data[i];
+                        ushort wordData = tagData.data[i];
                         // Each 16-bit word is split high byte first to match the dashed EPC text
                         // in the list. For example, 0x1234 becomes "12-34".
                         writeDataBytes[i * 2] = (byte)((wordData >> 8) & 0xff);
