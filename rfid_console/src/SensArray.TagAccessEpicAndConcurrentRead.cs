@@ -991,7 +991,7 @@ namespace rfid_console
 
                 // Which path runs depends on why the reader stopped, and that is read under
                 // contStopLock so it is consistent with the stop paths.
-                case (RFIDStatus)1:        // reader finished its inventory
+                case RFIDStatus.NO_TAG_FOUND:        // reader finished its inventory
                     tagReader.ResetReceiveTimeout();
                     lock (contStopLock)
                     {
