@@ -369,7 +369,6 @@ namespace rfid_console
             clearTagDataFields();
             txtWriteTagsMessages.Clear();
             txtWriteTagsMessages.AppendText("Reading tag data for selected tag." + Environment.NewLine);
-            string tagID = lstTagInventory.SelectedItem.ToString();
             // The access password is passed by ref and may be replaced by the validator before it
             // is used for every bank read.
             if (!ValidateUserDataOffset(_uiaDataBankAddress) || !ValidateAccessPassword(ref _uiAccessPassword))
