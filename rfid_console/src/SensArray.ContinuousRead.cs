@@ -844,7 +844,7 @@ namespace rfid_console
                     //   send this message to indicate it has recovered and is reading again.
                     //   At this point, the host should resume sending keepalives to the reader 
                     //   to keep the streaming read going.
-                    ((RFIDReader)readerCollection[currentReader].reader).ResetReceiveTimeout();
+                    readerCollection[currentReader].reader.ResetReceiveTimeout();
                     break;
 
                 case RFIDStatus.TIMED_OUT:

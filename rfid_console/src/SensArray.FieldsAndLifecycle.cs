@@ -398,7 +398,7 @@ namespace rfid_console
             }
 
             // The value must lie within the control's Minimum/Maximum, or assigning it throws.
-            nudKeepaliveInterval.Value = (decimal)Properties.Settings.Default.InventoryKeepaliveInterval;
+            nudKeepaliveInterval.Value = Properties.Settings.Default.InventoryKeepaliveInterval;
             Console.WriteLine("4: " + DateTime.Now.ToLongTimeString());
 
             lblSensorReaderName.Text = "";

@@ -631,7 +631,7 @@ namespace rfid_console
             int activeIndex = -1;
 
             // Clear out the array
-            for (int j = 0; j < (int)readerSequence.Length; j++)
+            for (int j = 0; j < readerSequence.Length; j++)
                 readerSequence[j] = -1;
 
             // Get all the checkboxes that have checks for array management

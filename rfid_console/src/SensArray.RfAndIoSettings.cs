@@ -149,7 +149,7 @@ namespace rfid_console
             {
                 // make sure q value falls within correct range
                 // q = floor(log2(estimated tag population)) + 1
-                byte qvalue = (byte)Math.Min(Math.Max((int)Math.Truncate(Math.Log((double)tagPopulation) /
+                byte qvalue = (byte)Math.Min(Math.Max((int)Math.Truncate(Math.Log(tagPopulation) /
                     Math.Log(2.0)) + 1, 3), 15);
 
                 // Phase 2 starts two steps below phase 1 only when phase 1 is above 4, so it never
