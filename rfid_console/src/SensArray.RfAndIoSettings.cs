@@ -121,7 +121,7 @@ namespace rfid_console
 
                 // Mode number 4 is the Expresso mode. It needs a positive tag population and a
                 // dwell time of at least 100 ms.
-                if ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4)
+                if (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO)
                 {
                     if (!int.TryParse(txtTagPop.Text, out tagPopulation) || tagPopulation <= 0)
                     {
@@ -145,7 +145,7 @@ namespace rfid_console
             ActiveReader.SetRfMode(modeList[cbxLinkParameters.SelectedIndex].modeNumber);
             ActiveReader.GetRFMode();
 
-            if ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4)
+            if (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO)
             {
                 // make sure q value falls within correct range
                 // q = floor(log2(estimated tag population)) + 1
@@ -220,7 +220,7 @@ namespace rfid_console
         private void cbxLinkParameters_SelectedIndexChanged(object sender, EventArgs e)
         {
             // The tag population box is editable only in mode 4.
-            txtTagPop.Enabled = ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4);
+            txtTagPop.Enabled = (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO);
         }
 
         private void btnToggleEpicActiveState_Click(object sender, EventArgs e)
