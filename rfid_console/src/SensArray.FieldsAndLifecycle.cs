@@ -322,8 +322,6 @@ namespace rfid_console
             cbEPICEnabled.Checked = Properties.Settings.Default.EPICPowered;
             cbEPICEnabled_CheckedChanged(null, null);
 
-            String companyString = Properties.Settings.Default.CompanyOfRelease;
-
 
             pbxElreNexLogo.Visible = false;
             pbxEpicLogo.Visible = true;

@@ -884,8 +884,7 @@ namespace rfid_console
                 txtHBIP.Text = string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
                 txtHBPortNumber.Text = hbSettings.portNumber.ToString();
                 txtHBInterval.Text = hbSettings.interval.ToString();
-                int temp = hbSettings.hbCount;
-                txtHeartbeatCount.Text = temp.ToString();
+                txtHeartbeatCount.Text = hbSettings.hbCount.ToString();
             }));
         }
 
