@@ -464,8 +464,8 @@ namespace rfid_console
                 if (performingCommissioningInventory)
                 {
                     activeReaderNumber = readerCollection[nextReaderIndex].ReaderNumber;
-                    AsyncReader activeIpHandler = readerCollection[nextReaderIndex];
-                    StartCommissioningInventoryRead(activeIpHandler);
+                    AsyncReader reader = readerCollection[nextReaderIndex];
+                    StartCommissioningInventoryRead(reader);
                 }
                 else
                 {
@@ -584,7 +584,7 @@ namespace rfid_console
                 }));
         }
 
-        private void ExtraSelectDwellTimer_Tick(object obj)
+        private void ExtraSelectDwellTimer_Tick(object state)
         {
             // selectStopLock keeps this tick from interleaving with ExtraSelectsCallback's state
             // checks.
@@ -977,9 +977,9 @@ namespace rfid_console
         }
 
 
-        private void StartupClockTimer_Tick(object obj)
+        private void StartupClockTimer_Tick(object state)
         {
-            switch ((WhichInventoryActive)obj)
+            switch ((WhichInventoryActive)state)
             {
                 case (WhichInventoryActive.SEQUENTIAL_READING):
                     StartContinuousReadClocks();
@@ -1008,7 +1008,7 @@ namespace rfid_console
             }
         }
 
-        private void ReadTimeTimer_Tick(object obj)
+        private void ReadTimeTimer_Tick(object state)
         {
             // Counts whole seconds of reading. The timer ticks once per second after the first tag
             // or the startup delay.
@@ -1043,7 +1043,7 @@ namespace rfid_console
             }
         }
 
-        private void ReaderDwellTimer_Tick(object obj)
+        private void ReaderDwellTimer_Tick(object state)
         {
             lock (stopLock)
             {
