@@ -107,7 +107,7 @@ namespace rfid_console
                             // Get the sensor info and show it
                             SensArrayProperties props = (SensArrayProperties)(lstSensors.Items[index].Tag);
 
-                            string gMac = props.FindItem("MACAddress");
+                            string macAddress = props.FindItem("MACAddress");
                             readerName = props.FindItem("ReaderName");
                             connected = props.FindItem("Connected").ToUpper() == "Y";
 
@@ -134,7 +134,7 @@ namespace rfid_console
                                 // first reader in this program's collection that has the same MAC
                                 // and is connected, so i reaching Length means no match.
                                 for (i = 0;
-                                  i < readerCollection.Length && (gMac != readerCollection[i].MACAddress ||
+                                  i < readerCollection.Length && (macAddress != readerCollection[i].MACAddress ||
                                     !readerCollection[i].reader.isConnected());
                                   i++) ;
 
@@ -635,14 +635,14 @@ namespace rfid_console
                 readerSequence[j] = -1;
 
             // Get all the checkboxes that have checks for array management
-            for (int lslIndex = 0; lslIndex < lstSensors.Items.Count; lslIndex++)
+            for (int itemIndex = 0; itemIndex < lstSensors.Items.Count; itemIndex++)
             {
-                ListViewItem i = lstSensors.Items[lslIndex];
+                ListViewItem item = lstSensors.Items[itemIndex];
 
                 // Get all the checked boxes in sequence
-                if (i.Checked)
+                if (item.Checked)
                 {
-                    string MAC = ((SensArrayProperties)i.Tag).FindItem("MACAddress");
+                    string MAC = ((SensArrayProperties)item.Tag).FindItem("MACAddress");
 
                     // The search starts at 1, so readerCollection[0] is never put in the sequence,
                     // and the first MAC match wins.
@@ -1105,10 +1105,10 @@ namespace rfid_console
         {
             DoInvokedUpdate<string>((buildVer) =>
             {
-                ListView.SelectedListViewItemCollection selectedItem = lstSensors.SelectedItems;
-                if (selectedItem.Count > 0)
+                ListView.SelectedListViewItemCollection selectedItems = lstSensors.SelectedItems;
+                if (selectedItems.Count > 0)
                 {
-                    SensArrayProperties props = (SensArrayProperties)selectedItem[0].Tag;
+                    SensArrayProperties props = (SensArrayProperties)selectedItems[0].Tag;
 
                     // The readerlist is updated with the build version in manual mode
                     if (props.FindItem("Manual") == "Yes")
@@ -1131,9 +1131,9 @@ namespace rfid_console
         /// </summary>
         /// <param name="status"></param>
         /// <param name="moduleIds"></param>
-        /// <param name="Caller"></param>
+        /// <param name="caller"></param>
         [Helper]
-        private void DisplayModuleIds(RFIDStatus status, String[] moduleIds, string Caller)
+        private void DisplayModuleIds(RFIDStatus status, String[] moduleIds, string caller)
         {
             DoInvokedUpdate<string[]>(x =>
             {
