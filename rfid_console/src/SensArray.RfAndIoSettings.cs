@@ -590,19 +590,19 @@ namespace rfid_console
 
 
         [Helper]
-        private void DisplayGPIOs(RFIDStatus status, byte gpoStatus, string caller)
+        private void DisplayGPIOs(RFIDStatus status, byte gpioStatus, string caller)
         {
             this.Invoke((MethodInvoker)(() =>
             {
-                Console.WriteLine("Getting GPIOS: " + gpoStatus.ToString());
-                chkGPI1.CheckState = (gpoStatus & 0x10) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI2.CheckState = (gpoStatus & 0x20) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI3.CheckState = (gpoStatus & 0x40) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI4.CheckState = (gpoStatus & 0x80) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO1.CheckState = (gpoStatus & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO2.CheckState = (gpoStatus & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO3.CheckState = (gpoStatus & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO4.CheckState = (gpoStatus & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                Console.WriteLine("Getting GPIOS: " + gpioStatus.ToString());
+                chkGPI1.CheckState = (gpioStatus & 0x10) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI2.CheckState = (gpioStatus & 0x20) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI3.CheckState = (gpioStatus & 0x40) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI4.CheckState = (gpioStatus & 0x80) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO1.CheckState = (gpioStatus & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO2.CheckState = (gpioStatus & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO3.CheckState = (gpioStatus & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO4.CheckState = (gpioStatus & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
             }));
 
         }
@@ -728,11 +728,11 @@ namespace rfid_console
         {
             // A running continuous or concurrent read is stopped before the sequence is changed.
             // Afterwards the same kind of read is started again through its own button handler.
-            bool concurrentRead = (btnReadConcurrently.Text == "Stop Concurrent Read") || (btnReadContinuous.Text == "Stop");
+            bool isReading = (btnReadConcurrently.Text == "Stop Concurrent Read") || (btnReadContinuous.Text == "Stop");
             bool needToRestartConcurrentRead = false;
             bool needToRestartContinuousRead = false;
 
-            if (concurrentRead)
+            if (isReading)
             {
                 if (btnReadContinuous.Text == "Stop")
                 {
