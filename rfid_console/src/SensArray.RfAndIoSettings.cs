@@ -121,7 +121,7 @@ namespace rfid_console
 
                 // Mode number 4 is the Expresso mode. It needs a positive tag population and a
                 // dwell time of at least 100 ms.
-                if ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4)
+                if (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO)
                 {
                     if (!int.TryParse(txtTagPop.Text, out tagPopulation) || tagPopulation <= 0)
                     {
@@ -145,11 +145,11 @@ namespace rfid_console
             ActiveReader.SetRfMode(modeList[cbxLinkParameters.SelectedIndex].modeNumber);
             ActiveReader.GetRFMode();
 
-            if ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4)
+            if (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO)
             {
                 // make sure q value falls within correct range
                 // q = floor(log2(estimated tag population)) + 1
-                byte qvalue = (byte)Math.Min(Math.Max((int)Math.Truncate(Math.Log((double)tagPopulation) /
+                byte qvalue = (byte)Math.Min(Math.Max((int)Math.Truncate(Math.Log(tagPopulation) /
                     Math.Log(2.0)) + 1, 3), 15);
 
                 // Phase 2 starts two steps below phase 1 only when phase 1 is above 4, so it never
@@ -220,7 +220,7 @@ namespace rfid_console
         private void cbxLinkParameters_SelectedIndexChanged(object sender, EventArgs e)
         {
             // The tag population box is editable only in mode 4.
-            txtTagPop.Enabled = ((int)modeList[cbxLinkParameters.SelectedIndex].modeNumber == 4);
+            txtTagPop.Enabled = (modeList[cbxLinkParameters.SelectedIndex].modeNumber == (byte)SEARCH_MODE.EXPRESSO);
         }
 
         private void btnToggleEpicActiveState_Click(object sender, EventArgs e)
@@ -590,19 +590,19 @@ namespace rfid_console
 
 
         [Helper]
-        private void DisplayGPIOs(RFIDStatus status, byte gpoStatus, string caller)
+        private void DisplayGPIOs(RFIDStatus status, byte gpioStatus, string caller)
         {
             this.Invoke((MethodInvoker)(() =>
             {
-                Console.WriteLine("Getting GPIOS: " + gpoStatus.ToString());
-                chkGPI1.CheckState = (gpoStatus & 0x10) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI2.CheckState = (gpoStatus & 0x20) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI3.CheckState = (gpoStatus & 0x40) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPI4.CheckState = (gpoStatus & 0x80) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO1.CheckState = (gpoStatus & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO2.CheckState = (gpoStatus & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO3.CheckState = (gpoStatus & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                chkGPO4.CheckState = (gpoStatus & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                Console.WriteLine("Getting GPIOS: " + gpioStatus.ToString());
+                chkGPI1.CheckState = (gpioStatus & 0x10) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI2.CheckState = (gpioStatus & 0x20) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI3.CheckState = (gpioStatus & 0x40) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPI4.CheckState = (gpioStatus & 0x80) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO1.CheckState = (gpioStatus & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO2.CheckState = (gpioStatus & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO3.CheckState = (gpioStatus & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                chkGPO4.CheckState = (gpioStatus & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
             }));
 
         }
@@ -728,11 +728,11 @@ namespace rfid_console
         {
             // A running continuous or concurrent read is stopped before the sequence is changed.
             // Afterwards the same kind of read is started again through its own button handler.
-            bool concurrentRead = (btnReadConcurrently.Text == "Stop Concurrent Read") || (btnReadContinuous.Text == "Stop");
+            bool isReading = (btnReadConcurrently.Text == "Stop Concurrent Read") || (btnReadContinuous.Text == "Stop");
             bool needToRestartConcurrentRead = false;
             bool needToRestartContinuousRead = false;
 
-            if (concurrentRead)
+            if (isReading)
             {
                 if (btnReadContinuous.Text == "Stop")
                 {

@@ -322,8 +322,6 @@ namespace rfid_console
             cbEPICEnabled.Checked = Properties.Settings.Default.EPICPowered;
             cbEPICEnabled_CheckedChanged(null, null);
 
-            String companyString = Properties.Settings.Default.CompanyOfRelease;
-
 
             pbxElreNexLogo.Visible = false;
             pbxEpicLogo.Visible = true;
@@ -398,7 +396,7 @@ namespace rfid_console
             }
 
             // The value must lie within the control's Minimum/Maximum, or assigning it throws.
-            nudKeepaliveInterval.Value = (decimal)Properties.Settings.Default.InventoryKeepaliveInterval;
+            nudKeepaliveInterval.Value = Properties.Settings.Default.InventoryKeepaliveInterval;
             Console.WriteLine("4: " + DateTime.Now.ToLongTimeString());
 
             lblSensorReaderName.Text = "";
