@@ -86,7 +86,7 @@ namespace rfid_console
             // An item must be selected in lstSensors, because SelectedItems[0] throws on an empty
             // selection.
             string modelName = ((SensArrayProperties)lstSensors.SelectedItems[0].Tag).GetModelName();
-            Dictionary<string, string[]> inferenceTable = new Dictionary<string, string[]>()
+            Dictionary<string, string[]> fileNamesByModel = new Dictionary<string, string[]>()
             {
                 { "S33111", new string[] { "test1" } },
                 { "S32000", new string[] { "test1" } },
@@ -100,7 +100,7 @@ namespace rfid_console
             // for the two models with three entries. The three models with one entry only have
             // index 0, so no file validates for 1 or 2, nor for a model missing from the table.
             // The match is a case-sensitive substring test, so "SAPro_BL" accepts "x_SAPro_BL_v2.hex".
-            if (inferenceTable.TryGetValue(modelName, out string[] names) && iType < names.Length && sInputFile.Contains(names[iType]))
+            if (fileNamesByModel.TryGetValue(modelName, out string[] names) && iType < names.Length && sInputFile.Contains(names[iType]))
                 return true;
             else
                 return false;
@@ -259,10 +259,10 @@ namespace rfid_console
             }
             if (chkBootstrapCode.Checked)
             {
-                var slide = lstSensors.SelectedItems;
-                if (slide.Count != 0)
+                var selectedItems = lstSensors.SelectedItems;
+                if (selectedItems.Count != 0)
                 {
-                    SensArrayProperties prop = (SensArrayProperties)slide[0].Tag;
+                    SensArrayProperties prop = (SensArrayProperties)selectedItems[0].Tag;
                     if (prop.FindItem("ReaderVersion").Substring(2).CompareTo("19.04.26.01") < 0)
                     {
                         MessageBox.Show(@"You need to update your application firmware before updating the Bootstrap code." + System.Environment.NewLine
@@ -681,8 +681,8 @@ namespace rfid_console
                 messageResult.AppendText(String.Format("Updating Firmware on {0}", gIPAddress) + Environment.NewLine);
 
                 // True only when the selected reader currently reports OpMode "UPD".
-                bool readerShouldBeredHot = ((SensArrayProperties)lstSensors.SelectedItems[0].Tag).FindItem("OpMode") == "UPD";
-                firmwareUpdaterStateMachine = new FirmwareUpdaterStateMachine(ActiveReader, gIPAddress, jConfigInfo, readerShouldBeredHot);
+                bool readerInUpdateMode = ((SensArrayProperties)lstSensors.SelectedItems[0].Tag).FindItem("OpMode") == "UPD";
+                firmwareUpdaterStateMachine = new FirmwareUpdaterStateMachine(ActiveReader, gIPAddress, jConfigInfo, readerInUpdateMode);
                 // The handler is attached before UpdateAllFirmware starts, so the first IDLE
                 // report is not missed. A new state machine is built on every click.
                 firmwareUpdaterStateMachine.OnProgressInfoSent += UpdaterProgressHandler;
@@ -710,8 +710,8 @@ namespace rfid_console
                         }
                         else
                         {
-                            string remount = (string)progressInfo;
-                            txtUpdateAllProgress.AppendText(remount + Environment.NewLine);
+                            string stepInfo = (string)progressInfo;
+                            txtUpdateAllProgress.AppendText(stepInfo + Environment.NewLine);
                             progbarFwAll.Maximum = 100;
                             progbarFwAll.Value = 0;
                         }
@@ -782,8 +782,8 @@ namespace rfid_console
                     case FirmwareUpdaterStateMachine.UpdaterState.INTERNAL_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
                         txtUpdateAllProgress.AppendText("*******************************************************" + Environment.NewLine);
-                        string sVersionError = (string)progressInfo;
-                        txtUpdateAllProgress.AppendText("ERROR: " + sVersionError + Environment.NewLine);
+                        string sInternalError = (string)progressInfo;
+                        txtUpdateAllProgress.AppendText("ERROR: " + sInternalError + Environment.NewLine);
                         btnUpdateAll.Enabled = true;
                         Application.UseWaitCursor = false;
                         progbarFwAll.Value = 0;
