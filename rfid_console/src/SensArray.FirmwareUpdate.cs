@@ -410,7 +410,7 @@ namespace rfid_console
                 // An empty port box is filled with the default and written back, so the user sees
                 // the value that was used.
                 if (txtBLPortNumber.Text == "")
-                    txtBLPortNumber.Text = "3986";
+                    txtBLPortNumber.Text = DEFAULT_FIRMWARE_UPDATER_PORT.ToString();
                 blUpdater.port = Convert.ToUInt16(txtBLPortNumber.Text);
             }
             catch (Exception ex)
@@ -857,7 +857,7 @@ namespace rfid_console
                 // An empty port box is filled with the default and written back to the shared text
                 // box.
                 if (txtBLPortNumber.Text == "")
-                    txtBLPortNumber.Text = "3986";
+                    txtBLPortNumber.Text = DEFAULT_FIRMWARE_UPDATER_PORT.ToString();
                 appUpdater.port = Convert.ToUInt16(txtBLPortNumber.Text);
             }
             catch (Exception ex)

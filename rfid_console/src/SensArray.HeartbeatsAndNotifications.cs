@@ -588,7 +588,7 @@ namespace rfid_console
                     {
                         blUpdater.sIPAddress = ipAddress;
                         blUpdater.macAddress = macAddress;
-                        blUpdater.port = 3986;
+                        blUpdater.port = (ushort)DEFAULT_FIRMWARE_UPDATER_PORT;
                         blUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.READY_TO_CONNECT;
 
                         btnBLNext.Enabled = true;
@@ -605,7 +605,7 @@ namespace rfid_console
                     {
                         appUpdater.sIPAddress = ipAddress;
                         appUpdater.macAddress = macAddress;
-                        appUpdater.port = 3986;
+                        appUpdater.port = (ushort)DEFAULT_FIRMWARE_UPDATER_PORT;
                         appUpdater.state = AsyncRFIDReader.CodeUpdater.UpdaterStates.READY_TO_CONNECT;
                         
                         btnNext.Enabled = true;
