@@ -284,7 +284,7 @@ namespace rfid_console
 
                     itemToModify.SubItems.Add(ipaddress);
                     itemToModify.SubItems.Add(macAddress);
-                    string modelName2 = properties.GetModelName();
+                    string modelName = properties.GetModelName();
                     string hbCount = properties.FindItem("HBCount");
                     string uptimeStr = properties.FindItem("Uptime");
                     // Uptime arrives in seconds, e.g. "90061" becomes "1.01:01:01". Int64.Parse
@@ -328,7 +328,7 @@ namespace rfid_console
                                 // gets 3.
                                 readerCollection[j].ReaderNumber = (ushort)(lstSensors.Items.IndexOf(itemToModify) + 1);
                                 readerCollection[j].buildNumber = version;
-                                readerCollection[j].readerType = modelName2;
+                                readerCollection[j].readerType = modelName;
                                 // On command port 5080 the TLS host name is set to the reader name
                                 // if it contains a dot, otherwise to an IP address.
                                 if (commandPort == 5080)
@@ -409,11 +409,11 @@ namespace rfid_console
 
                 // "Connected" is compared case-insensitively; anything other than "Y" counts as
                 // not connected.
-                bool connecting = properties.FindItem("Connected").ToUpper() == "Y";
+                bool connected = properties.FindItem("Connected").ToUpper() == "Y";
 
                 bool foundMatch = false;
 
-                if (connecting)
+                if (connected)
                 {
                     for (int i = 0; i < readerCollection.Length; i++)
                     {
@@ -783,7 +783,7 @@ namespace rfid_console
                                     txtNotifications.AppendText("  Uptime:     " + uptime.ToString() + Environment.NewLine);
                                     txtNotifications.AppendText("  Counter:    " + counter.ToString() + Environment.NewLine);
                                 }
-                                ushort ksp;
+                                ushort usartErrorNumber;
     
                                 switch (message[18])
                                 {
@@ -821,11 +821,11 @@ namespace rfid_console
                                             // the catch below reports it as "HB Error".
                                             for (int i = 1; i < 4; i++)
                                             {
-                                                string twoDigID = "lblStatusAnt" + i.ToString();
+                                                string labelName = "lblStatusAnt" + i.ToString();
                                                 if (message[18 + i] == 0x01)
-                                                    Controls.Find(twoDigID, true)[0].BackColor = Color.FromName("Green");
+                                                    Controls.Find(labelName, true)[0].BackColor = Color.FromName("Green");
                                                 else
-                                                    Controls.Find(twoDigID, true)[0].BackColor = Color.FromName("Red");
+                                                    Controls.Find(labelName, true)[0].BackColor = Color.FromName("Red");
                                             }
                                         }
                                         break;
@@ -893,10 +893,10 @@ namespace rfid_console
                                         int dataLength = Math.Min((int)message[20], Math.Max(size - 24, 0));
                                         String theData = BitConverter.ToString(message, 24, dataLength);
                                         // Bytes 21-22 form a big-endian 16-bit value.
-                                        ksp = (ushort)((message[21] << 8) | (message[22]));
+                                        usartErrorNumber = (ushort)((message[21] << 8) | (message[22]));
 
                                         Console.WriteLine("--> USART Error ({3}). Expected msg length: {0:X2}, Msg length read: {1:X2}, Error Code: {2}.",
-                                          message[19], message[20], message[23], ksp);
+                                          message[19], message[20], message[23], usartErrorNumber);
                                         break;
                                     case 0xe2:
                                         txtNotifications.AppendText("  Module firmware needs to be programmed");
@@ -998,16 +998,16 @@ namespace rfid_console
 
                             // Both power combos need a selection; SelectedIndex -1 throws here,
                             // and double.Parse throws on non-numeric items.
-                            string rMax = cbxCommissioningPowerLevel.Items[cbxCommissioningPowerLevel.SelectedIndex].ToString();
-                            string wMax = cbxCommissioningWritePowerLevel.Items[cbxCommissioningWritePowerLevel.SelectedIndex].ToString();
+                            string readPowerText = cbxCommissioningPowerLevel.Items[cbxCommissioningPowerLevel.SelectedIndex].ToString();
+                            string writePowerText = cbxCommissioningWritePowerLevel.Items[cbxCommissioningWritePowerLevel.SelectedIndex].ToString();
 
-                            double powerLevelMax = double.Parse(rMax);
-                            double writePowerLevel = double.Parse(wMax);
+                            double readPowerLevel = double.Parse(readPowerText);
+                            double writePowerLevel = double.Parse(writePowerText);
 
                             //  Set read and write power of all ports to the selected levels
                             for (int index = 0; index < 4; index++)
                             {
-                                newSettings.readPowers[index] = powerLevelMax;
+                                newSettings.readPowers[index] = readPowerLevel;
                                 newSettings.writePowers[index] = writePowerLevel;
                             }
 
