@@ -402,7 +402,7 @@ namespace rfid_console
 
                 // Firmware-update handling runs before the row's Tag is replaced and before state
                 // changes are reported.
-                string currentState = HandleOpModeSwitching(properties);
+                HandleOpModeSwitching(properties);
 
                 itemToModify.Tag = properties;
                 ReportReaderStateChanges(properties, ipaddress);
@@ -419,7 +419,7 @@ namespace rfid_console
                     {
                         if (readerCollection[i].MACAddress == macAddress)
                         {
-                            if (((RFIDReader)readerCollection[i].reader).isConnected())
+                            if (readerCollection[i].reader.isConnected())
                             {
                                 foundMatch = true;
                                 break;
@@ -802,10 +802,10 @@ namespace rfid_console
                                         txtNotifications.AppendText(string.Format("  GPI Changed: {0}", gpios));
                                         // Bit 0 maps to GPI1 through bit 3 to GPI4, e.g. 0x05
                                         // checks GPI1 and GPI3; higher bits are ignored.
-                                        chkGPI1.CheckState = (UInt32)(gpios & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                                        chkGPI2.CheckState = (UInt32)(gpios & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                                        chkGPI3.CheckState = (UInt32)(gpios & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
-                                        chkGPI4.CheckState = (UInt32)(gpios & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                                        chkGPI1.CheckState = (gpios & 0x01) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                                        chkGPI2.CheckState = (gpios & 0x02) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                                        chkGPI3.CheckState = (gpios & 0x04) == 0 ? CheckState.Unchecked : CheckState.Checked;
+                                        chkGPI4.CheckState = (gpios & 0x08) == 0 ? CheckState.Unchecked : CheckState.Checked;
                                         break;
                                     case 0x11:
                                         txtNotifications.AppendText("  Antenna Connection Changed:");
@@ -1023,7 +1023,7 @@ namespace rfid_console
                 if (status == RFIDStatus.OPERATION_SUCCESS)
                 {
                     //  apply new reader settings
-                    readerCollection[(int)readerSequence[readerSequenceIndex]].SetReaderSettings(newSettings);
+                    readerCollection[readerSequence[readerSequenceIndex]].SetReaderSettings(newSettings);
                 }
             }
         }
@@ -1047,7 +1047,7 @@ namespace rfid_console
             }
             if (status == RFIDStatus.OPERATION_SUCCESS)
             {
-                readerCollection[(int)readerSequence[readerSequenceIndex]].StartContinuousRead(chkFastTidActive.Checked, chkIncludeReaderTimestamp.Checked, (UInt16)nudKeepaliveInterval.Value);
+                readerCollection[readerSequence[readerSequenceIndex]].StartContinuousRead(chkFastTidActive.Checked, chkIncludeReaderTimestamp.Checked, (UInt16)nudKeepaliveInterval.Value);
                 return;
             }
         }
