@@ -116,10 +116,10 @@ namespace rfid_console
                 // The PC is prepended as two hex bytes, e.g. PC 0x3000 gives "30-00-" plus the
                 // EPC. The altered EPC becomes part of every key below, so toggling this box
                 // mid-run yields new rows and new unique counts for the same tags.
-                string rpc1 = (readInfo.PC >> 8).ToString("X2");
-                string rpc2 = (readInfo.PC & 0xFF).ToString("X2");
-                string nepc = rpc1 + "-" + rpc2 + "-" + readInfo.EPC;
-                readInfo.EPC = nepc;
+                string pcHigh = (readInfo.PC >> 8).ToString("X2");
+                string pcLow = (readInfo.PC & 0xFF).ToString("X2");
+                string epcWithPc = pcHigh + "-" + pcLow + "-" + readInfo.EPC;
+                readInfo.EPC = epcWithPc;
             }
             /* Perform decoding and update tagReadInfo for display. */
             if (_gValidCustomerKey && chkDecodeOnConsole.Checked)
@@ -143,45 +143,45 @@ namespace rfid_console
                     {
                         rdrNumber = (ushort)readInfo.Tag;
                     }
-                    int pxpc1 = chkDispXpc1.Checked ? 1 : 0;
-                    MODULE_TYPE modTyp = MODULE_TYPE.MERCURY6;  //Set to what we need most.
+                    int xpc1Offset = chkDispXpc1.Checked ? 1 : 0;
+                    MODULE_TYPE moduleType = MODULE_TYPE.MERCURY6;  //Set to what we need most.
                     // Any failure to look up the reader leaves the MERCURY6 default for the
                     // antenna label.
                     try
                     {
-                        modTyp = readerCollection[rdrNumber].modType;
+                        moduleType = readerCollection[rdrNumber].modType;
                     }
                     catch { }
                     // Reader and antenna as two hex digits, e.g. reader 1, antenna 10 gives
                     // "01-0A-". GPS and IMU rows use '+' after the reader, so their keys never
                     // match a tag row.
-                    string pref = string.Format("{0:X2}-{1:X2}-", rdrNumber, readInfo.antennaNumber);
-                    string nm = "";
+                    string keyPrefix = string.Format("{0:X2}-{1:X2}-", rdrNumber, readInfo.antennaNumber);
+                    string itemKey = "";
                     ListViewItem lvi = null;
-                    bool uflag = false;     //New unique read-Epc on this antenna. 
+                    bool newUniqueEpc = false;     //New unique read-Epc on this antenna. 
                     string tStamp = readInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT);
                     // DB_TIMESTAMP_FORMAT must produce more than 11 characters. Only the part from
                     // index 11 is displayed.
-                    string idate = tStamp.Substring(11);     //Time stamp for display
+                    string displayTime = tStamp.Substring(11);     //Time stamp for display
                     
                     //Add Total Antenna count item
-                    nm = pref + " Antenna Total";
+                    itemKey = keyPrefix + " Antenna Total";
                     // The antenna total row is created before the bad-EPC check. An antenna
                     // returning only bad reads still shows a total row with zero counts.
-                    ListViewItem[] tAntCount = lstTagDisplay.Items.Find(nm, false);
-                    if (tAntCount.Length != 0)
+                    ListViewItem[] antennaTotalRows = lstTagDisplay.Items.Find(itemKey, false);
+                    if (antennaTotalRows.Length != 0)
                     {
-                        lvi = tAntCount[0];
+                        lvi = antennaTotalRows[0];
                     }
                     else
                     {
                         // Column layout: reader text, antenna, EPC, optional XPC1, then RSSI,
-                        // Count and Unique at pxpc1+3, +4 and +5. Total rows have no first or last
+                        // Count and Unique at xpc1Offset+3, +4 and +5. Total rows have no first or last
                         // read columns.
-                        lvi = AddNewTagListItem(rdrNumber, nm);
-                        lvi.SubItems.Add(GetAntennaStringFromNumber(modTyp, readInfo.antennaNumber));   //Antenna
+                        lvi = AddNewTagListItem(rdrNumber, itemKey);
+                        lvi.SubItems.Add(GetAntennaStringFromNumber(moduleType, readInfo.antennaNumber));   //Antenna
                         lvi.SubItems.Add("Antenna Total");  //EPC 
-                        if (pxpc1 == 1)
+                        if (xpc1Offset == 1)
                         {
                             lvi.SubItems.Add("");   //XPC1   
                         }
@@ -199,22 +199,22 @@ namespace rfid_console
                     }
 
                     //Process tag.
-                    nm = pref + readInfo.EPC;
-                    ListViewItem[] ary = lstTagDisplay.Items.Find(nm, false);
+                    itemKey = keyPrefix + readInfo.EPC;
+                    ListViewItem[] tagRows = lstTagDisplay.Items.Find(itemKey, false);
                     // Existing rows are updated per read only in detailed view. Otherwise the read
                     // falls through to antUniqueEPCs and is shown by UpdateListOnReadDone.
-                    if (ary.Length != 0 && chkDetailedView.Checked)    //Found the masked item.All other readers should be separate from this reader.
+                    if (tagRows.Length != 0 && chkDetailedView.Checked)    //Found the masked item.All other readers should be separate from this reader.
                     {
-                        lvi = ary[0];
-                        TagDataCache cch = (TagDataCache)lvi.Tag;
+                        lvi = tagRows[0];
+                        TagDataCache tagCache = (TagDataCache)lvi.Tag;
                         if (readInfo.status != RFIDStatus.OK)
                         {    //This resets RSSI to the most recent value that has a valid RSSI..
                             // This overwrites readInfo.RSSI itself, so the row and cache below see
                             // the substituted value.
-                            readInfo.RSSI = cch.rssi;
+                            readInfo.RSSI = tagCache.rssi;
                         }
                         /* Keep cumulative average */
-                        cch.Update(readInfo.RSSI);
+                        tagCache.Update(readInfo.RSSI);
 
                         // BitConverter yields low byte first on little-endian machines. Reversing
                         // puts the high byte first, e.g. a 16-bit 0x1234 shows as "12-34".
@@ -223,57 +223,57 @@ namespace rfid_console
                         {
                             Array.Reverse(b);
                         }
-                        if (pxpc1 == 1)
+                        if (xpc1Offset == 1)
                         {
                             lvi.SubItems[3].Text = BitConverter.ToString(b);
                         }
-                        lvi.SubItems[pxpc1 + 3].Text = cch.rssi.ToString("0.0");
-                        lvi.SubItems[pxpc1 + 4].Text = cch.count.ToString();
-                        // Detailed rows: Unique at pxpc1+5 stays blank, first read at +6, last
+                        lvi.SubItems[xpc1Offset + 3].Text = tagCache.rssi.ToString("0.0");
+                        lvi.SubItems[xpc1Offset + 4].Text = tagCache.count.ToString();
+                        // Detailed rows: Unique at xpc1Offset+5 stays blank, first read at +6, last
                         // read at +7, and the error notice at +8.
-                        lvi.SubItems[pxpc1 + 7].Text = idate;
+                        lvi.SubItems[xpc1Offset + 7].Text = displayTime;
 
                         // Look up latest error annotations and mark it if it has changed. A tag
                         // with no OK read yet has no entry, and keeps its row as it is.
-                        if (antUniqueEPCs.TryGetValue(nm, out TagObject tagObj))
+                        if (antUniqueEPCs.TryGetValue(itemKey, out TagObject tagObj))
                         {
                             GetEpicAnnotations(tagObj, out string errorNotice, out int subEpcLength, out Color textColor);
                             lvi.ForeColor = textColor;
-                            lvi.SubItems[8 + pxpc1].Text = errorNotice;
+                            lvi.SubItems[8 + xpc1Offset].Text = errorNotice;
                         }
                     }
-                    else if (antUniqueEPCs.ContainsKey(nm))
+                    else if (antUniqueEPCs.ContainsKey(itemKey))
                     {
-                        antUniqueEPCs[nm].count++;
-                        antUniqueEPCs[nm].lastRead = idate;
-                        antUniqueEPCs[nm].RSSI = readInfo.RSSI;
+                        antUniqueEPCs[itemKey].count++;
+                        antUniqueEPCs[itemKey].lastRead = displayTime;
+                        antUniqueEPCs[itemKey].RSSI = readInfo.RSSI;
                     }
                     else    //This EPC has not been seen on this antenna.
                     {
                         if (chkDetailedView.Checked)
                         {
-                            lvi = AddNewTagListItem(rdrNumber, nm);
+                            lvi = AddNewTagListItem(rdrNumber, itemKey);
                             byte[] b = BitConverter.GetBytes(readInfo.XPC1);
                             if (BitConverter.IsLittleEndian)
                             {
                                 Array.Reverse(b);
                             }
-                            lvi.Name = nm;
+                            lvi.Name = itemKey;
                             lvi.Tag = new TagDataCache(readInfo.RSSI);  //Save last rssi in this Items' tag.
                             int err = readInfo.sensorStatus;
                             bool sensReadError = false;
                             bool hasY4Ax = false;
                             string errorNotice = DecodeEpicErrorInfo(ref err, ref sensReadError, ref hasY4Ax);
 
-                            if (pxpc1 == 1)
+                            if (xpc1Offset == 1)
                             {
-                                lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(modTyp, readInfo.antennaNumber),
-                                readInfo.EPC, BitConverter.ToString(b), readInfo.RSSI.ToString(), "1","", idate, idate, errorNotice});
+                                lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(moduleType, readInfo.antennaNumber),
+                                readInfo.EPC, BitConverter.ToString(b), readInfo.RSSI.ToString(), "1","", displayTime, displayTime, errorNotice});
                             }
                             else
                             {
-                                lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(modTyp, readInfo.antennaNumber),
-                                readInfo.EPC, readInfo.RSSI.ToString(), "1","", idate, idate, errorNotice});
+                                lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(moduleType, readInfo.antennaNumber),
+                                readInfo.EPC, readInfo.RSSI.ToString(), "1","", displayTime, displayTime, errorNotice});
                             }
                         }
                         // uniqueEPCs is keyed by EPC alone. A tag first seen on antenna 1 and
@@ -281,7 +281,7 @@ namespace rfid_console
                         // unique total once.
                         if (!uniqueEPCs.ContainsKey(readInfo.EPC))
                         {
-                            uflag = true;
+                            newUniqueEpc = true;
                         }
                         // Settings.Save writes the user config on every call, which here is every
                         // first sighting of a reader, antenna and EPC. This line is logged
@@ -350,7 +350,7 @@ namespace rfid_console
                             }
                         }
                         // The database gets the full formatted timestamp, while the list shows
-                        // only the trimmed idate.
+                        // only the trimmed displayTime.
                         if (dbConnection.dbWritesEnabled)
                         {
                             dbConnection.WriteDbRecord(rdrNumber, readInfo.antennaNumber, readInfo.EPC, tStamp);
@@ -359,10 +359,10 @@ namespace rfid_console
                         // index 1, so this row stays on top.
                         lvi = lstTagDisplay.Items[0];  /* lvi = listViewItem, hold handle on Top item */
                         totalReadCount++;
-                        lvi.SubItems[pxpc1 + 4].Text = totalReadCount.ToString();
+                        lvi.SubItems[xpc1Offset + 4].Text = totalReadCount.ToString();
                         // An entry is added only on an OK read. The end-of-round rebuild therefore
                         // shows only tags with at least one OK read.
-                        if (!antUniqueEPCs.ContainsKey(nm))
+                        if (!antUniqueEPCs.ContainsKey(itemKey))
                         {
                             TagObject tobj = new TagObject();
                             tobj.readerNumber = rdrNumber;
@@ -375,11 +375,11 @@ namespace rfid_console
                             }
                             tobj.XPC1 = BitConverter.ToString(b);
                             tobj.RSSI = readInfo.RSSI;
-                            tobj.firstRead = idate;
-                            tobj.lastRead = idate;
+                            tobj.firstRead = displayTime;
+                            tobj.lastRead = displayTime;
                             tobj.BitError = readInfo.sensorStatus; //Will be the 16bit epic sensor status.
                             tobj.count = 1;
-                            antUniqueEPCs.Add(nm, tobj); //Add it here, since it has not been seen on this antenna.
+                            antUniqueEPCs.Add(itemKey, tobj); //Add it here, since it has not been seen on this antenna.
                         }
                         if (!uniqueEPCs.ContainsKey(readInfo.EPC))
                         {
@@ -394,25 +394,25 @@ namespace rfid_console
                             }
                             tobj.XPC1 = BitConverter.ToString(b);
                             tobj.RSSI = readInfo.RSSI;
-                            tobj.firstRead = idate;
-                            tobj.lastRead = idate;
+                            tobj.firstRead = displayTime;
+                            tobj.lastRead = displayTime;
                             tobj.count = 1;
                             tobj.BitError = readInfo.sensorStatus; //Will be the 16bit epic sensor status.
                             uniqueEPCs.Add(readInfo.EPC, tobj);    //Add here if reader/antenna supplied as key in dictionary.
                             totalUniqueCount++;
-                            lvi.SubItems[pxpc1 + 5].Text = totalUniqueCount.ToString();
+                            lvi.SubItems[xpc1Offset + 5].Text = totalUniqueCount.ToString();
                         }
                         /* Trigger the update for the total tag counts in the UI here */
                         OnTagCountInfo(new TagInfoData(totalReadCount, totalUniqueCount));
                         //Update antenna totals. 
-                        int ccount = Convert.ToInt32(antTotalItem.SubItems[pxpc1 + 4].Text);
+                        int ccount = Convert.ToInt32(antTotalItem.SubItems[xpc1Offset + 4].Text);
                         ccount++;
-                        antTotalItem.SubItems[pxpc1 + 4].Text = ccount.ToString();
-                        if (uflag == true)
+                        antTotalItem.SubItems[xpc1Offset + 4].Text = ccount.ToString();
+                        if (newUniqueEpc == true)
                         {
-                            ccount = Convert.ToInt32(antTotalItem.SubItems[pxpc1 + 5].Text);
+                            ccount = Convert.ToInt32(antTotalItem.SubItems[xpc1Offset + 5].Text);
                             ccount++;
-                            antTotalItem.SubItems[pxpc1 + 5].Text = ccount.ToString();
+                            antTotalItem.SubItems[xpc1Offset + 5].Text = ccount.ToString();
                         }
                     }
                 }));
@@ -437,32 +437,32 @@ namespace rfid_console
                     // This sets the form-wide activeReaderNumber.
                     activeReaderNumber = (ushort)gpsInfo.Tag;
                 }
-                int pxpc1 = chkDispXpc1.Checked ? 1 : 0;
-                MODULE_TYPE modTyp = MODULE_TYPE.MERCURY6;  //Set to what we need most.
+                int xpc1Offset = chkDispXpc1.Checked ? 1 : 0;
+                MODULE_TYPE moduleType = MODULE_TYPE.MERCURY6;  //Set to what we need most.
                 try
                 {
-                    modTyp = readerCollection[activeReaderNumber].modType;
+                    moduleType = readerCollection[activeReaderNumber].modType;
                 }
                 catch { }
-                string pref = string.Format("{0:X2}+{1:X2}-", activeReaderNumber, gpsInfo.antennaNumber);
-                string nm = "";
+                string keyPrefix = string.Format("{0:X2}+{1:X2}-", activeReaderNumber, gpsInfo.antennaNumber);
+                string itemKey = "";
                 ListViewItem lvi = null;
                 int ccount = 0;
-                string idate = gpsInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT).Substring(11);     //Time stamp for display
+                string displayTime = gpsInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT).Substring(11);     //Time stamp for display
 
-                nm = pref + "GPS";
-                ListViewItem[] gpsItem = lstTagDisplay.Items.Find(nm, false);
+                itemKey = keyPrefix + "GPS";
+                ListViewItem[] gpsItem = lstTagDisplay.Items.Find(itemKey, false);
                 if (gpsItem.Length != 0)
                 {
                     lvi = gpsItem[0];
                 }
                 else
                 {
-                    lvi = AddNewTagListItem(activeReaderNumber, nm);
-                    lvi.SubItems.Add(GetAntennaStringFromNumber(modTyp, gpsInfo.antennaNumber));   //Antenna
+                    lvi = AddNewTagListItem(activeReaderNumber, itemKey);
+                    lvi.SubItems.Add(GetAntennaStringFromNumber(moduleType, gpsInfo.antennaNumber));   //Antenna
                     lvi.SubItems.Add("GPS Info");  //EPC 
                     lvi.SubItems.Add("");   //EPC
-                    if (pxpc1 == 1)
+                    if (xpc1Offset == 1)
                     {
                         lvi.SubItems.Add("");   //XPC1   
                     }
@@ -480,12 +480,12 @@ namespace rfid_console
 
                 if (gpsInfo.status == RFIDStatus.OK)
                 {
-                    ccount = Convert.ToInt32(lvi.SubItems[pxpc1 + 4].Text);
+                    ccount = Convert.ToInt32(lvi.SubItems[xpc1Offset + 4].Text);
                     ccount++;
                     lvi.SubItems[2].Text = 
                         string.Format("Lat/Long: {0}/{1}, Elev: {2}", gpsInfo.latitude, gpsInfo.longitude, gpsInfo.elevation);
-                    lvi.SubItems[pxpc1 + 4].Text = ccount.ToString();
-                    lvi.SubItems[pxpc1 + 7].Text = idate;
+                    lvi.SubItems[xpc1Offset + 4].Text = ccount.ToString();
+                    lvi.SubItems[xpc1Offset + 7].Text = displayTime;
                 }
             }));
         }
@@ -507,37 +507,37 @@ namespace rfid_console
                 {
                     activeReaderNumber = (ushort)imuInfo.Tag;
                 }
-                int pxpc1 = chkDispXpc1.Checked ? 1 : 0;
-                MODULE_TYPE modTyp = MODULE_TYPE.MERCURY6;  //Set to what we need most.
+                int xpc1Offset = chkDispXpc1.Checked ? 1 : 0;
+                MODULE_TYPE moduleType = MODULE_TYPE.MERCURY6;  //Set to what we need most.
                 try
                 {
-                    modTyp = readerCollection[activeReaderNumber].modType;
+                    moduleType = readerCollection[activeReaderNumber].modType;
                 }
                 catch { }
-                string pref = string.Format("{0:X2}+{1:X2}-", activeReaderNumber, imuInfo.antennaNumber);
-                string nm = "";
+                string keyPrefix = string.Format("{0:X2}+{1:X2}-", activeReaderNumber, imuInfo.antennaNumber);
+                string itemKey = "";
                 ListViewItem lvi = null;
                 int ccount = 0;
-                string idate = imuInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT).Substring(11);     //Time stamp for display
+                string displayTime = imuInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT).Substring(11);     //Time stamp for display
 
                 // Each reader and antenna gets four rows, IMU-1 to IMU-4, for accelerometer,
                 // gyroscope, magnetometer and temperature. Only IMU-1 counts messages; the others
                 // blank their count column.
                 for (int i = 1; i <= 4; i++)
                 {
-                    nm = pref + $"IMU-{i}";
-                    ListViewItem[] imuItem = lstTagDisplay.Items.Find(nm, false);
+                    itemKey = keyPrefix + $"IMU-{i}";
+                    ListViewItem[] imuItem = lstTagDisplay.Items.Find(itemKey, false);
                     if (imuItem.Length != 0)
                     {
                         lvi = imuItem[0];
                     }
                     else
                     {
-                        lvi = AddNewTagListItem(activeReaderNumber, nm);
-                        lvi.SubItems.Add(GetAntennaStringFromNumber(modTyp, imuInfo.antennaNumber));   //Antenna
+                        lvi = AddNewTagListItem(activeReaderNumber, itemKey);
+                        lvi.SubItems.Add(GetAntennaStringFromNumber(moduleType, imuInfo.antennaNumber));   //Antenna
                         lvi.SubItems.Add("IMU Info");  //EPC 
                         lvi.SubItems.Add("");   //EPC
-                        if (pxpc1 == 1)
+                        if (xpc1Offset == 1)
                         {
                             lvi.SubItems.Add("");   //XPC1   
                         }
@@ -558,7 +558,7 @@ namespace rfid_console
                         switch (i)
                         {
                             case 1:
-                                ccount = Convert.ToInt32(lvi.SubItems[pxpc1 + 4].Text);
+                                ccount = Convert.ToInt32(lvi.SubItems[xpc1Offset + 4].Text);
                                 ccount++;
                                 lvi.SubItems[2].Text =
                                     string.Format("Accelerometer (X/Y/Z) {0}/{1}/{2}",
@@ -566,8 +566,8 @@ namespace rfid_console
                                     FormatNullableDecimal(imuInfo.accelerometerY, "0.00000"),
                                     FormatNullableDecimal(imuInfo.accelerometerZ, "0.00000"));
 
-                                lvi.SubItems[pxpc1 + 4].Text = ccount.ToString();
-                                lvi.SubItems[pxpc1 + 7].Text = idate;
+                                lvi.SubItems[xpc1Offset + 4].Text = ccount.ToString();
+                                lvi.SubItems[xpc1Offset + 7].Text = displayTime;
                                 break;
                             case 2:
                                 lvi.SubItems[2].Text =
@@ -576,7 +576,7 @@ namespace rfid_console
                                     FormatNullableDecimal(imuInfo.gyroscopeY, "0.00000"),
                                     FormatNullableDecimal(imuInfo.gyroscopeZ, "0.00000")); 
 
-                                lvi.SubItems[pxpc1 + 4].Text = "";
+                                lvi.SubItems[xpc1Offset + 4].Text = "";
                                 break;
                             case 3:
                                 lvi.SubItems[2].Text =
@@ -585,13 +585,13 @@ namespace rfid_console
                                     FormatNullableDecimal(imuInfo.magnetometerY, "0.00000"),
                                     FormatNullableDecimal(imuInfo.magnetometerZ, "0.00000")); 
 
-                                lvi.SubItems[pxpc1 + 4].Text = "";
+                                lvi.SubItems[xpc1Offset + 4].Text = "";
                                 break;
                             case 4:
                                 lvi.SubItems[2].Text =
                                     string.Format("Temperature: {0}",
                                     imuInfo.thermometer.HasValue ? imuInfo.thermometer.Value.ToString() : "NA");
-                                lvi.SubItems[pxpc1 + 4].Text = "";
+                                lvi.SubItems[xpc1Offset + 4].Text = "";
                                 break;
                         }
                     }
@@ -689,8 +689,8 @@ namespace rfid_console
                 // PC bits 15 to 11 hold the EPC length in 16-bit words, per the Gen2 PC layout.
                 // For PC 0x3000: 6 words, 12 bytes, 12*2 + 11 = 35 characters (24 hex digits and
                 // 11 separators). Anything after that length is cut off.
-                var pcBits = (readInfo.PC >> 11) & 0x1f;
-                int byteLength = pcBits * 2;
+                var epcWordCount = (readInfo.PC >> 11) & 0x1f;
+                int byteLength = epcWordCount * 2;
                 string id = readInfo.EPC.Substring(0, byteLength * 2 + byteLength - 1);
                 // The dedupe relies on each CommissioningInventoryItem displaying as its id.
                 if (lstTagInventory.FindStringExact(id) == -1)
@@ -844,10 +844,10 @@ namespace rfid_console
                         }
                     }
                 }
-                catch(Exception eee)
+                catch(Exception ex)
                 {
-                    Console.WriteLine("TagListUpdateTimer_Tick: " + eee.Message);
-                    Console.WriteLine(eee.ToString());
+                    Console.WriteLine("TagListUpdateTimer_Tick: " + ex.Message);
+                    Console.WriteLine(ex.ToString());
                 }
                 finally
                 {
@@ -866,10 +866,10 @@ namespace rfid_console
                 foreach (KeyValuePair<string, TagObject> kvpTag in antUniqueEPCs)
                 {
                     rdrIndex = kvpTag.Value.readerNumber;
-                    MODULE_TYPE modTyp = MODULE_TYPE.MERCURY6;  //Set to what we need most.
+                    MODULE_TYPE moduleType = MODULE_TYPE.MERCURY6;  //Set to what we need most.
                     try
                     {
-                        modTyp = readerCollection[rdrIndex].modType;
+                        moduleType = readerCollection[rdrIndex].modType;
                     }
                     catch { }
                     // This must match the key DisplayTagData builds, or the RemoveByKey above
@@ -882,21 +882,21 @@ namespace rfid_console
                         lstTagDisplay.Items.RemoveByKey(tagId);
                     }
 
-                    bool xp1 = chkDispXpc1.Checked;
+                    bool showXpc1 = chkDispXpc1.Checked;
                     ListViewItem lvi = AddNewTagListItem(rdrIndex, tagId);
                     lvi.Name = tagId;
                     lvi.Tag = new TagDataCache(kvpTag.Value.RSSI);  //Save last rssi in this Items' tag.
                     GetEpicAnnotations(kvpTag.Value, out string errorNotice, out int subEpcLength, out Color textColor);
                     lvi.ForeColor = textColor;
-                    if (xp1)
+                    if (showXpc1)
                     {
-                        lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(modTyp, kvpTag.Value.antennaNumber),
+                        lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(moduleType, kvpTag.Value.antennaNumber),
                                 kvpTag.Value.EPC.Substring(0, subEpcLength), kvpTag.Value.XPC1, kvpTag.Value.RSSI.ToString(), kvpTag.Value.count.ToString(),"",
                                 kvpTag.Value.firstRead, kvpTag.Value.lastRead, errorNotice});
                     }
                     else
                     {
-                        lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(modTyp, kvpTag.Value.antennaNumber),
+                        lvi.SubItems.AddRange(new string[] { GetAntennaStringFromNumber(moduleType, kvpTag.Value.antennaNumber),
                                 kvpTag.Value.EPC.Substring(0, subEpcLength), kvpTag.Value.RSSI.ToString(), kvpTag.Value.count.ToString(),"",
                                 kvpTag.Value.firstRead, kvpTag.Value.lastRead, errorNotice});
                     }
