@@ -295,8 +295,7 @@ namespace rfid_console
                             // startTickCount must be in DateTime ticks (100 ns). 15,000,000 ticks
                             // prints as 00:00:01.500. The hh format shows only the hours part, so
                             // runs past a day wrap.
-                            long tks = readInfo.timeStamp.Ticks;
-                            TimeSpan elapsed = new TimeSpan(tks - this.startTickCount);
+                            TimeSpan elapsed = new TimeSpan(readInfo.timeStamp.Ticks - this.startTickCount);
                             StreamWriter w = this.tagReadLogFile;
                             bool lockTaken = false;
                             try
@@ -334,8 +333,7 @@ namespace rfid_console
                             try
                             {
                                 Monitor.Enter(w, ref lockTaken);
-                                long tks = readInfo.timeStamp.Ticks;
-                                TimeSpan elapsed = new TimeSpan(tks - this.startTickCount);
+                                TimeSpan elapsed = new TimeSpan(readInfo.timeStamp.Ticks - this.startTickCount);
                                 this.tagReadLogFile.WriteLine(
                                     string.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
                                     elapsed, rdrNumber, readInfo.antennaNumber, readInfo.EPC, readInfo.RSSI)
@@ -619,8 +617,7 @@ namespace rfid_console
                         // Elapsed time uses DateTime.Now at the moment the UI drains the queue,
                         // not readInfo.timeStamp. With a backlog, the logged times lag the actual
                         // reads.
-                        long tks = dt.Ticks;
-                        TimeSpan elapsed = new TimeSpan(tks - this.startTickCount);
+                        TimeSpan elapsed = new TimeSpan(dt.Ticks - this.startTickCount);
                         tagReadLogFile.WriteLine(
                             string.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
                             elapsed, readInfo.Tag, readInfo.antennaNumber, readInfo.EPC, readInfo.RSSI)
