@@ -210,7 +210,7 @@ namespace rfid_console
                 RegisterEngineerFormCallbacks(theReader);
                 RegisterAutoSensCallbacks(theReader);
 
-                theReader.FirmwareUpdateProgressReporter += DisplayApplicationUpdateProgress;
+                theReader.FirmwareUpdateProgressReporter += DisplayFirmwareUpdateProgress;
                 theReader.FirmwareUpdaterErrorReporter += DisplayFirmwareUpdaterError;
             }
 

@@ -618,7 +618,7 @@ namespace rfid_console
         }
 
         [Helper]
-        private void DisplayApplicationUpdateProgress(CodeUpdater updater)
+        private void DisplayFirmwareUpdateProgress(CodeUpdater updater)
         {
             Invoke(new MethodInvoker(() =>
             {
