@@ -1253,10 +1253,9 @@ namespace rfid_console
         /// </summary>
         void SaveReaderListManualEntries()
         {
-            // This local list shadows the readerCollection field of the reader managers. Only
-            // entries whose Manual item is "Yes" are serialized, and an empty result is saved as
-            // "[]".
-            List<SensArrayProperties> readerCollection = new List<SensArrayProperties>();
+            // Only entries whose Manual item is "Yes" are serialized, and an empty result is saved
+            // as "[]".
+            List<SensArrayProperties> manualReaders = new List<SensArrayProperties>();
             foreach (ListViewItem lvi in lstSensors.Items)
             {
                 // retrieve the properties of this reader
@@ -1264,12 +1263,12 @@ namespace rfid_console
                 if (sensorProperties.FindItem("Manual") == "Yes")
                 {
                     // this reader properties object can be saved
-                    readerCollection.Add(sensorProperties);
+                    manualReaders.Add(sensorProperties);
                 }
             }
 
             // serialize the list of class objects and save it into NVM
-            String jsonForSavedReaders = Newtonsoft.Json.JsonConvert.SerializeObject(readerCollection);
+            String jsonForSavedReaders = Newtonsoft.Json.JsonConvert.SerializeObject(manualReaders);
             rfid_console.Properties.Settings.Default.SavedReaders = jsonForSavedReaders;
             rfid_console.Properties.Settings.Default.Save();
         }
