@@ -37,7 +37,7 @@ namespace rfid_console
         /// more detailed heartbeat message write will update its state to completely
         /// removed the not connected designation.
         /// </summary>
-        void CheckForTimedOutReadersTimer_Tick(Object obj)
+        void CheckForTimedOutReadersTimer_Tick(Object state)
         {
             // This runs on a System.Threading.Timer thread-pool thread. The list view may only be
             // read and changed on the UI thread, so the whole pass is marshalled with Invoke.
@@ -122,14 +122,14 @@ namespace rfid_console
         /// <returns></returns>
         public static string GetAntennaStringFromNumber(RFID.Reader.MODULE_TYPE modType, int antennaNumber)
         {
-            string[] arrAntennaIndex;
+            string[] antennaNames;
             if (modType == RFID.Reader.MODULE_TYPE.Type_SensArraySeN65StateC)
             {
-                arrAntennaIndex = new string[] { "Ant 1", "Ant 2", "Ant 3", "Ant 4" };
+                antennaNames = new string[] { "Ant 1", "Ant 2", "Ant 3", "Ant 4" };
             }
             else
             {
-                arrAntennaIndex = new string[] { "Int", "Ant 1", "Ant 2", "Ant 3" };
+                antennaNames = new string[] { "Int", "Ant 1", "Ant 2", "Ant 3" };
             }
 
 
@@ -137,7 +137,7 @@ namespace rfid_console
             {
                 // Index 0 is "Ant 1" for the StateC module type and "Int" for all others. Example:
                 // antenna 2 gives "Ant 3" on StateC and "Ant 2" elsewhere.
-                return arrAntennaIndex[antennaNumber];
+                return antennaNames[antennaNumber];
             }
             catch (Exception)
             {
@@ -656,9 +656,9 @@ namespace rfid_console
             // String.Compare uses culture-sensitive ordering of the whole version string. The
             // threshold itself counts as old. Example: "A.17.10.09.99" is old, while
             // "B.20.09.00.00" is not.
-            int compabilityResult = String.Compare(readerVersion, threshold);
+            int comparisonResult = String.Compare(readerVersion, threshold);
 
-            if (compabilityResult <= 0)
+            if (comparisonResult <= 0)
             {
                 result = true;       // old version
             }
@@ -710,24 +710,24 @@ namespace rfid_console
             // All of the database page state is rebuilt only when the database tab is selected.
             if (tabConsoleSetup.SelectedTab == tbpSaveToDb)
             {
-                List<string> listOfWords = new List<string>();
+                List<string> dataSourceNames = new List<string>();
                 lstSystemDataSources.Items.Clear();
                 lstUserDataSources.Items.Clear();
                 lstTables.Items.Clear();
                 ClearDbFieldComboBoxes();
 
                 // get the System DSN from the odbc data manager and store that away
-                listOfWords.AddRange(dbConnection.EnumSystemDSNs(Microsoft.Win32.Registry.LocalMachine));
-                foreach (string s in listOfWords)
+                dataSourceNames.AddRange(dbConnection.EnumSystemDSNs(Microsoft.Win32.Registry.LocalMachine));
+                foreach (string s in dataSourceNames)
                 {
                     lstSystemDataSources.Items.Add(s);
                     Console.WriteLine(s);
                 }
 
                 // get the User (Local Machine) DSN from the odbc data manager and store that away
-                listOfWords.Clear();
-                listOfWords.AddRange(dbConnection.EnumUserDSNs(Microsoft.Win32.Registry.CurrentUser));
-                foreach (string s in listOfWords)
+                dataSourceNames.Clear();
+                dataSourceNames.AddRange(dbConnection.EnumUserDSNs(Microsoft.Win32.Registry.CurrentUser));
+                foreach (string s in dataSourceNames)
                 {
                     lstUserDataSources.Items.Add(s);
                     Console.WriteLine(s);
@@ -1145,9 +1145,9 @@ namespace rfid_console
                 heartbeatEventArgs.HeartbeatProperties.Add("IPAddress", ipaddress.ToString());
                 heartbeatEventArgs.HeartbeatProperties.Add("Netmask", "0.0.0.0");
                 heartbeatEventArgs.HeartbeatProperties.Add("CommandPort", "5000");
-                byte[] bReader = ipaddress.GetAddressBytes();
+                byte[] addressBytes = ipaddress.GetAddressBytes();
                 heartbeatEventArgs.HeartbeatProperties.Add("MACAddress",
-                    String.Format("00:00:{0:X02}:{1:X02}:{2:X02}:{3:X02}", bReader[0], bReader[1], bReader[2], bReader[3]));
+                    String.Format("00:00:{0:X02}:{1:X02}:{2:X02}:{3:X02}", addressBytes[0], addressBytes[1], addressBytes[2], addressBytes[3]));
                 heartbeatEventArgs.HeartbeatProperties.Add("ReaderVersion", "B.20.09.00.00");
                 heartbeatEventArgs.HeartbeatProperties.Add("OpMode", "MAN");
                 // "?" is the marker SelectedReaderHasHeartbeat checks, so command actions are
@@ -1287,8 +1287,8 @@ namespace rfid_console
                 jsonFromSavedReaders = "[]";
             }
 
-            List<SensArrayProperties> lstSPs = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SensArrayProperties>>(jsonFromSavedReaders);
-            foreach (SensArrayProperties sensorProperties in lstSPs)
+            List<SensArrayProperties> savedReaders = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SensArrayProperties>>(jsonFromSavedReaders);
+            foreach (SensArrayProperties sensorProperties in savedReaders)
             {
                 HeartbeatEventArgs heartbeatEventArgs = new HeartbeatEventArgs();
                 heartbeatEventArgs.HeartbeatProperties = sensorProperties;
