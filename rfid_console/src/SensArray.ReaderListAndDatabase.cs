@@ -443,7 +443,7 @@ namespace rfid_console
             }
 
             // Hide the remaining visible comboboxes
-            for (int i = int.Parse(numOfAntInSeq.Text); i < 8; i++)
+            for (int i = int.Parse(numOfAntInSeq.Text); i < MAX_ANTENNA_SEQUENCE_SIZE; i++)
             {
                 cbxSeq[i].Visible = false;
             }
