@@ -562,14 +562,14 @@ namespace rfid_console
 
             for (int j = 0; j < 6; j++)
             {
-                ushort w;
+                ushort word;
 
                 // Find searches nested controls. Indexing [0] throws if a box with that name does
                 // not exist.
                 TextBox tb = (TextBox)(Controls.Find("txtFEC_0" + (j + 1), true)[0]);
 
                 // convert 4 hex to ushort; a blank or non-hex box is reported and nothing is encoded
-                if (!ushort.TryParse(tb.Text, System.Globalization.NumberStyles.HexNumber, null, out w))
+                if (!ushort.TryParse(tb.Text, System.Globalization.NumberStyles.HexNumber, null, out word))
                 {
                     DisplayTagAccessMessage("Invalid character(s) or blank field in EPC Data");
                     DisplayTagAccessMessage("    Data can only contain [0-9A-F] with");
@@ -578,8 +578,8 @@ namespace rfid_console
                 }
 
                 // For example "1A2B" stores 0x1A and then 0x2B.
-                data[i++] = (byte)((w >> 8) & 0xFF);    // Put hi byte into array
-                data[i++] = (byte)(w & 0xFF);   // Put lo byte into array
+                data[i++] = (byte)((word >> 8) & 0xFF);    // Put hi byte into array
+                data[i++] = (byte)(word & 0xFF);   // Put lo byte into array
             }
 
             // At least 12 parity bytes are read back below, into txtFEC_11..txtFEC_16.
