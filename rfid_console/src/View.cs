@@ -22,14 +22,14 @@ namespace rfid_console
         }
 
         /// <summary>
-        /// Enables the listed tabs and controls only when running is true. The Antenna Sequence and
+        /// Enables the listed tabs and controls only when idle is true. The Antenna Sequence and
         /// RFID Power pages of the RFID setup tabs keep their current state.
         /// </summary>
-        public void SetTagInventoryView(bool running)
+        public void SetTagInventoryView(bool idle)
         {
             // The button captions tell which read is in progress, and the other start button is
-            // disabled. When running is true both buttons are re-enabled below, so this exclusion
-            // only lasts when running is false.
+            // disabled. When idle is true both buttons are re-enabled below, so this exclusion
+            // only lasts when idle is false.
             if (sensArrayForm.btnReadContinuous.Text == "Stop")
             {
                 sensArrayForm.btnReadConcurrently.Enabled = false;
@@ -39,52 +39,52 @@ namespace rfid_console
                 sensArrayForm.btnReadContinuous.Enabled = false;
             }
 
-            if (running)
+            if (idle)
             {
                 sensArrayForm.btnReadConcurrently.Enabled = true;
                 sensArrayForm.btnReadContinuous.Enabled = true;
             }
 
-            sensArrayForm.tpgCertification.Enabled = running;
-            sensArrayForm.tpgNetwork.Enabled = running;
-            sensArrayForm.tpgEPIC.Enabled = running;
-            sensArrayForm.tpgUpdates.Enabled = running;
-            sensArrayForm.tpgUpdatesNew.Enabled = running;
-            sensArrayForm.gbx24VControl.Enabled = running;
-            sensArrayForm.tpgCommissionTags.Enabled = running;
-            sensArrayForm.tpgPoE.Enabled = running;
-            sensArrayForm.tpgSaveToFile.Enabled = running;
-            sensArrayForm.btnShowNotifications.Enabled = running;
-            sensArrayForm.btnClearNotificationList.Enabled = running;
-            sensArrayForm.btnSaveCurrentConfiguration.Enabled = running;
-            sensArrayForm.btnRestoreSavedConfig.Enabled = running;
-            sensArrayForm.btnResetToDefaultConfig.Enabled = running;
-            sensArrayForm.btnCheckTemperature.Enabled = running;
-            sensArrayForm.txtStopAfter.Enabled = running;
-            sensArrayForm.chkDetailedView.Enabled = running;
-            sensArrayForm.chkDispPC.Enabled = running;
-            sensArrayForm.chkDispXpc1.Enabled = running;
-            sensArrayForm.txtReaderDwellTime.Enabled = running;
+            sensArrayForm.tpgCertification.Enabled = idle;
+            sensArrayForm.tpgNetwork.Enabled = idle;
+            sensArrayForm.tpgEPIC.Enabled = idle;
+            sensArrayForm.tpgUpdates.Enabled = idle;
+            sensArrayForm.tpgUpdatesNew.Enabled = idle;
+            sensArrayForm.gbx24VControl.Enabled = idle;
+            sensArrayForm.tpgCommissionTags.Enabled = idle;
+            sensArrayForm.tpgPoE.Enabled = idle;
+            sensArrayForm.tpgSaveToFile.Enabled = idle;
+            sensArrayForm.btnShowNotifications.Enabled = idle;
+            sensArrayForm.btnClearNotificationList.Enabled = idle;
+            sensArrayForm.btnSaveCurrentConfiguration.Enabled = idle;
+            sensArrayForm.btnRestoreSavedConfig.Enabled = idle;
+            sensArrayForm.btnResetToDefaultConfig.Enabled = idle;
+            sensArrayForm.btnCheckTemperature.Enabled = idle;
+            sensArrayForm.txtStopAfter.Enabled = idle;
+            sensArrayForm.chkDetailedView.Enabled = idle;
+            sensArrayForm.chkDispPC.Enabled = idle;
+            sensArrayForm.chkDispXpc1.Enabled = idle;
+            sensArrayForm.txtReaderDwellTime.Enabled = idle;
 
             foreach (TabPage page in sensArrayForm.tabctlRfidSetup.TabPages)
             {
                 if (!page.Name.Equals("tpgAntSeq") && !page.Name.Equals("tpgRFIDPower"))
                 {
-                    page.Enabled = running;
+                    page.Enabled = idle;
                 }
             }
 
             foreach (TabPage page in sensArrayForm.tabctlProduction.TabPages)
             {
-                page.Enabled = running;
+                page.Enabled = idle;
             }
 
             foreach (TabPage page in sensArrayForm.tabctlAdvanced.TabPages)
             {
-                page.Enabled = running;
+                page.Enabled = idle;
             }
 
-            sensArrayForm.tabctlEpicMultiSelect.Enabled = running;
+            sensArrayForm.tabctlEpicMultiSelect.Enabled = idle;
         }
 
         /// <summary>
