@@ -52,7 +52,7 @@ namespace rfid_console
         /// <summary>
         /// Gives the n-bit codeword of the first k bits of data.
         /// </summary>
-        public void encode(byte[] data, out byte[] parity)
+        public void encode(byte[] data, out byte[] codeword)
         {
             int[] bits = ToBits(data, n);
             int r = n - k;
@@ -66,7 +66,7 @@ namespace rfid_console
             }
             for (int j = 0; j < r; j++)
                 bits[k + j] = remainder[r - 1 - j];
-            parity = ToBytes(bits, n);
+            codeword = ToBytes(bits, n);
         }
 
         /// <summary>
