@@ -8,7 +8,7 @@ namespace rfid_console
     /// </summary>
     public class CertificationView : StandardView
     {
-        public CertificationView(rfid_console.SensArray theForm) : base(theForm) { }
+        public CertificationView(SensArray theForm) : base(theForm) { }
 
         public override void Open(bool activate = true)
         {

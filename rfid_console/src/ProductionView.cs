@@ -12,7 +12,7 @@ namespace rfid_console
     /// </summary>
     public class ProductionView : CertificationView
     {
-        public ProductionView(rfid_console.SensArray theForm) : base(theForm) { }
+        public ProductionView(SensArray theForm) : base(theForm) { }
 
         public override void Open(bool activate = true)
         {

@@ -8,7 +8,7 @@ namespace rfid_console
     /// </summary>
     public class StandardView : View
     {
-        public StandardView(rfid_console.SensArray theForm) : base(theForm) { }
+        public StandardView(SensArray theForm) : base(theForm) { }
 
         public override void Open(bool activate = true)
         {

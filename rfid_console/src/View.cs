@@ -16,7 +16,7 @@ namespace rfid_console
 
         public abstract void Close();
 
-        public View(rfid_console.SensArray theForm)
+        public View(SensArray theForm)
         {
             sensArrayForm = theForm;
         }
