@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Windows.Forms;
-
 namespace rfid_console
 {
     /// <summary>

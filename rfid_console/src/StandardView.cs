@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace rfid_console
 {
     /// <summary>
