@@ -132,7 +132,7 @@ namespace Tests
 				Assert.Same(Ctl<TabPage>(Form, "tpgConfigure"), console.OnForm(() => Form.tabctlTopLevel.SelectedTab));
 				Assert.Equal(false, Setting("SuppressAdvancedFeaturesWarning"));
 
-				Answer<AdvancedFeaturesWarning>(() => Call(Form, "tpgGen2Settings_Enter", null, EventArgs.Empty), dlg => { dlg.cbxSuppressWarning.Checked = true; dlg.DialogResult = DialogResult.OK; });
+				Answer<AdvancedFeaturesWarning>(() => Call(Form, "tpgGen2Settings_Enter", null, EventArgs.Empty), dlg => { dlg.chkSuppressWarning.Checked = true; dlg.DialogResult = DialogResult.OK; });
 				Assert.Equal(true, Setting("SuppressAdvancedFeaturesWarning"));
 				Do(() => Call(Form, "tabAdvanced_Enter", null, EventArgs.Empty));     // no dialog: it would block here
 			}

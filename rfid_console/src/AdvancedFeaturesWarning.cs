@@ -8,7 +8,7 @@ namespace rfid_console
     /// </summary>
     public class AdvancedFeaturesWarning : Form
     {
-        public CheckBox cbxSuppressWarning = new CheckBox { Text = "Don't show this warning again", AutoSize = true, Location = new Point(12, 72) };
+        public CheckBox chkSuppressWarning = new CheckBox { Text = "Don't show this warning again", AutoSize = true, Location = new Point(12, 72) };
 
         public AdvancedFeaturesWarning()
         {
@@ -23,7 +23,7 @@ namespace rfid_console
             ClientSize = new Size(480, 140);
             AcceptButton = btnOK;
             CancelButton = btnCancel;
-            Controls.AddRange(new Control[] { lblWarning, cbxSuppressWarning, btnOK, btnCancel });
+            Controls.AddRange(new Control[] { lblWarning, chkSuppressWarning, btnOK, btnCancel });
         }
     }
 }

@@ -646,7 +646,7 @@ namespace rfid_console
             advancedTabOkForSession = true;
             // The checkbox value is saved whatever it is, so accepting with it unchecked also
             // stores false.
-            Properties.Settings.Default.SuppressAdvancedFeaturesWarning = warning.cbxSuppressWarning.Checked;
+            Properties.Settings.Default.SuppressAdvancedFeaturesWarning = warning.chkSuppressWarning.Checked;
             Properties.Settings.Default.Save();
         }
 
@@ -663,7 +663,7 @@ namespace rfid_console
                 return;
             }
             advancedTabOkForSession = true;
-            Properties.Settings.Default.SuppressAdvancedFeaturesWarning = warning.cbxSuppressWarning.Checked;
+            Properties.Settings.Default.SuppressAdvancedFeaturesWarning = warning.chkSuppressWarning.Checked;
             Properties.Settings.Default.Save();
         }
 
