@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Forms;
-
 namespace rfid_console
 {
     /// <summary>
@@ -12,7 +7,7 @@ namespace rfid_console
     /// </summary>
     public class ProductionView : CertificationView
     {
-        public ProductionView(rfid_console.SensArray theForm) : base(theForm) { }
+        public ProductionView(SensArray theForm) : base(theForm) { }
 
         public override void Open(bool activate = true)
         {
