@@ -636,7 +636,7 @@ namespace AsyncRFIDReader
                     }
                     else
                     {
-                        ErrorMessage = String.Format(String.Format ("Firmware CRC incorrect: expected {0:X}, got {1:X}", CRC, fwCRC ));
+                        ErrorMessage = String.Format ("Firmware CRC incorrect: expected {0:X}, got {1:X}", CRC, fwCRC );
                     }
                     Console.WriteLine(ErrorMessage);
                     bSuccess = false;
@@ -722,7 +722,7 @@ namespace AsyncRFIDReader
                     }
                     
                     ///Verify the data
-                    int responseTypeIdx = (int)returnedResult[1];
+                    int responseTypeIdx = returnedResult[1];
                     // Any reply that decodes without an exception ends the retries with success;
                     // only these two reply types are read.
                     if (responseTypeIdx == (byte)UpdaterCommands.READ_BL_VERSION)

@@ -436,7 +436,7 @@ namespace AsyncRFIDReader
             }
             else
             {
-                ((RFID.Reader.RFIDReader)ActiveReader.reader).Reboot();
+                ActiveReader.reader.Reboot();
 
                 CurrentUpdaterState = UpdaterState.FINAL_REBOOT;
                 OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Rebooting ...");
