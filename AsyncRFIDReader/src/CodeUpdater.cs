@@ -722,15 +722,15 @@ namespace AsyncRFIDReader
                     }
                     
                     ///Verify the data
-                    int responseTypeIdx = returnedResult[1];
+                    int responseType = returnedResult[1];
                     // Any reply that decodes without an exception ends the retries with success;
                     // only these two reply types are read.
-                    if (responseTypeIdx == (byte)UpdaterCommands.READ_BL_VERSION)
+                    if (responseType == (byte)UpdaterCommands.READ_BL_VERSION)
                     {
                         BLMajorNumber = returnedResult[2];
                         BLMinorNumber = returnedResult[3];
                     }
-                    else if (responseTypeIdx == (byte)UpdaterCommands.READ_CRC)
+                    else if (responseType == (byte)UpdaterCommands.READ_CRC)
                     {
                         // Reply bytes 2 and 3 carry the CRC, low byte first.
                         fwCRC = (UInt16)(((returnedResult[3] << 8) & 0xFF00) | returnedResult[2]);
