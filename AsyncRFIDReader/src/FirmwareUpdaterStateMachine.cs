@@ -74,10 +74,10 @@ namespace AsyncRFIDReader
 
         private bool _bForceLoadAppFirst;
 
-        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, string sIpAddress, UpdaterConfigInfo aUpdaterSteps, bool bForceLoadAppFirst)
+        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, string sIpAddress, UpdaterConfigInfo updaterConfigInfo, bool bForceLoadAppFirst)
         {
             ActiveReader = oReaderToUpdate;
-            jUpdaterConfigInfo = aUpdaterSteps;
+            jUpdaterConfigInfo = updaterConfigInfo;
             _bForceLoadAppFirst = bForceLoadAppFirst;
 
             // Removing before adding keeps the handler from being attached twice if a second
