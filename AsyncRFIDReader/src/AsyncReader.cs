@@ -256,9 +256,9 @@ namespace AsyncRFIDReader
 		public void SetBootloaderPortNumber(ushort portNumber) => User(() => Put("BootloaderPortNumber", portNumber));
 		public void GetErrorList() => Get(GetErrorListReply, () =>
 		{
-			JArray e = (JArray)reader.Execute(nameof(GetErrorList));
-			return new ErrorList((uint)e.Count, e.Select(x => (uint)x["when"]).ToArray(), e.Select(x => (ushort)x["code"]).ToArray(),
-				e.Select(x => (short)x["data1"]).ToArray(), e.Select(x => (short)x["data2"]).ToArray());
+			JArray entries = (JArray)reader.Execute(nameof(GetErrorList));
+			return new ErrorList((uint)entries.Count, entries.Select(x => (uint)x["when"]).ToArray(), entries.Select(x => (ushort)x["code"]).ToArray(),
+				entries.Select(x => (short)x["data1"]).ToArray(), entries.Select(x => (short)x["data2"]).ToArray());
 		}, new ErrorList(0, new uint[0], new ushort[0], new short[0], new short[0]));
 		public void ClearErrorList() => User(() => reader.Execute(nameof(ClearErrorList)));
 		public void GetPowerSettings() => Read(GetPowerSettingsReply, "PowerSettings", new PowerSettings());
