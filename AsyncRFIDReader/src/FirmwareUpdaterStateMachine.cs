@@ -74,10 +74,10 @@ namespace AsyncRFIDReader
 
         private bool _bForceLoadAppFirst;
 
-        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, string sIpAddress, UpdaterConfigInfo aUpdaterSteps, bool bForceLoadAppFirst)
+        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, string sIpAddress, UpdaterConfigInfo updaterConfigInfo, bool bForceLoadAppFirst)
         {
             ActiveReader = oReaderToUpdate;
-            jUpdaterConfigInfo = aUpdaterSteps;
+            jUpdaterConfigInfo = updaterConfigInfo;
             _bForceLoadAppFirst = bForceLoadAppFirst;
 
             // Removing before adding keeps the handler from being attached twice if a second
@@ -436,7 +436,7 @@ namespace AsyncRFIDReader
             }
             else
             {
-                ((RFID.Reader.RFIDReader)ActiveReader.reader).Reboot();
+                ActiveReader.reader.Reboot();
 
                 CurrentUpdaterState = UpdaterState.FINAL_REBOOT;
                 OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Rebooting ...");
