@@ -32,21 +32,9 @@ namespace rfid_console
 {
     public partial class SensArray : System.Windows.Forms.Form
     {
-        /// <summary>
-        /// Unsigned so all 32 bits are usable; a value at or above 0x80000000 would not fit in an
-        /// int, so parse input with a uint parse.
-        /// </summary>
         uint _uiAccessPassword;
-        /// <summary>
-        /// Unsigned, so a decrement past zero does not go negative: C# arithmetic is unchecked by
-        /// default, and 0 - 1 wraps to 4,294,967,295. Test for zero before counting down.
-        /// </summary>
         uint _uiBankRetryCount;          
         bool _bIsMagnusTag;              
-        /// <summary>
-        /// A byte holds only 0 to 255. Arithmetic on it is done in int, so the result must be cast
-        /// back, and that cast truncates anything above 255.
-        /// </summary>
         byte _ucSavedAntennaId;          
         int activeReaderCount;
         int selectPhase;
@@ -64,12 +52,6 @@ namespace rfid_console
         /// adding boxes leaves sequence positions with no control to show them.
         /// </summary>
         const int MAX_ANTENNA_SEQUENCE_SIZE = 8;
-        /// <summary>
-        /// The doubled backslashes become single backslashes in the string. Each one makes the
-        /// following ':' or '.' a literal character. Without them, ':' would be the culture's time
-        /// separator and could vary by machine. HH is the 24-hour clock and fff gives milliseconds
-        /// as three digits, so "HH\:mm\:ss\.fff" gives 14:05:09.042.
-        /// </summary>
         const string DB_TIMESTAMP_FORMAT = "yyyy-MM-dd HH\\:mm\\:ss\\.fff";
 
         const int TAGLIST_UPDATE_INTERVAL = 25;
@@ -84,9 +66,6 @@ namespace rfid_console
         // This console firmware (never revised) will allow for DRM operation, but older firmware may not
         public const string DRM_MOD_INITIAL_BUILD_NUMBER = "B.21.12.13.51";
 
-        /// <summary>
-        /// Public flag; classes outside this form can set it.
-        /// </summary>
         public bool SingleTest;         // True only when doing RFID module transmit tests
         public bool _gValidCustomerKey;               // True if we have a valid customer key, either starter or purchased
         public uint antennaNumber;                    // antenna array selection used by MRU for RFID write services.
@@ -98,17 +77,9 @@ namespace rfid_console
 		uint commissioningInventoryTime;    // Number of milliseconds to perform inventory during commissioning
 		bool performingCommissioningInventory;  // Used to control commissioning during the inventory cycle
 
-		/// <summary>
-		/// Two separate commissioning settings objects are kept side by side, one for old values
-		/// and one for new.
-		/// </summary>
 		AsyncRFIDReader.CommissioningReaderSettings oldSettings;
 		AsyncRFIDReader.CommissioningReaderSettings newSettings;
 
-        /// <summary>
-        /// StreamWriter buffers its output. Lines reach the file only after Flush, Close or
-        /// Dispose, so anything still buffered is lost if the process ends without one of these.
-        /// </summary>
         StreamWriter tagReadLogFile;
 
         long startTickCount;
@@ -118,13 +89,6 @@ namespace rfid_console
         public AsyncRFIDReader.FirmwareUpdaterStateMachine.UpdaterConfigInfo jConfigInfo;
 
         public AsyncRFIDReader.FirmwareUpdaterStateMachine firmwareUpdaterStateMachine;
-        /// <summary>
-        /// The System.Threading.Timer fields here and down to autoconnectTimer run their callbacks
-        /// on thread-pool threads, not the UI thread. Those callbacks must reach controls through
-        /// Invoke or BeginInvoke. Keeping the timers in fields stops them from being garbage
-        /// collected and going silent. Change(Timeout.Infinite, Timeout.Infinite) pauses a timer
-        /// without disposing it. A callback already running can still finish after Dispose returns.
-        /// </summary>
         public System.Threading.Timer readTimeTimer;
         public System.Threading.Timer readerDwellTimer;
         private System.Threading.Timer checkTimedOutReadersTimer;
@@ -137,27 +101,13 @@ namespace rfid_console
         public int readTime;
 		
         int readStopTime;
-        /// <summary>
-        /// Holds no array until one is assigned, so indexing before then throws
-        /// NullReferenceException. If it is filled from cbxSeq1 to cbxSeq8, index 0 is sequence
-        /// position 1.
-        /// </summary>
         public ComboBox[] cbxSeq;
-        /// <summary>
-        /// Both counts are int. Past 2,147,483,647 they wrap to negative numbers, because unchecked
-        /// arithmetic is the C# default.
-        /// </summary>
         int totalReadCount;
         int totalUniqueCount;
         bool emptyingBuffer;
 
 		bool badAntennaSelection;
 
-        /// <summary>
-        /// ConcurrentQueue lets one thread enqueue while another dequeues without a lock. It has no
-        /// size limit. TryDequeue returns false on an empty queue and does not block. The field is
-        /// null until a queue is created.
-        /// </summary>
         ConcurrentQueue<RFID.Reader.SensorInfo> sensorInfoQueue;
 
         /// <summary>
@@ -178,10 +128,6 @@ namespace rfid_console
         const int RF_MODE_FM0_400 = 3;
         const int RF_MODE_EXPRESSO = 4;
 
-        /// <summary>
-        /// The first member has the value 0. An enum field that is never assigned therefore reads
-        /// as IDLE.
-        /// </summary>
         public enum ContinuousReadState
         {
             IDLE,   // Production mode - not reading
@@ -190,9 +136,6 @@ namespace rfid_console
             DWELL_TIME_STOP,
         }
 
-        /// <summary>
-        /// Starts as IDLE because that is the default value of the enum.
-        /// </summary>
         public ContinuousReadState continuousReadState;
 
         bool readClocksStarted;
@@ -203,10 +146,6 @@ namespace rfid_console
 
         FormPlugin srtIF;           // Report Temperature Plugin Interface Form
         Splash splash;
-        /// <summary>
-        /// A thread that is not marked IsBackground keeps the process alive after the main form
-        /// closes, until the thread itself ends.
-        /// </summary>
         private Thread splashThread;
         private object tagListUpdateLock = new object();
         private static System.Collections.Generic.Dictionary<string, TagDataCache> tagRSSIList = new System.Collections.Generic.Dictionary<string, TagDataCache>();
@@ -216,10 +155,6 @@ namespace rfid_console
 
         bool mbReportAutoSensStarted;
 
-        /// <summary>
-        /// Declared as double so that divisions using it are done in floating point. Integer
-        /// division would drop the fraction.
-        /// </summary>
         const double EXPRESSO_READ_RATE = 1000.0;
 
         private ColumnHeader xpcColumn;
@@ -234,13 +169,6 @@ namespace rfid_console
         private ColumnHeader macAddress;
         private ColumnHeader hbCount;
         private Label label16;
-        /// <summary>
-        /// DoWork runs on a thread-pool thread. ProgressChanged and RunWorkerCompleted are raised
-        /// on the context that called RunWorkerAsync, so from the UI thread they may touch controls
-        /// directly. CancelAsync only sets CancellationPending, and DoWork has to check that flag
-        /// itself. Calling RunWorkerAsync while the worker is busy throws
-        /// InvalidOperationException.
-        /// </summary>
         private BackgroundWorker continuousTagReader;
         private Button btnSetHeartbeatInfo;
         private TabPage tabRFID;
@@ -266,9 +194,6 @@ namespace rfid_console
         private TabControl tabReadTagsSideBar;
         private TabPage tpgNotifications;
         private TextBox txtNotifications;
-        /// <summary>
-        /// The same threading and cancellation rules as continuousTagReader apply here.
-        /// </summary>
         private BackgroundWorker notificationListener;
         private Label label37;
         private Label lblContReadIP;
@@ -336,12 +261,6 @@ namespace rfid_console
         private ToolStripMenuItem copyCtrlCToolStripMenuItem;
         private Button btnClearReaderList;
         private ToolStripStatusLabel toolStripStatusLabel4;
-        /// <summary>
-        /// Public, so other classes can reach it. Like every control it may only be changed on the
-        /// thread that created it. From worker or timer threads, go through Invoke or BeginInvoke.
-        /// In the debugger, touching it directly from another thread raises
-        /// InvalidOperationException.
-        /// </summary>
         public ListView lstTagDisplay;
         public TextBox messageResult;
         public ToolStripStatusLabel tsIPValue;
@@ -352,11 +271,6 @@ namespace rfid_console
         public TextBox txtNetmask;
         public TextBox txtDNSServer;
         public TextBox txtSensorPort;
-        /// <summary>
-        /// What Text returns depends on TextMaskFormat, which decides whether prompt characters and
-        /// mask literals are included. Parse the address with that setting in mind. MaskCompleted
-        /// tells whether every required position is filled.
-        /// </summary>
         public MaskedTextBox txtIPv4Address;
         public TextBox txtEngineeringMessages;
         public RadioButton radStaticIP;
@@ -385,11 +299,6 @@ namespace rfid_console
         public Label lblStatus;
         public TabControl tabUpdateOptions;
         public ProgressBar progbarProgramming;
-        /// <summary>
-        /// Unlike the System.Threading.Timer fields, this WinForms timer raises Tick on the UI
-        /// thread. Its handler may update the progress bars directly. Ticks are delayed while the
-        /// UI thread is busy.
-        /// </summary>
         public System.Windows.Forms.Timer tmrProgressBar;
         public Label lblBldrBLVersionNumber;
         public ProgressBar progbarBLProgramming;
@@ -461,10 +370,6 @@ namespace rfid_console
         public CheckBox chkPSE3;
         public CheckBox chkPSE2;
         public CheckBox chkPSE1;
-        /// <summary>
-        /// This dialog and openFileDialog further down are separate fields. Settings made through
-        /// one field are not seen through the other unless both refer to the same instance.
-        /// </summary>
         public System.Windows.Forms.OpenFileDialog objFileDialog;
         private GroupBox groupBox22;
         private Label label105;
@@ -595,10 +500,6 @@ namespace rfid_console
         public TextBox txtFilterStartAddress;
         private Label label135;
         private Label label134;
-        /// <summary>
-        /// The eight filter mask boxes are declared from 8 down to 1. Gather them by number, not by
-        /// declaration order.
-        /// </summary>
         public TextBox txtFilterMask8;
         public TextBox txtFilterMask7;
         public TextBox txtFilterMask6;
@@ -624,11 +525,6 @@ namespace rfid_console
         public CheckBox chkUpdateEPC;
         public CheckBox chkUpdateKillPwd;
         public CheckBox chkUpdateAccessPwd;
-        /// <summary>
-        /// Value is a decimal and must be converted before it is sent as an integer. Setting Value
-        /// outside Minimum to Maximum throws ArgumentOutOfRangeException, while typed input is
-        /// clamped to that range.
-        /// </summary>
         public NumericUpDown nudReadPower4;
         public NumericUpDown nudReadPower3;
         public NumericUpDown nudReadPower2;
@@ -708,9 +604,6 @@ namespace rfid_console
         private Label label145;
         private TextBox txtRandPulseOnTime;
         private TextBox txtRandPulseOffTime;
-        /// <summary>
-        /// Follows the same decimal Value and Minimum-to-Maximum rules as the read power controls.
-        /// </summary>
         public NumericUpDown nudPortNum;
         public NumericUpDown nudPowerLevel;
         private Label label8;
@@ -901,10 +794,6 @@ namespace rfid_console
         public TextBox txtFEC_02;
         public TextBox txtFEC_03;
         public TextBox txtFEC_04;
-        /// <summary>
-        /// Within each row of FEC boxes the declaration order is 01 to 04, then 08, 05, 07, 06. The
-        /// same holds for the 1x and 2x rows, so build any ordered list by name.
-        /// </summary>
         public TextBox txtFEC_08;
         public TextBox txtFEC_05;
         public TextBox txtFEC_07;
@@ -1023,9 +912,6 @@ namespace rfid_console
         private Button btnCustomerKey;
         private TextBox txtCustomerKey;
         private Label lblCustomerKeyLocation;
-        /// <summary>
-        /// Private, unlike objFileDialog above. Only code in this class can use it.
-        /// </summary>
         private System.Windows.Forms.OpenFileDialog openFileDialog;
         private Button btnSetCustomerKey;
         public TabPage tpgEPIC;
@@ -1147,10 +1033,6 @@ namespace rfid_console
         public GroupBox gbxAutoSensStartupState;
         public GroupBox gbxAutoSensProgram;
         public GroupBox gbxAutoSensConnection;
-        /// <summary>
-        /// EPC boxes 9 to 16 are declared in the order 9, 10, 11, 12, 16, 13, 15, 14. Collect them
-        /// by number when assembling EPC data.
-        /// </summary>
         public TextBox txtEPC9;
         public TextBox txtEPC10;
         public TextBox txtEPC11;
@@ -1159,10 +1041,6 @@ namespace rfid_console
         public TextBox txtEPC13;
         public TextBox txtEPC15;
         public TextBox txtEPC14;
-        /// <summary>
-        /// Both of these values are decimals, bounded by the control's Minimum and Maximum. Convert
-        /// them before using them as a word count or offset.
-        /// </summary>
         private NumericUpDown nudUserDataWordsToRead;
         private Label label117;
         private NumericUpDown nudUserDataOffset;
