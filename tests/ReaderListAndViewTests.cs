@@ -231,7 +231,7 @@ namespace Tests
 				// a restart of the console: an empty list, then what SensArray_Load replays from the settings
 				Do(() => Ctl<Button>(Form, "btnClearReaderList").PerformClick());
 				Assert.Null(console.OnForm(() => Row(Form, "127.0.0.52")));
-				Do(() => Call(Form, "LoadReadListManualEntries"));
+				Do(() => Call(Form, "LoadReaderListManualEntries"));
 				Assert.Equal("** 127.0.0.52 **", console.OnForm(() => Row(Form, "127.0.0.52")?.Text));
 
 				// selecting it talks to the reader without a heartbeat; its name replaces the address

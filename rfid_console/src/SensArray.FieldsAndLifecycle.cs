@@ -414,7 +414,7 @@ namespace rfid_console
                 splash.Close();
                 splash = null;
             });
-            LoadReadListManualEntries();
+            LoadReaderListManualEntries();
 
             Activate();
             this.Focus();

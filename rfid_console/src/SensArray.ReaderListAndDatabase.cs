@@ -1276,7 +1276,7 @@ namespace rfid_console
         /// method loads the saved list of previously added manual readers from NVM where
         /// they will remain for this program name and version
         /// </summary>
-        void LoadReadListManualEntries()
+        void LoadReaderListManualEntries()
         {
             // deserialize the JSTON string from NVM into a list of class objects
             String jsonFromSavedReaders = rfid_console.Properties.Settings.Default.SavedReaders;
