@@ -121,7 +121,7 @@ namespace AsyncRFIDReader
 
 		static RFIDStatus StatusOf(Exception ex) => (ex as RFIDException)?.Status ?? RFIDStatus.COMMUNICATION_ERROR;
 
-		static JToken J(object value) => value == null ? JValue.CreateNull() : JToken.FromObject(value, json);
+		static JToken ToJson(object value) => value == null ? JValue.CreateNull() : JToken.FromObject(value, json);
 
 		static T Value<T>(JToken token, T fallback) => token == null || token.Type == JTokenType.Null ? fallback : token.ToObject<T>(json);
 
@@ -147,7 +147,7 @@ namespace AsyncRFIDReader
 		void Read<T>(DeliverDataCallback<T> reply, string key, T fallback, [CallerMemberName] string caller = null)
 			=> Get(reply, () => Value(reader.Get(key), fallback), fallback, caller);
 
-		void Put(string key, object value) => reader.Set(key, J(value));
+		void Put(string key, object value) => reader.Set(key, ToJson(value));
 
 		void Run(Func<RFIDStatus> act, SetValueReplyHandler reply, SetValueExceptionHandler fail, string caller)
 			=> Enqueue(() =>
@@ -262,7 +262,7 @@ namespace AsyncRFIDReader
 		}, new ErrorList(0, new uint[0], new ushort[0], new short[0], new short[0]));
 		public void ClearErrorList() => User(() => reader.Execute(nameof(ClearErrorList)));
 		public void GetPowerSettings() => Read(GetPowerSettingsReply, "PowerSettings", new PowerSettings());
-		public void SetAntennaPowerSettings(PowerSettings theWritePowerSettings) => User(() => reader.Execute(nameof(SetAntennaPowerSettings), J(theWritePowerSettings)));
+		public void SetAntennaPowerSettings(PowerSettings theWritePowerSettings) => User(() => reader.Execute(nameof(SetAntennaPowerSettings), ToJson(theWritePowerSettings)));
 		public void GetAntennaConnections() => Get(GetConnectedAntennasReply, () => reader.Execute(nameof(GetAntennaConnections)).ToObject<bool[]>(), new bool[4]);
 		public void GetModuleTemperature() => Get(GetTemperatureReply, () => (double)reader.Execute(nameof(GetModuleTemperature)), -100.0);
 		public void GetReadGapTimes() => Read(GetReadGapTimesReply, "ReadGapTimes", new ushort[2]);
@@ -352,7 +352,7 @@ namespace AsyncRFIDReader
 			{
 				try
 				{
-					reader.Execute(nameof(SetAntennaPowerSettings), J(new PowerSettings { numberOfAntennas = 4, readPower = s.readPowers, writePower = s.writePowers }));
+					reader.Execute(nameof(SetAntennaPowerSettings), ToJson(new PowerSettings { numberOfAntennas = 4, readPower = s.readPowers, writePower = s.writePowers }));
 					Put("ReadGapTimes", new[] { s.readTime, s.gapTime });
 					Put("AntennaReadSequence", s.antennaSequence);
 				}
@@ -401,7 +401,7 @@ namespace AsyncRFIDReader
 			TagData result = new TagData(myTagData);
 			Get(ReadTagDataReply, () =>
 			{
-				TagResult(reader.Execute(nameof(ReadTagData), accessPassword, J(tagFilter), result.bank, result.startWord, result.dataWordLength), out result.accessError).CopyTo(result.data, 0);
+				TagResult(reader.Execute(nameof(ReadTagData), accessPassword, ToJson(tagFilter), result.bank, result.startWord, result.dataWordLength), out result.accessError).CopyTo(result.data, 0);
 				return result;
 			}, result);
 		}
@@ -416,7 +416,7 @@ namespace AsyncRFIDReader
 			TagFilter filter = new TagFilter { memoryBankId = filterBank, offsetFromStartOfMemoryBankInBits = filterOffsetBits, lengthOfFilterInBits = filterLengthBits, dataBits = filterData };
 			Get(ReadTagDataReply, () =>
 			{
-				TagResult(reader.Execute(nameof(ReadRfMicronSensorData), sensorBank, format, accessPassword, J(filter)), out result.accessError).CopyTo(result.data, 0);
+				TagResult(reader.Execute(nameof(ReadRfMicronSensorData), sensorBank, format, accessPassword, ToJson(filter)), out result.accessError).CopyTo(result.data, 0);
 				return result;
 			}, result);
 		}
@@ -430,7 +430,7 @@ namespace AsyncRFIDReader
 			ushort[] words = result.data.Take(result.dataWordLength).ToArray();
 			Get(WriteTagDataReply, () =>
 			{
-				TagResult(reader.Execute(nameof(WriteTagData), authPwd, J(tagFilter), result.bank, result.startWord, J(words)), out result.accessError);
+				TagResult(reader.Execute(nameof(WriteTagData), authPwd, ToJson(tagFilter), result.bank, result.startWord, ToJson(words)), out result.accessError);
 				return result;
 			}, result);
 		}
@@ -442,7 +442,7 @@ namespace AsyncRFIDReader
 			JObject request = new JObject { ["access"] = change(locks.accessLock), ["kill"] = change(locks.killLock), ["epc"] = change(locks.epcLock), ["user"] = change(locks.userMemoryLock) };
 			Get(LockTagDataReply, () =>
 			{
-				TagResult(reader.Execute(nameof(LockTag), accessPassword, J(tagFilter), request), out result.accessError);
+				TagResult(reader.Execute(nameof(LockTag), accessPassword, ToJson(tagFilter), request), out result.accessError);
 				return result;
 			}, result);
 		}
@@ -452,7 +452,7 @@ namespace AsyncRFIDReader
 			byte accessError = 0;
 			Get(KillTagReply, () =>
 			{
-				TagResult(reader.Execute(nameof(KillTag), killPassword, J(tagFilter)), out accessError);
+				TagResult(reader.Execute(nameof(KillTag), killPassword, ToJson(tagFilter)), out accessError);
 				return accessError;
 			}, () => accessError);
 		}
@@ -536,7 +536,7 @@ namespace AsyncRFIDReader
 		/// status at [6].
 		/// </summary>
 		public void GetMtiRegisterContents(byte commandId, byte[] items)
-			=> Get(GetMtiRegisterContentsReply, () => reader.Execute("MtiCommand", commandId, J(items)).ToObject<byte[]>(), new byte[] { 0, 0, 0, 0, 0, commandId, 0xFF });
+			=> Get(GetMtiRegisterContentsReply, () => reader.Execute("MtiCommand", commandId, ToJson(items)).ToObject<byte[]>(), new byte[] { 0, 0, 0, 0, 0, commandId, 0xFF });
 		public void GetFirmwareStateInfo(byte subsysId, byte subcommandId)
 			=> Get(GetFirmwareStateInfoReply, () => reader.Execute(nameof(GetFirmwareStateInfo), subsysId, subcommandId).ToObject<byte[]>(), new byte[0]);
 		public void ToggleContinuousWaveSetting(byte portNum, double powerLevelD) => Eng(() => reader.Execute(nameof(ToggleContinuousWaveSetting), portNum, powerLevelD));
