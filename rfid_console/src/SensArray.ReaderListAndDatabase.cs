@@ -371,7 +371,7 @@ namespace rfid_console
         // -------------------------------------------
         // module temperature read by ALL ONE schedule
         /// <summary>
-        /// class method DoModuleTemperatureDipslay performs the function in a sequence where there is
+        /// class method DoModuleTemperatureDisplay performs the function in a sequence where there is
         /// a delay between command completion and next thing. It needs to perform a return to
         /// the calling thread.
         /// </summary>
@@ -1278,7 +1278,7 @@ namespace rfid_console
         /// </summary>
         void LoadReaderListManualEntries()
         {
-            // deserialize the JSTON string from NVM into a list of class objects
+            // deserialize the JSON string from NVM into a list of class objects
             String jsonFromSavedReaders = rfid_console.Properties.Settings.Default.SavedReaders;
             if (jsonFromSavedReaders == "")
             {
